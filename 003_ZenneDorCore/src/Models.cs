@@ -1,0 +1,18 @@
+/*
+ * Shared enums for transfer conflict choices, file categories, undoable operation kinds and
+ * drag-drop outcomes.
+ */
+using System.Runtime.InteropServices.ComTypes;
+
+namespace ZenneDor.Core;
+
+public enum TransferConflictAction { Replace, Skip, Rename, Cancel }
+
+public enum FileKind
+{
+    Image, Psd, Ai, Pdf, Pptx, Svg, Other, Model3d, Clip, TextDocument, CadPreview, Spreadsheet, Video, Audio
+}
+
+public enum FileUndoKind { Move, Created, Recycled }
+
+public enum FileDropOperation { None, Copy, Move, Shortcut, OpenWith }
