@@ -64,7 +64,7 @@ public static class FileTransfer
     /// C:\a plus a separator.
     /// </summary>
     static bool Within(string path, string parent) => path.Equals(parent, StringComparison.OrdinalIgnoreCase) || path.StartsWith(Path.TrimEndingDirectorySeparator(parent) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
-    public static Task<TransferResult> ExecuteAsync(IReadOnlyList<TransferItem> plan, bool move, IProgress<TransferProgress>? progress = null, CancellationToken cancellationToken = default, Func<TransferItem, Task<TransferConflictAction>>? resolveConflict = null) => Task.Run(async () =>
+    public static Task<TransferResult> ExecuteAsync(IReadOnlyList<TransferItem> plan, bool move, IProgress<TransferProgress>? progress = null, CancellationToken cancellationToken = default, Func<TransferItem, Task<TransferConflictAction>>? resolveConflict = null) => Task.Run<TransferResult>(async () =>
     {
         var done = new List<TransferItem>();
         var skipped = 0;

@@ -8,11 +8,6 @@ namespace ZenneDor.Core;
 
 public enum TransferConflictAction { Replace, Skip, Rename, Cancel }
 
-public enum FileKind
-{
-    Image, Psd, Ai, Pdf, Pptx, Svg, Other, Model3d, Clip, TextDocument, CadPreview, Spreadsheet, Video, Audio
-}
-
 public enum FileUndoKind { Move, Created, Recycled }
 
 public enum FileDropOperation { None, Copy, Move, Shortcut, OpenWith }

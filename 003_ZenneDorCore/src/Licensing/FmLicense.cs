@@ -18,7 +18,7 @@ using System.Text.RegularExpressions;
 
 namespace ZenneDor.Core.Licensing;
 
-public enum FmLicenseMode { Free, Full, Trial, OfflineExpired, Invalid, Denied }
+public enum FmLicenseMode { Free, Full, Trial, OfflineExpired, Invalid, Denied, Deactivated }
 
 /// <summary>Строгий верификатор FM V2 с фиксированным публичным P-256 ключом и issuer.</summary>
 public sealed class FmV2TokenValidator

@@ -82,7 +82,7 @@ public sealed class FmLicenseSession
             try
             {
                 var token = _validator.Validate(
-                    _saved.SignedToken, InstallationId, requireLocalUsability: true);
+                    _saved.SignedToken, InstallationId, allowExpiredForRefresh: false);
                 // A trial flagged expired or past LicenseExpiresAt drops to Free but keeps its
                 // token. Otherwise a remaining denial gives Denied, and a token past ValidUntil
                 // gives OfflineExpired before the trial or paid mode is chosen.
@@ -93,7 +93,7 @@ public sealed class FmLicenseSession
                     return new FmLicenseSnapshot(FmLicenseMode.Denied, null);
                 return new FmLicenseSnapshot(
                     _clock.GetUtcNow() >= token.ValidUntil ? FmLicenseMode.OfflineExpired :
-                        token.LicenseType == "trial" ? FmLicenseMode.Trial : FmLicenseMode.Paid,
+                        token.LicenseType == "trial" ? FmLicenseMode.Trial : FmLicenseMode.Full,
                     token);
             }
             catch (InvalidDataException)
@@ -110,7 +110,7 @@ public sealed class FmLicenseSession
         VerifiedFmV2Token? licenseToken;
         // A capability is allowed only in Trial or Paid mode, with an entitlement for it that is
         // still unexpired at this moment.
-        return (snapshot = Snapshot).Mode is FmLicenseMode.Trial or FmLicenseMode.Paid &&
+        return (snapshot = Snapshot).Mode is FmLicenseMode.Trial or FmLicenseMode.Full &&
             (licenseToken = snapshot.Token) is not null &&
             licenseToken.HasUnexpiredEntitlement(capability, _clock.GetUtcNow());
     }
@@ -131,7 +131,7 @@ public sealed class FmLicenseSession
                 "Сначала восстановите или проверьте сохранённую лицензию; Trial поверх неё не запускается.");
         var response = await _backend.TrialAsync(version, InstallationId, code, ct);
         var token = _validator.Validate(
-            response.SignedLicenseToken, InstallationId, requireLocalUsability: false);
+            response.SignedLicenseToken, InstallationId, allowExpiredForRefresh: true);
         if (token.LicenseType != "trial") throw new InvalidDataException("Неожиданный тип Trial.");
         Commit(response.SignedLicenseToken);
     }, ct);
@@ -146,12 +146,12 @@ public sealed class FmLicenseSession
         // The stored token must pass local validation first; if it does not, the error goes to
         // LastError and nothing is sent.
         var previous = _validator.Validate(
-            _saved.SignedToken, InstallationId, requireLocalUsability: true);
+            _saved.SignedToken, InstallationId, allowExpiredForRefresh: false);
         if (onlyIfDue && _clock.GetUtcNow() < previous.NextCheck) return;
 
         var response = await _backend.RefreshAsync(_saved.SignedToken, ct);
         VerifiedFmV2Token next = _validator.Validate(
-            response.SignedLicenseToken, InstallationId, requireLocalUsability: false);
+            response.SignedLicenseToken, InstallationId, allowExpiredForRefresh: true);
         // The new token must keep the same licence and activation and may not turn a paid licence
         // into a trial; otherwise the old token stays.
         if (next.LicenseId != previous.LicenseId ||
@@ -166,7 +166,7 @@ public sealed class FmLicenseSession
     public Task DeactivateAsync(CancellationToken ct = default) => RunAsync(async () =>
     {
         if (_saved.SignedToken is null) return;
-        _validator.Validate(_saved.SignedToken, InstallationId, requireLocalUsability: true);
+        _validator.Validate(_saved.SignedToken, InstallationId, allowExpiredForRefresh: false);
         await _backend.DeactivateAsync(_saved.SignedToken, ct);
         // Локальный detach фиксируется после ответа сервера.
         Persist(new FmSavedLicense(InstallationId, null, "activation_deactivated"));
@@ -176,7 +176,7 @@ public sealed class FmLicenseSession
     {
         // Every path that stores a token passes this same check, and the new record carries no
         // DenialCode, clearing any earlier denial.
-        _validator.Validate(token, InstallationId, requireLocalUsability: false);
+        _validator.Validate(token, InstallationId, allowExpiredForRefresh: true);
         Persist(new FmSavedLicense(InstallationId, token));
     }
 
@@ -198,7 +198,7 @@ public sealed class FmLicenseSession
             LastError = null;
             RetryNotBefore = null;
         }
-        catch (FmV2BackendException ex) when (ex.StatusCode != null && ex.ErrorCode != null)
+        catch (FmV2BackendException ex) when (ex.StatusCode != null && ex.Code != null)
         {
             // In each failure branch, a cancelled caller gets cancellation instead of a recorded
             // error.
@@ -214,12 +214,12 @@ public sealed class FmLicenseSession
                 : trimmed.Length > 0
                     ? ": ответ сервера не похож на короткое предупреждение; детали скрыты"
                     : ".";
-            LastError = $"Сервер отказал ({ex.StatusCode}/{ex.ErrorCode}{safeDetail})";
+            LastError = $"Сервер отказал ({ex.StatusCode}/{ex.Code}{safeDetail})";
             // Deactivated or revoked always clears the token, while an expiry code clears it only
             // for refresh and deactivation. A 409 license_not_found leaves as
             // InvalidOperationException after finally runs, and other codes keep the state, only
             // setting LastError.
-            switch (ex.ErrorCode, ex.StatusCode)
+            switch (ex.Code, ex.StatusCode)
             {
                 case ("activation_deactivated" or "revoked", _):
                     Persist(new FmSavedLicense(
@@ -230,7 +230,7 @@ public sealed class FmLicenseSession
                     Persist(new FmSavedLicense(
                         InstallationId, null, "license_expired"));
                     break;
-                case ("license_not_found", 409):
+                case ("license_not_found", System.Net.HttpStatusCode.Conflict):
                     throw new InvalidOperationException(
                         "Проверка уже выполнялась параллельно — повторите позднее.", ex);
             }
@@ -239,7 +239,7 @@ public sealed class FmLicenseSession
         {
             throw;
         }
-        catch (InvalidOperationException ex) when (ex.InnerException is FmV2BackendException inner && inner.StatusCode == 409)
+        catch (InvalidOperationException ex) when (ex.InnerException is FmV2BackendException inner && inner.StatusCode == System.Net.HttpStatusCode.Conflict)
         {
             ct.ThrowIfCancellationRequested();
             LastError = inner.Message;
@@ -254,8 +254,8 @@ public sealed class FmLicenseSession
             if (ex is FmV2BackendException { Code: "produce_http_429" or "produce_http_503" } bex)
             {
                 const int delaySeconds = 3660;
-                var retryAfter = bex.RetryAfterSeconds is >= 1 and <= delaySeconds
-                    ? bex.RetryAfterSeconds.Value
+                var retryAfter = bex.RetryAfter?.TotalSeconds is >= 1 and <= delaySeconds
+                    ? bex.RetryAfter.Value.TotalSeconds
                     : delaySeconds;
                 RetryNotBefore = _clock.GetUtcNow().AddSeconds(retryAfter);
             }
