@@ -18,7 +18,7 @@ public static class ImageConverter
     /// <summary>Injectable JXR decoder (JPEG XR .wdp/.jxr/.hdp).</summary>
     public static IFileDecoder? JpegXrDecoder { get; set; }
 
-    public static bool CanConvert(FileKind kind) => kind is FileKind.Image or FileKind.Raw or FileKind.Vector or FileKind.Pdf or FileKind.Pptx or FileKind.Svg;
+    public static bool CanConvert(FileKind kind) => kind is FileKind.Image or FileKind.Ai or FileKind.Pdf or FileKind.Pptx or FileKind.Svg;
 
     public static async Task ConvertAsync(string source, string destination, CancellationToken ct = default,
         bool overwrite = true, int slideNumber = 1, IPptxSlideRenderer? pptxRenderer = null)
@@ -66,7 +66,7 @@ public static class ImageConverter
             rendered ??= (await new PptxDecoder().DecodeSlideAsync(source, slideNumber, 4096, PptxThumbMode.Custom, slideNumber, ct))?.PngBytes
                 ?? throw new NotSupportedException($"Не удалось получить слайд {slideNumber} для конвертации.");
         }
-        if (kind is FileKind.Pdf or FileKind.Vector or FileKind.Svg)
+        if (kind is FileKind.Pdf or FileKind.Ai or FileKind.Svg)
         {
             // Pick the per-format decoder: SVG uses the SVG decoder;
             // PDF/AI use the PDF decoder when the file looks like a PDF,
@@ -78,7 +78,7 @@ public static class ImageConverter
             {
                 // An AI file that passes the PDF check is still rejected when ReadIfPdfIsWarning
                 // returns a result, instead of being converted.
-                if (kind == FileKind.Vector && await Task.Run(() => AiEmbeddedPreview.ReadIfPdfIsWarning(source, 4096) != null, ct))
+                if (kind == FileKind.Ai && await Task.Run(() => AiEmbeddedPreview.ReadIfPdfIsWarning(source, 4096) != null, ct))
                     throw new NotSupportedException("В AI сохранена только маленькая миниатюра. Для полноценной конвертации сохраните файл в Illustrator с включённой PDF-совместимостью.");
                 decoder = new PdfDecoder();
             }

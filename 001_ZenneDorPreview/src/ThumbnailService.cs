@@ -314,7 +314,7 @@ public sealed class ThumbnailService
             + (usePowerPoint
                 ? $"|slide:{nativeSlide}|{size}|{CacheVersion}|{_pptxRenderer!.CacheIdentity}"
                 : $"|{pptxMode}|{customIndex}|{size}|{CacheVersion}")
-            + (entry.Kind == FileKind.Cad3D
+            + (entry.Kind == FileKind.CadPreview
                 ? (Path.GetExtension(entry.FullName).ToLowerInvariant() switch
                 {
                     ".dxf" => "|dxf-ezdxf-1",

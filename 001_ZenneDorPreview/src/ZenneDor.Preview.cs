@@ -132,7 +132,7 @@ public static class FolderCoverPreview
  public static bool IsVisual(byte[] png)
  {
   using var bitmap=SkiaSharp.SKBitmap.Decode(png);if(bitmap is null)return false;
-  using var sample=bitmap.Resize(new(96,72),SkiaSharp.SKFilterQuality.Medium);var colors=sample.Pixels;
+  using var sample=bitmap.Resize(new SkiaSharp.SKSizeI(96,72),SkiaSharp.SKFilterQuality.Medium);var colors=sample.Pixels;
   // Background is the most common colour bucket at 16 levels per channel, represented by the first
   // pixel of that bucket.
   var background=colors.GroupBy(c=>(c.Red/16,c.Green/16,c.Blue/16)).OrderByDescending(g=>g.Count()).First().First();

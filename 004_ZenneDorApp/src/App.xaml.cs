@@ -5,7 +5,6 @@
  * named mutex lives until the main window closes, under a separate name in review mode.
  */
 using System;
-using System.IO;
 using System.Reflection;
 using System.Threading.Tasks;
 using Microsoft.UI.Xaml;
@@ -78,18 +77,5 @@ public partial class App : Application
             // Logs the failure with a launch prefix, then rethrows so it still propagates.
             Log("OnLaunched: " + ex); throw;
         }
-    }
-    public static void Log(string message)
-    {
-        // Any failure to write is swallowed, so the exception handlers can call this without
-        // throwing again.
-        try
-        {
-            string dir = FileTouchStartupState.DataDirectory;
-            Directory.CreateDirectory(dir);
-            File.AppendAllText(Path.Combine(dir, "startup.log"),
-                $"[{DateTime.Now:O}] {message}{Environment.NewLine}");
-        }
-        catch { }
     }
 }

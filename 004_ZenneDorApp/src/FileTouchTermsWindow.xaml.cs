@@ -10,15 +10,7 @@ using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
 using ZenneDor.Core;
-using ZenneDor.Metadata;
-using ZenneDor.Preview;
-using System.CodeDom.Compiler;
-using System.Net.Http;
-using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
-using System.Text.Json;
 using System.Text.RegularExpressions;
-using WinRT.Interop;
 
 namespace ZenneDor.App
 {
@@ -35,7 +27,6 @@ namespace ZenneDor.App
 
         public FileTouchTermsWindow(TermsAcceptanceStore store)
         {
-            InitializeComponent();
             Title = "Условия использования FileTouch";
             AppWindow.Resize(new Windows.Graphics.SizeInt32(780, 760));
             AppWindow.TitleBar.BackgroundColor = Windows.UI.Color.FromArgb(255, 23, 24, 45);
@@ -157,7 +148,7 @@ namespace ZenneDor.App
                     // Acceptance is saved first. If Accept throws, Decision stays pending, the
                     // window stays open and the message appears in the error block, so the user
                     // can retry or exit.
-                    store.Accept();
+                    store.Accept(DateTimeOffset.UtcNow);
                     // This must come before Close, because Close raises Closed and that handler
                     // would otherwise complete Decision with false first.
                     _decision.TrySetResult(true);

@@ -795,13 +795,13 @@ public sealed partial class MainViewModel : ObservableObject
             }
             else
             {
-            // PPTX settings fall back to PreferPageFirst and slide 2 when missing or unparsable;
+            // PPTX settings fall back to Auto and slide 2 when missing or unparsable;
             // with file previews off, a generated placeholder capped at 256 px is used.
             var bytes = ShowFilePreviews
                 ? (await _services.Thumbnails.GetThumbnailAsync(entry,
                     ThumbPixelSize, Enum.TryParse<PptxThumbMode>(
                         _services.Settings.Get("preview.pptx.mode"),
-                        out var mode) ? mode : PptxThumbMode.PreferPageFirst,
+                        out var mode) ? mode : PptxThumbMode.Auto,
                     int.TryParse(_services.Settings.Get("preview.pptx.slide"),
                         out var slide) ? slide : 2, ct)).PngBytes
                 : PlaceholderGenerator.Create(entry,

@@ -11,10 +11,9 @@ using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.Web.WebView2.Core;
 using ZenneDor.Preview.Decoding;
-using ZenneDor.Preview.Viewers;
+using ZenneDor.Core;
 using SkiaSharp;
 using System.Text.Json;
-using Windows.Storage.Streams;
 
 namespace ZenneDor.App;
 
@@ -47,7 +46,7 @@ public sealed class ModelThumbnailDecoder : IFileDecoder
         _view = null;
         _initialization = null;
     }
-    public bool CanDecode(FileKind kind, string path) => kind == FileKind.Model && Path.GetExtension(path).ToLowerInvariant() is ".obj" or ".fbx";
+    public bool CanDecode(FileKind kind, string path) => kind == FileKind.Model3d && Path.GetExtension(path).ToLowerInvariant() is ".obj" or ".fbx";
 
     public async Task<DecodeResult?> DecodeAsync(string path, int maxDimension, CancellationToken ct)
     {

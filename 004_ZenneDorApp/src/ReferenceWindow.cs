@@ -261,6 +261,7 @@ internal sealed partial class ReferenceWindow : Window
             _canvas.Clip = new RectangleGeometry { Rect = new Rect(0, 0, _canvas.ActualWidth, _canvas.ActualHeight) };
             _image.Width = _canvas.ActualWidth;
             _image.Height = _canvas.ActualHeight;
+            UpdateImageRegion(root, _header.Opacity < 0.01);
         };
         bool movingImageWindow = false;
         bool middlePan = false;
@@ -381,6 +382,70 @@ internal sealed partial class ReferenceWindow : Window
     }
 
     /// <summary>
+    /// Opens at once with an empty canvas and shows the picture when the loader delivers it.
+    /// </summary>
+    public ReferenceWindow(string path, Func<System.Threading.Tasks.Task<ZenneDor.Preview.ThumbnailResult>> loader)
+        : this(System.IO.Path.GetFileName(path), (ImageSource)null!) => _ = LoadAsync(loader);
+
+    /// <summary>Shows the file's 1200-pixel thumbnail from the app's thumbnail service.</summary>
+    public ReferenceWindow(string path, AppServices services) : this(path, () =>
+    {
+        var file = new System.IO.FileInfo(path);
+        return services.Thumbnails.GetThumbnailAsync(new ZenneDor.Core.FileEntry
+        {
+            FullName = file.FullName, Name = file.Name, Extension = file.Extension, IsFolder = false,
+            SizeBytes = file.Length, ModifiedUtc = file.LastWriteTimeUtc, CreatedUtc = file.CreationTimeUtc
+        }, 1200, System.Threading.CancellationToken.None);
+    }) { }
+
+    private async System.Threading.Tasks.Task LoadAsync(Func<System.Threading.Tasks.Task<ZenneDor.Preview.ThumbnailResult>> loader)
+    {
+        try
+        {
+            var image = await ImageHelpers.FromPngAsync((await loader()).PngBytes);
+            if (!_closed) _image.Source = image;
+        }
+        catch (Exception ex) { App.Log("reference load: " + ex.Message); }
+    }
+
+    /// <summary>
+    /// Shapes the window to the visible part of the image, plus the header strip unless it is
+    /// hidden, so the empty canvas around a panned or zoomed-out image lets clicks through to the
+    /// windows behind. The region is set again only when it changes.
+    /// </summary>
+    private void UpdateImageRegion(Grid root, bool headerHidden)
+    {
+        if (root.XamlRoot is null || !(_image.Width > 0) || _image.Source is not BitmapSource { PixelWidth: > 0, PixelHeight: > 0 } source) return;
+        var scale = root.XamlRoot.RasterizationScale;
+        // Uniform stretch centres the picture in the image element; the transform then moves and
+        // scales that rectangle, and the canvas clip cuts it.
+        var fit = Math.Min(_image.Width / source.PixelWidth, _image.Height / source.PixelHeight);
+        var bounds = _image.TransformToVisual(root).TransformBounds(new Rect((_image.Width - source.PixelWidth * fit) / 2,
+            (_image.Height - source.PixelHeight * fit) / 2, source.PixelWidth * fit, source.PixelHeight * fit));
+        bounds.Intersect(_canvas.TransformToVisual(root).TransformBounds(new Rect(0, 0, _canvas.ActualWidth, _canvas.ActualHeight)));
+        _visibleImageBounds = bounds;
+        var window = WinRT.Interop.WindowNative.GetWindowHandle(this);
+        var client = new WindowMouseInput.Point();
+        if (!ClientToScreen(window, ref client) || !GetWindowRect(window, out var frame)) return;
+        // Regions are in pixels from the window's own corner, frame included.
+        int dx = client.X - frame.Left, dy = client.Y - frame.Top;
+        (int X, int Y, int Width, int Height) region = bounds.IsEmpty ? default
+            : (dx + (int)Math.Floor(bounds.X * scale), dy + (int)Math.Floor(bounds.Y * scale), (int)Math.Ceiling(bounds.Width * scale), (int)Math.Ceiling(bounds.Height * scale));
+        if (region == _windowRegion && _regionIncludesHeader == !headerHidden) return;
+        _windowRegion = region;
+        _regionIncludesHeader = !headerHidden;
+        var shape = CreateRectRgn(region.X, region.Y, region.X + region.Width, region.Y + region.Height);
+        if (!headerHidden)
+        {
+            var header = CreateRectRgn(dx, dy, dx + (int)Math.Ceiling(root.ActualWidth * scale), dy + (int)Math.Ceiling(_header.ActualHeight * scale));
+            CombineRgn(shape, shape, header, 2); // RGN_OR
+            DeleteObject(header);
+        }
+        // Windows owns the region once it is set; a refused one is freed here.
+        if (SetWindowRgn(window, shape, true) == 0) DeleteObject(shape);
+    }
+
+    /// <summary>
     /// Sizes the window to the image's pixel dimensions within the display work area. It returns
     /// early for non-bitmap sources, zero or negative pixel sizes, or content that isn't loaded.
     /// </summary>
@@ -418,6 +483,7 @@ internal sealed partial class ReferenceWindow : Window
         _zoom = 1;
         _transform.ScaleX = _transform.ScaleY = 1;
         _transform.TranslateX = _transform.TranslateY = 0;
+        UpdateImageRegion((Grid)Content, _header.Opacity < 0.01);
     }
 
     /// <summary>

@@ -195,7 +195,7 @@ static class ScreenColorPicker
 
     delegate nint HookProc(int code, nint message, nint data);
 
-    struct Point
+    internal struct Point
     {
         public int X, Y;
     }

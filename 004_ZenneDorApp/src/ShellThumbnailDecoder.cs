@@ -13,10 +13,12 @@ namespace ZenneDor.App;
 public sealed class ShellThumbnailDecoder : IFileDecoder
 {
     /// <summary>
-    /// Only these three kinds are claimed; every other kind is left to other decoders.
+    /// Only these three kinds are claimed; every other kind is left to other decoders. Fonts and
+    /// archives have no FileKind of their own (they are Other), so their extensions tell them.
     /// </summary>
     public bool CanDecode(ZenneDor.Core.FileKind kind, string path)
-        => kind is ZenneDor.Core.FileKind.Font or ZenneDor.Core.FileKind.Audio or ZenneDor.Core.FileKind.Archive;
+        => kind is ZenneDor.Core.FileKind.Audio || kind is ZenneDor.Core.FileKind.Other
+            && (Path.GetExtension(path).ToLowerInvariant() is ".ttf" or ".otf" or ".ttc" || ZenneDor.Core.ArchiveExtractor.Supports(path));
 
     public async Task<DecodeResult?> DecodeAsync(string path, int maxDimension, CancellationToken ct)
     {

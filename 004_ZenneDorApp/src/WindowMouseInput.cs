@@ -35,6 +35,18 @@ internal sealed class WindowMouseInput : IDisposable
     /// </summary>
     private readonly HookProc _callback;
 
+    /// <summary>
+    /// Installs a low-level mouse hook for the whole session; wheel is called with client
+    /// coordinates of window and the wheel delta, and returns true when it used the message.
+    /// </summary>
+    public WindowMouseInput(nint window, Func<double, double, int, bool> wheel)
+    {
+        _window = window;
+        _wheel = wheel;
+        _callback = OnMouse;
+        _hook = SetWindowsHookEx(14, _callback, GetModuleHandle(null!), 0);
+    }
+
     public static bool TryGetScreenCursor(out Point point) => GetCursorPos(out point);
     /// <summary>
     /// False when either call fails; otherwise the point is relative to the window's client area.

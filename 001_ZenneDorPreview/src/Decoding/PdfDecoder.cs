@@ -24,7 +24,7 @@ public sealed class PdfDecoder : IFileDecoder
     /// </summary>
     private const int HeaderScanLimit = 8388608;
 
-    public bool CanDecode(FileKind kind, string path) => kind is FileKind.Document or FileKind.Ebook && LooksLikePdf(path);
+    public bool CanDecode(FileKind kind, string path) => kind is FileKind.Pdf or FileKind.Ai && LooksLikePdf(path);
 
     /// <summary>
     /// Reports whether the file is a PDF: true when a "%PDF" signature appears near the

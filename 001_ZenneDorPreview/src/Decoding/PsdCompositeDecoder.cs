@@ -20,7 +20,7 @@ namespace ZenneDor.Preview.Decoding;
 public sealed class PsdCompositeDecoder : IFileDecoder
 {
     public bool CanDecode(FileKind kind, string path)
-        => kind == FileKind.PsdDocument && HasComposite(path);
+        => kind == FileKind.Psd && HasComposite(path);
 
     /// <summary>Cheap probe: checks the "8BPS" signature.</summary>
     private static bool HasComposite(string path)
@@ -78,7 +78,7 @@ public sealed class PsdCompositeDecoder : IFileDecoder
             ushort compression = BinaryPrimitives.ReadUInt16BigEndian(br.ReadBytes(2));
             // Channels after the fourth are not read. With fewer than three channels there are no
             // red, green and blue planes to interleave.
-            int writeCh = Math.Min(channels, 4);
+            int writeCh = Math.Min((int)channels, 4);
             if (writeCh < 3) return null;
 
             // Читаем composite image data: width*height*writeCh байт, уже с правильной compression.

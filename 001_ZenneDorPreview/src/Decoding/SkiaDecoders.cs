@@ -15,7 +15,7 @@ namespace ZenneDor.Preview.Decoding;
 /// </summary>
 public sealed class SkiaImageDecoder : IFileDecoder
 {
-    public bool CanDecode(FileKind kind, string path) => kind == FileKind.RasterImage;
+    public bool CanDecode(FileKind kind, string path) => kind == FileKind.Image;
 
     public Task<DecodeResult?> DecodeAsync(string path, int maxDimension, CancellationToken ct)
         => Task.Run(() =>

@@ -24,7 +24,7 @@ public sealed class SpreadsheetDecoder : IFileDecoder
     /// </summary>
     private const int MaxCells = 100_000;
 
-    public bool CanDecode(FileKind kind, string path) => kind == FileKind.SpreadsheetDocument;
+    public bool CanDecode(FileKind kind, string path) => kind == FileKind.Spreadsheet;
 
     public Task<DecodeResult?> DecodeAsync(string path, int maxDimension, CancellationToken ct)
         => Task.Run(() =>

@@ -198,7 +198,7 @@ public sealed class FmLicenseSession
             LastError = null;
             RetryNotBefore = null;
         }
-        catch (FmV2BackendException ex) when (ex.StatusCode != null && ex.Code != null)
+        catch (FmV2BackendException ex) when (ex.StatusCode != null && ex.ErrorCode != null)
         {
             // In each failure branch, a cancelled caller gets cancellation instead of a recorded
             // error.
@@ -249,7 +249,7 @@ public sealed class FmLicenseSession
             ct.ThrowIfCancellationRequested();
             LastError = ex.Message;
             // Only backend errors missing a status or code reach this clause. For the two
-            // throttling codes, RetryAfterSeconds is used if it lies between 1 and 3660, so 120
+            // throttling codes, RetryAfter is used if it lies between 1 and 3660 seconds, so 120
             // waits two minutes, while 0 or 5000 wait 3660 seconds.
             if (ex is FmV2BackendException { Code: "produce_http_429" or "produce_http_503" } bex)
             {

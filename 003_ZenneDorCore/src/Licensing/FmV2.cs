@@ -25,13 +25,15 @@ public sealed record FmV2Response(
     string CorrelationId);
 /// <summary>
 /// The message includes the server code when one was parsed; callers branch on StatusCode, Code and
-/// RetryAfter rather than on the text.
+/// RetryAfter rather than on the text. ErrorCode is the server's code only; Code names a refusal
+/// without one by its status, so a bare 429 gives "produce_http_429".
 /// </summary>
 public sealed class FmV2BackendException(HttpStatusCode status, string? code, TimeSpan? retryAfter)
     : Exception(code is null ? "FM license server rejected the request." : $"FM license server: {code}")
 {
     public HttpStatusCode StatusCode { get; } = status;
-    public string? Code { get; } = code;
+    public string? ErrorCode { get; } = code;
+    public string? Code { get; } = code ?? $"produce_http_{(int)status}";
     public TimeSpan? RetryAfter { get; } = retryAfter;
 }
 /// <summary>Клиент FM-бэкенда. Никогда не принимает невалидный ответ как отказ сервера.</summary>

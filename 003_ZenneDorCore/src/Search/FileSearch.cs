@@ -79,8 +79,7 @@ public sealed partial class FileSearchQuery
             {
                 _alternatives = alternatives.Select(Parse).ToArray()
             };
-        if (alternatives.Length == 1)
-            text = alternatives[0];
+        text = alternatives.Length == 1 ? alternatives[0] : "";
         // Only letters and digits may follow the dot, so "*.tar.gz" falls through to the wildcard
         // branch; the stored pattern keeps its dot.
         var extMatch = ExtWildcardRegex().Match(text);
