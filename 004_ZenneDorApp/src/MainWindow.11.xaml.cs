@@ -20,7 +20,6 @@ using ZenneDor.Preview;
 using Windows.ApplicationModel.DataTransfer;
 using System.Diagnostics;
 using System.Runtime.InteropServices;
-using ZenneDor.App.ViewModels;
 using SkiaSharp;
 
 namespace ZenneDor.App;

@@ -24,6 +24,8 @@ public sealed partial class MainWindow : Window
 {
     private sealed partial class bi
     {
+        public MainWindow abc;
+        public FileEntry entry;
         /// <summary>
         /// Puts every control on a SimilarDialogState. Setting owner lets the handlers reach abc's
         /// view model and folder picker after this method returns.

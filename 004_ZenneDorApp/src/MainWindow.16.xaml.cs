@@ -37,6 +37,11 @@ public sealed partial class MainWindow : Window
     /// <summary>Установка найденного обновления: на время установки кнопки проверки и установки недоступны.</summary>
     private sealed partial class bz
     {
+        public MainWindow acl;
+        public ZenneDor.Core.Updates.BetaUpdateManifest? available;
+        public Button check, install;
+        public TextBlock status;
+        public ProgressBar progress;
         internal async void OnInstallClick(object _, RoutedEventArgs e)
         {
             // With nothing in available the handler returns at once and leaves both buttons as

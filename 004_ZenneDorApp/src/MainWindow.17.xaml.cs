@@ -1,11 +1,9 @@
 /*
  * Builds the main window's right-click menus for files and folders and runs the actions they
- * offer: opening, tabs, favourites, labels, folder colours, deletion and in-place renaming. Each
+ * offer: opening, tabs, favourites, labels, folder colours and deletion. Each
  * menu decides up front which entries an action targets, either the whole selection or just the
- * clicked item, and captures them in click handlers. Deletion asks first through
- * AskRecyclableAsync and then through a confirmation dialog before DeleteInternalAsync runs.
- * Renaming lays a TextBox over the item's label in Root and keeps it in place until a commit or
- * cancel tears it down.
+ * clicked item, and captures them in click handlers. Deletion and label editing go through
+ * DeleteFilesAsync and EditFolderLabelAsync (MainWindow.20).
  */
 using System.Diagnostics;
 using System.IO;
@@ -173,66 +171,6 @@ public sealed partial class MainWindow
     private IconElement Glyph(string glyph) => new FontIcon { Glyph = glyph, FontSize = 16, FontFamily = (Microsoft.UI.Xaml.Media.FontFamily)Application.Current.Resources["BaseFontFamily"] };
 
     /// <summary>
-    /// Works out which entries FileDeletionPolicy forces to be deleted permanently even when
-    /// permanently is false, then asks twice, through AskRecyclableAsync and through a confirmation
-    /// dialog, before handing everything to DeleteInternalAsync.
-    /// </summary>
-    private async Task DeleteFilesAsync(IReadOnlyList<FileEntry> entries, bool permanently)
-    {
-        // An empty list returns with no dialog.
-        if (entries.Count == 0) return;
-        var permanentPaths = entries.Where(entry => FileDeletionPolicy.RequiresPermanentDelete(entry.FullName, permanently)).Select(entry => entry.FullName).ToHashSet(StringComparer.OrdinalIgnoreCase);
-        var recyclableEntries = entries.Where(entry => !permanentPaths.Contains(entry.FullName)).ToArray();
-        var title = entries.Count == 1
-            ? permanently ? entries[0].IsDirectory ? "Удалить папку без корзины" : "Удалить файл без корзины" : entries[0].IsDirectory ? "Удалить папку в корзину" : "Удалить файл в корзину"
-            : permanently ? "Удалить выбранные элементы без корзины" : "Удалить выбранные элементы в корзину";
-        // If AskRecyclableAsync returns false for the recyclable entries, the deletion stops
-        // before the confirmation dialog appears.
-        if (!await AskRecyclableAsync(recyclableEntries)) return;
-        var dialog = new ContentDialog
-        {
-            Title = title,
-            Content = entries.Count == 1 ? permanently ? FileDeletionPolicy.PermanentMessage(entries[0]) : entries[0].IsDirectory ? "Выбранная папка и все ее содержимое будут удалены." : "Выбранный файл будет удален." : $"Количество выбранных элементов: {entries.Count}.",
-            PrimaryButtonText = permanently || entries.Any(entry => permanentPaths.Contains(entry.FullName)) ? "Удалить" : "Удалить в корзину",
-            CloseButtonText = "Отмена",
-            DefaultButton = ContentDialogButton.Primary,
-            XamlRoot = Root.XamlRoot
-        };
-        if (await dialog.ShowAsync() != ContentDialogResult.Primary) return;
-        await DeleteInternalAsync(entries, permanently);
-    }
-
-    private async Task EditFolderLabelAsync(string folderPath)
-    {
-        var input = new AutoSuggestBox { Text = _services.FolderLabels.GetLabel(folderPath) ?? string.Empty, PlaceholderText = "Метка", MinWidth = 300 };
-        // Suggestions come from FolderLabels for the current text, and the list opens only when
-        // there is at least one.
-        void UpdateSuggestions()
-        {
-            var suggestions = _services.FolderLabels.Suggest(input.Text);
-            input.ItemsSource = suggestions;
-            input.IsSuggestionListOpen = suggestions.Count > 0;
-        }
-        input.GotFocus += (_, _) => UpdateSuggestions();
-        input.TextChanged += (_, e) =>
-        {
-            // Only user typing refreshes suggestions, so the programmatic Text set in
-            // SuggestionChosen does not reopen the list.
-            if (e.Reason == AutoSuggestionBoxTextChangeReason.UserInput) UpdateSuggestions();
-        };
-        input.SuggestionChosen += (_, e) =>
-        {
-            input.Text = (string)e.SelectedItem;
-            input.IsSuggestionListOpen = false;
-        };
-        var dialog = new ContentDialog { Title = "Метка папки", Content = input, PrimaryButtonText = "Сохранить", CloseButtonText = "Отмена", DefaultButton = ContentDialogButton.Primary, XamlRoot = Root.XamlRoot };
-        if (await dialog.ShowAsync() != ContentDialogResult.Primary) return;
-        // The text is trimmed before saving, so whitespace-only input is saved as an empty string.
-        _services.FolderLabels.SetLabel(folderPath, input.Text.Trim());
-        _vm.RefreshSidebar();
-    }
-
-    /// <summary>
     /// The Explorer setting is read on the UI thread, and the colour work then runs on a background
     /// thread. A null color removes the colour.
     /// </summary>
@@ -248,124 +186,5 @@ public sealed partial class MainWindow
         // The await returns to the UI context, so the sidebar refresh runs after the colour has
         // been stored.
         _vm.RefreshSidebar();
-    }
-
-    private void BeginInlineRename(FileEntry entry, ListViewBase view)
-    {
-        // Any rename already in progress is closed first, so only one editor exists at a time.
-        _cancelInlineRename?.Invoke();
-        var item = _vm.CurrentItems.FirstOrDefault(i => i.Entry.FullName == entry.FullName);
-        // The method returns without effect unless the item is found by exact path, its container
-        // is realized, and the container holds a TextBlock whose parent is a Panel.
-        if (item is null || view.ContainerFromItem(item) is not FrameworkElement container || FindDescendant<TextBlock>(container) is not { } label || label.Parent is not Panel panel) return;
-        var scroll = FindDescendant<ScrollViewer>(view);
-        var labelOpacity = label.Opacity;
-        var editor = new TextBox { Text = entry.Name, Height = 32, HorizontalAlignment = HorizontalAlignment.Left, VerticalAlignment = VerticalAlignment.Top };
-        var closed = false;
-        var saving = false;
-        PointerEventHandler? outsideHandler = null;
-
-        void UpdatePosition()
-        {
-            var origin = label.TransformToVisual(Root).TransformPoint(default);
-            // Width follows the panel but is clamped to 80–400: a 600 panel gives 400 and a 50
-            // panel gives 80.
-            var width = Math.Max(80, Math.Min(panel.ActualWidth, 400));
-            // The 32-high editor is centred vertically on the label: a 20-high label gives a -6
-            // offset. Both coordinates are floored at 0.
-            var margin = new Thickness(Math.Max(0, origin.X - 4), Math.Max(0, origin.Y + (label.ActualHeight - editor.Height) / 2), 0, 0);
-            // Properties are assigned only when they change, because assigning them from a
-            // LayoutUpdated handler would otherwise trigger another layout pass on every pass.
-            if (editor.Width != width) editor.Width = width;
-            if (editor.Margin != margin) editor.Margin = margin;
-        }
-
-        void OnLayoutUpdated(object sender, object e) => UpdatePosition();
-
-        void OnViewChanged(object sender, ScrollViewerViewChangedEventArgs e) => UpdatePosition();
-
-        // Close is idempotent through closed. It unhooks every handler, restores the label's
-        // opacity and releases _cancelInlineRename.
-        void Close()
-        {
-            if (closed) return;
-            closed = true;
-            Root.LayoutUpdated -= OnLayoutUpdated;
-            if (scroll is not null) scroll.ViewChanged -= OnViewChanged;
-            Root.Children.Remove(editor);
-            label.Opacity = labelOpacity;
-            _cancelInlineRename = null;
-            if (outsideHandler is not null) Root.RemoveHandler(UIElement.PointerPressedEvent, outsideHandler);
-            QueueFileViewRefresh();
-        }
-
-        bool IsInsideEditor(DependencyObject? element)
-        {
-            for (var current = element; current is not null; current = VisualTreeHelper.GetParent(current))
-                if (current == editor) return true;
-            return false;
-        }
-
-        // saving blocks re-entry when Enter, LostFocus and an outside click fire close together.
-        // An empty or unchanged name skips the rename, but the editor still closes.
-        async Task CommitAsync()
-        {
-            if (closed || saving) return;
-            saving = true;
-            try
-            {
-                var name = editor.Text.Trim();
-                if (name.Length > 0 && name != entry.Name) await RenameEntryAsync(item, name);
-            }
-            finally { saving = false; }
-            Close();
-        }
-
-        async void OnOutsidePointerPressed(object _, PointerRoutedEventArgs e)
-        {
-            // Only left-button presses outside the editor commit.
-            if (e.GetCurrentPoint(Root).Properties.IsLeftButtonPressed && !IsInsideEditor(e.OriginalSource as DependencyObject)) await CommitAsync();
-        }
-
-        label.Opacity = 0;
-        Root.Children.Add(editor);
-        UpdatePosition();
-        Root.LayoutUpdated += OnLayoutUpdated;
-        if (scroll is not null) scroll.ViewChanged += OnViewChanged;
-        outsideHandler = OnOutsidePointerPressed;
-        // handledEventsToo is true, so presses that list items already handled still commit the
-        // edit.
-        Root.AddHandler(UIElement.PointerPressedEvent, outsideHandler, true);
-        // The check is deferred through the dispatcher so that focus has already moved. Focus
-        // landing inside the editor's own visual tree keeps it open.
-        editor.LostFocus += (_, _) => DispatcherQueue.TryEnqueue(async () =>
-        {
-            if (!IsInsideEditor(FocusManager.GetFocusedElement(Root.XamlRoot) as DependencyObject)) await CommitAsync();
-        });
-        editor.KeyDown += async (_, e) =>
-        {
-            if (e.Key == VirtualKey.Enter)
-            {
-                e.Handled = true;
-                await CommitAsync();
-                return;
-            }
-            if (e.Key == VirtualKey.Escape)
-            {
-                e.Handled = true;
-                // Escape is ignored while a save is running, so the rename is not abandoned
-                // halfway.
-                if (!saving)
-                {
-                    Close();
-                    view.Focus(FocusState.Programmatic);
-                }
-            }
-        };
-        _cancelInlineRename = Close;
-        editor.Focus(FocusState.Programmatic);
-        // Only the name without its extension is selected: for "report.pdf" the first 6
-        // characters.
-        editor.Select(0, Path.GetFileNameWithoutExtension(entry.Name).Length);
     }
 }

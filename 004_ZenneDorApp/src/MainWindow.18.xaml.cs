@@ -21,6 +21,13 @@ public sealed partial class MainWindow : Window
 {
     private sealed partial class du
     {
+        public MainWindow ahj;
+        public FmLicenseSession session;
+        public PasswordBox key;
+        public bool busy;
+        public string? actionError;
+        /// <summary>Redraws the dialog from busy and actionError.</summary>
+        public Action aho;
         internal async void Refresh_Click(object _, RoutedEventArgs e) =>
             await RunLicenseActionAsync(() => session.RefreshAsync(false, default));
 

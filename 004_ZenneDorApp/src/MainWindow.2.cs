@@ -21,8 +21,6 @@ using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.Web.WebView2.Core;
 using ZenneDor.Core;
-using ZenneDor.App.Models;
-using ZenneDor.App.Services;
 using ZenneDor.Preview;
 
 namespace ZenneDor.App;

@@ -17,7 +17,6 @@ using System.Net.Http;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Threading.Tasks;
-using FileTouch.UI;
 using ZenneDor.Core;
 using ZenneDor.Core.Licensing;
 using ZenneDor.Metadata;

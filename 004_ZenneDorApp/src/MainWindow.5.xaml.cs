@@ -8,7 +8,6 @@
  * Sidebar entries are reordered through a manual pointer capture with a floating icon, and every
  * field it uses is reset by EndWorkPointerDrag.
  */
-using FileTouch.Linux;
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Input;
 using Microsoft.UI.Windowing;
@@ -22,12 +21,8 @@ using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Imaging;
 using Microsoft.UI.Xaml.Shapes;
-using ZenneDor.App.Actions;
-using ZenneDor.App.FileTouch;
 using ZenneDor.Index;
-using ZenneDor.Model;
 using ZenneDor.Preview;
-using ZenneDor.Preview.Commands;
 using System.Collections.ObjectModel;
 using System.Linq;
 using Windows.ApplicationModel.DataTransfer;
@@ -37,7 +32,6 @@ using Windows.UI.Core;
 using Windows.Storage;
 using Windows.Storage.Streams;
 using WinRT.Interop;
-using AppTerm = ZenneDor.Metadata.TermRegistry;
 using IOPath = System.IO.Path;
 using CorePoint = Windows.Foundation.Point;
 
@@ -45,14 +39,7 @@ namespace ZenneDor.App;
 
 public sealed partial class MainWindow : Window
 {
-    private List<ImageEditorWindow> _editors = [];
-    private CancellationTokenSource _activationCts = new();
-
-    private string _typedPrefix = "";
-
-    private readonly ObservableCollection<DuplicateGroup> _duplicateGroups = [];
     private readonly CollectionViewSource _duplicateSource = new() { IsSourceGrouped = true };
-    private readonly ObservableCollection<FileItemViewModel> _orderedItems = [];
 
     private string _sortField = "";
     private string _groupField = "";
@@ -67,7 +54,6 @@ public sealed partial class MainWindow : Window
         StrokeDashArray = new() { 4, 3 },
         Visibility = Visibility.Collapsed,
     };
-    private readonly HashSet<object> _marqueeInitial = [];
 
     private readonly Canvas _operationOverlay = new() { IsHitTestVisible = false };
     private readonly TextBlock _operationText = new() { FontSize = 13, MaxWidth = 360, TextTrimming = TextTrimming.CharacterEllipsis };
@@ -75,27 +61,19 @@ public sealed partial class MainWindow : Window
     {
         Width = 18, Height = 18, MinWidth = 18, MinHeight = 18, IsActive = false,
     };
-    private Grid? _operationBadge = null;
-    private DispatcherQueueTimer? _operationTimer = null;
 
     private double _savedPreviewWidth = 376;
 
-    private ListColumnWidths ColumnWidths = new();
+    private List<string> _searchHistory = [];
 
-    private readonly List<string> _searchHistory = [];
-
-    private CancellationTokenSource _updateLifetime = new();
-    private Dictionary<(FolderTab, string, string), ViewPosition> _viewPositions = new();
     private readonly AppServices _services = AppServices.Instance;
     private int _printPpi = 300;
-    private List<FolderTab> _tabs = [];
     /// <summary>
     /// Stays -1 until the constructor adds the first tab and sets it to 0.
     /// </summary>
     private int _activeTab = -1;
     private string _displayedPathText = "";
     private int _previewSlideNumber = 1;
-    private List<ReferenceWindow> _referenceWindows = [];
 
     /// <summary>
     /// Work area of the monitor the window was last maximized or restored on; CenterRestoredWindow
@@ -111,7 +89,7 @@ public sealed partial class MainWindow : Window
     /// Last observed presenter state, so OnAppWindowChanged can tell a transition into Restored
     /// from a move or resize while already Restored.
     /// </summary>
-    private OverlappedPresenterState _windowState;
+    private OverlappedPresenterState _windowState = OverlappedPresenterState.Restored;
 
     public MainWindow()
     {
@@ -347,8 +325,6 @@ public sealed partial class MainWindow : Window
         NavAddLocation.BorderThickness = new Thickness(0);
     }
 
-    private ListViewItem? _workDropTarget;
-    private bool _workDropBelow;
     private void ClearWorkDropTarget()
     {
         if (_workDropTarget is not null) _workDropTarget.BorderThickness = new Thickness(0);

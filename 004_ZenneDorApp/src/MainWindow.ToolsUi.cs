@@ -16,6 +16,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using ZenneDor.Core;
+using ZenneDor.Core.Updates;
 using Windows.ApplicationModel.DataTransfer;
 using Microsoft.Win32;
 using Microsoft.UI.Text;

@@ -41,7 +41,6 @@ public sealed partial class MainWindow : Window
     private FolderColorPickerWindow? _folderColorPickerWindow;
     private CancellationTokenSource? _previewCts;
 
-    private readonly AppServices _services;
     private readonly MainViewModel _vm;
     private FileItemViewModel? _selected;
     private readonly CancellationTokenSource _activationCts = new();
@@ -60,26 +59,16 @@ public sealed partial class MainWindow : Window
     private Point _panStart, _panOffset;
     private bool _headerCursor;
     private PrintSize _printSize;
-    private int _printPpi;
     private bool _transformingImage;
     private bool _printMode;
     private Action? _cancelInlineRename;
     private bool _inlineRenameSaving;
     private readonly ObservableCollection<DuplicateGroup> _duplicateGroups = [];
-    private readonly CollectionViewSource _duplicateSource = new();
 
     private readonly ObservableCollection<FileItemViewModel> _orderedItems = [];
-    private string? _sortField;
     private bool _sortDescending;
-    private string? _groupField;
     private bool _viewRefreshPending;
 
-    private readonly Canvas _marqueeOverlay = new()
-    {
-        IsHitTestVisible = false,
-        Visibility = Visibility.Collapsed,
-    };
-    private readonly Microsoft.UI.Xaml.Shapes.Rectangle _marquee = new();
     private Pointer? _marqueePointer;
     private Point _marqueeStart;
     private ListViewBase? _marqueeList;
@@ -98,13 +87,11 @@ public sealed partial class MainWindow : Window
     private const string ViewerOrigin = "https://fm-viewer.invalid/";
 
     private const double PreviewRailWidth = 28;
-    private double _savedPreviewWidth; // ширина панели до сворачивания
     private bool _previewHidden;
     private double? _revealedAtWidth;
     private bool _previewCollapsedByUser;
     private ComboBoxItem? _customSizeItem;
     private ScrollViewer? _renamePanelScroll;
-    private List<string>? _searchHistory;
     private bool _settingsOpen;
     private ContentDialog? _settingsDialog;
     private Task? _settingsDialogClosed;
@@ -117,32 +104,11 @@ public sealed partial class MainWindow : Window
     private string? _revealFilePath;
     private bool _restoringTab;
 
-    private readonly Canvas _operationOverlay = new()
-    {
-        IsHitTestVisible = false,
-        Visibility = Visibility.Collapsed,
-    };
-    private readonly TextBlock _operationText = new()
-    {
-        TextWrapping = TextWrapping.Wrap,
-        TextAlignment = TextAlignment.Center,
-        Foreground = new SolidColorBrush(Color.FromArgb(255, 24, 35, 45)),
-        FontSize = 15,
-    };
-    private readonly ProgressRing _operationSpinner = new()
-    {
-        Width = 56,
-        Height = 56,
-        IsIndeterminate = true,
-        Foreground = new SolidColorBrush(Color.FromArgb(255, 16, 121, 215)),
-        Visibility = Visibility.Collapsed,
-    };
     private bool _operationInProgress;
     private Border? _operationBadge;
     private DispatcherQueueTimer? _operationTimer;
     private DateTime _operationUntil;
 
-    private bool _transferInProgress;
     private bool _deleteInProgress;
     private bool _readingClipboard;
     private bool _updateBusy;
@@ -161,18 +127,11 @@ public sealed partial class MainWindow : Window
     private Microsoft.UI.Xaml.Controls.Image? _workDragGhost;
     private bool _workDropBelow;
 
-    private RectInt32 _restoreWorkArea;
-    private SizeInt32 _restoredWindowSize;
-    private OverlappedPresenterState _windowState = OverlappedPresenterState.Restored;
-
     private readonly List<FolderTab> _tabs = [];
-    private int _activeTab;
     private FrameworkElement? _activeTabElement;
     private int _wheelTraceCount;
     private bool _syncingSidebarSelection;
-    private string? _displayedPathText;
     private bool _pathNavigationInProgress;
-    private int _previewSlideNumber;
     private bool _changingFolderColor;
     private readonly List<ReferenceWindow> _referenceWindows = [];
 

@@ -95,9 +95,12 @@ public class ImageJobTests
         using (var noise = new MagickImage("plasma:", 1200, 1200)) noise.Write(t["big.png"]);
         var original = File.ReadAllBytes(t["big.png"]);
         var save = ImageTransform.RenderAsync(t["big.png"], 1, false, false, save: true);
-        // Appending keeps the picture readable while every read sees different bytes.
-        while (!save.IsCompleted) { using (var f = new FileStream(t["big.png"], FileMode.Append)) f.WriteByte(0); await Task.Delay(1); }
+        // Appending keeps the picture readable while every read sees different bytes; a thread of
+        // its own keeps appending however busy the pool is.
+        var writer = new Thread(() => { while (!save.IsCompleted) { using (var f = new FileStream(t["big.png"], FileMode.Append)) f.WriteByte(0); Thread.Sleep(1); } });
+        writer.Start();
         var error = await Assert.ThrowsAsync<IOException>(() => save);
+        writer.Join();
         Assert.Contains("изменён", error.Message);
         Assert.Equal(original, File.ReadAllBytes(t["big.png"])[..original.Length]);
         Assert.Single(Directory.GetFiles(t.Folder));
@@ -109,7 +112,7 @@ public class ImageJobTests
         using var t = new Sandbox();
         var size = PrintSize.Read(t.Png("poster.png", 3000, 1500, SKColors.Red));
         Assert.Equal((3000, 1500, 254.0, 127.0), (size.PixelWidth, size.PixelHeight, size.WidthMm(300), size.HeightMm(300)));
-        using (var photo = new MagickImage(MagickColors.Red, 30, 10)) { photo.SetProfile(new ExifProfile()); photo.Orientation = OrientationType.RightTop; photo.Write(t["phone.jpg"]); }
+        using (var photo = new MagickImage(MagickColors.Red, 30, 10)) { var exif = new ExifProfile(); exif.SetValue(ExifTag.Orientation, (ushort)6); photo.SetProfile(exif); photo.Orientation = OrientationType.RightTop; photo.Write(t["phone.jpg"]); }
         Assert.Equal(new PrintSize(10, 30), PrintSize.Read(t["phone.jpg"]));
     }
 

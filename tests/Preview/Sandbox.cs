@@ -58,6 +58,25 @@ sealed class Sandbox : IDisposable
         return this[name];
     }
 
+    /// <summary>
+    /// Illustrator file saved without PDF content: a PDF page carrying only the warning text, and
+    /// the XMP thumbnail (a PNG of the colour) after it.
+    /// </summary>
+    public string AiWithoutPdfContent(string name, SKColor thumbnail)
+    {
+        using (var stream = File.Create(this[name]))
+        using (var doc = SKDocument.CreatePdf(stream))
+        using (var font = new SKFont(SKTypeface.Default, 10))
+        using (var paint = new SKPaint())
+        {
+            doc.BeginPage(400, 100).DrawText("This Illustrator file was saved without PDF Content.", 10, 50, font, paint);
+            doc.EndPage();
+        }
+        string png = Convert.ToBase64String(File.ReadAllBytes(Png("xmp.png", 8, 4, thumbnail)));
+        File.AppendAllText(this[name], $"""<x:xmpmeta xmlns:x="adobe:ns:meta/"><rdf:RDF xmlns:rdf="http://www.w3.org/1999/02/22-rdf-syntax-ns#"><rdf:Description xmlns:xmpGImg="http://ns.adobe.com/xap/1.0/g/img/"><xmpGImg:image>{png}</xmpGImg:image></rdf:Description></rdf:RDF></x:xmpmeta>""");
+        return this[name];
+    }
+
     /// <summary>4:3 slides, each one full-slide rectangle of its colour; media files go to ppt/media.</summary>
     public string Pptx(string name, SKColor[] slides, params string[] media)
     {

@@ -112,6 +112,17 @@ public class ThumbnailTests
     }
 
     [Fact]
+    public async Task Ai_saved_without_pdf_content_shows_its_xmp_thumbnail_and_is_not_converted()
+    {
+        using var t = new Sandbox();
+        var ai = t.AiWithoutPdfContent("poster.ai", SKColors.Blue);
+        var r = await Thumb(t, ai);
+        Assert.Equal((8, 4, 1), (r.Width, r.Height, r.PageCount));
+        Close(SKColors.Blue, Sandbox.Pixel(r.PngBytes, 4, 2));
+        await Assert.ThrowsAsync<NotSupportedException>(() => ImageConverter.ConvertAsync(ai, t["poster.png"]));
+    }
+
+    [Fact]
     public async Task ImageMagick_reads_what_Skia_cannot()
     {
         using var t = new Sandbox();

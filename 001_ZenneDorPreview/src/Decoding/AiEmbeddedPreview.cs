@@ -25,15 +25,15 @@ internal static class AiEmbeddedPreview
     /// Direct PDFium text-extraction entry points; every handle they return is closed in the
     /// finally block in reverse order of opening.
     /// </summary>
-    [DllImport("pdfium.dll", EntryPoint = "FPDF_LoadMemDocument64")]
+    [DllImport("pdfium", EntryPoint = "FPDF_LoadMemDocument64")]
     private static extern nint FPDF_LoadMemDocument64(nint data, ulong size, nint password);
-    [DllImport("pdfium.dll", EntryPoint = "FPDF_LoadPage")] private static extern nint FPDF_LoadPage(nint document, int index);
-    [DllImport("pdfium.dll", EntryPoint = "FPDFText_LoadPage")] private static extern nint FPDFText_LoadPage(nint page);
-    [DllImport("pdfium.dll", EntryPoint = "FPDFText_CountChars")] private static extern int FPDFText_CountChars(nint page);
-    [DllImport("pdfium.dll", EntryPoint = "FPDFText_GetText")] private static extern int FPDFText_GetText(nint page, int start, int count, [Out] ushort[] result);
-    [DllImport("pdfium.dll", EntryPoint = "FPDFText_ClosePage")] private static extern void FPDFText_ClosePage(nint page);
-    [DllImport("pdfium.dll", EntryPoint = "FPDF_ClosePage")] private static extern void FPDF_ClosePage(nint page);
-    [DllImport("pdfium.dll", EntryPoint = "FPDF_CloseDocument")] private static extern void FPDF_CloseDocument(nint document);
+    [DllImport("pdfium", EntryPoint = "FPDF_LoadPage")] private static extern nint FPDF_LoadPage(nint document, int index);
+    [DllImport("pdfium", EntryPoint = "FPDFText_LoadPage")] private static extern nint FPDFText_LoadPage(nint page);
+    [DllImport("pdfium", EntryPoint = "FPDFText_CountChars")] private static extern int FPDFText_CountChars(nint page);
+    [DllImport("pdfium", EntryPoint = "FPDFText_GetText")] private static extern int FPDFText_GetText(nint page, int start, int count, [Out] ushort[] result);
+    [DllImport("pdfium", EntryPoint = "FPDFText_ClosePage")] private static extern void FPDFText_ClosePage(nint page);
+    [DllImport("pdfium", EntryPoint = "FPDF_ClosePage")] private static extern void FPDF_ClosePage(nint page);
+    [DllImport("pdfium", EntryPoint = "FPDF_CloseDocument")] private static extern void FPDF_CloseDocument(nint document);
 
     public static DecodeResult? ReadIfPdfIsWarning(string path, int maxDimension)
     {
