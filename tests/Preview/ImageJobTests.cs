@@ -41,7 +41,7 @@ public class ImageJobTests
     {
         using var t = new Sandbox();
         var source = t.Png("a.png", 4, 4, SKColors.Red);
-        await Assert.ThrowsAsync<IOException>(() => ImageConverter.ConvertAsync(source, t["A.png"].Replace("/A.png", "/./a.png")));
+        await Assert.ThrowsAsync<IOException>(() => ImageConverter.ConvertAsync(source, Path.Combine(t.Folder, ".", "a.png")));
         await Assert.ThrowsAsync<NotSupportedException>(() => ImageConverter.ConvertAsync(source, t["a.gif"]));
         File.WriteAllText(t["taken.png"], "keep");
         await Assert.ThrowsAsync<IOException>(() => ImageConverter.ConvertAsync(source, t["taken.png"], overwrite: false));
