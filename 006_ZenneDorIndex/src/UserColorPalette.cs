@@ -9,8 +9,6 @@ namespace ZenneDor.Index;
 public sealed class UserColorPalette
 {
     private const string Key = "colors.userPalette";
-    /// <summary>Three rows of the picker's twelve-column grid.</summary>
-    private const int Limit = 36;
     private readonly SettingsStore _settings;
     private readonly object _sync = new();
     public UserColorPalette(SettingsStore settings) => _settings = settings;
@@ -32,7 +30,7 @@ public sealed class UserColorPalette
             var colors = GetAll().ToList();
             colors.RemoveAll(c => c.Equals(color, StringComparison.OrdinalIgnoreCase));
             change(colors);
-            _settings.Set(Key, JsonSerializer.Serialize(colors.Take(Limit)));
+            _settings.Set(Key, JsonSerializer.Serialize(colors));
         }
     }
 }

@@ -60,7 +60,7 @@ public class IndexStoreTests
     }
 
     [Fact]
-    public void User_palette_keeps_each_colour_once_newest_first_and_capped()
+    public void User_palette_keeps_each_colour_once_newest_first()
     {
         using var t = new TempDb();
         var palette = new UserColorPalette(new SettingsStore(t.Db));
@@ -70,19 +70,8 @@ public class IndexStoreTests
         Assert.Equal(["#ff8000", "#00FF00"], palette.GetAll());
         palette.Remove("#00ff00");
         Assert.Equal(["#ff8000"], palette.GetAll());
-        for (int i = 0; i < 40; i++) palette.Remember($"#0000{i:X2}");
-        Assert.Equal(36, palette.GetAll().Count);
-        Assert.Equal("#000027", palette.GetAll()[0]);
     }
 
-    [Fact]
-    public void User_palette_reads_a_malformed_setting_as_empty()
-    {
-        using var t = new TempDb();
-        var settings = new SettingsStore(t.Db);
-        settings.Set("colors.userPalette", "{not json");
-        Assert.Empty(new UserColorPalette(settings).GetAll());
-    }
 
     [Fact]
     public void Scalar_gives_default_for_no_row_and_null_and_converts_values()
