@@ -34,6 +34,7 @@ public sealed class AppServices
     internal bool CanUsePro(string capability)
         => !LicensingRequested || Licensing?.Session.CanUse(capability) == true;
     public FileOperationHistory FileHistory { get; } = new();
+    public TerminalLauncher TerminalLauncher { get; } = new();
     public ZenneDor.Index.WorkLocationStore WorkLocations { get; }
     public ZenneDor.Metadata.FavoriteService Favorites { get; }
     public ZenneDor.Metadata.ColorTagService ColorTags { get; }
@@ -66,5 +67,25 @@ public sealed class AppServices
         ColorTags = new ColorTagService(Db);
         FolderLabels = new FolderLabelService(Db);
         RecentProjects = new RecentProjectService(Db);
+    }
+}
+
+/// <summary>Итог действия сервиса: Ok или текст ошибки для пользователя.</summary>
+public sealed record OperationResult(bool Ok, string Message = "");
+
+/// <summary>
+/// Starts a console in the folder through the shell, so Windows shows it in the default terminal
+/// application.
+/// </summary>
+public sealed class TerminalLauncher
+{
+    public Task<OperationResult> OpenFolderAsync(string folder)
+    {
+        try
+        {
+            using var process = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("cmd.exe") { WorkingDirectory = folder, UseShellExecute = true });
+            return Task.FromResult(new OperationResult(true));
+        }
+        catch (System.ComponentModel.Win32Exception error) { return Task.FromResult(new OperationResult(false, error.Message)); }
     }
 }

@@ -24,6 +24,8 @@ namespace ZenneDor.App
         public static bool UpdatesEnabled => !FileTouchStartupState.IsReview;
         public static bool Requested => true;
         public static bool IsProduction => false;
+        /// <summary>Folder for per-user state such as downloaded updates: the app's data folder.</summary>
+        public static string StateDirectory => FileTouchStartupState.DataDirectory;
         public FmClientLicensing(Database db)
         {
             // In review mode the handler is FileTouchStartupState.OfflineHandler. Otherwise

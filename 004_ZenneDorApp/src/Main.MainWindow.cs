@@ -42,7 +42,7 @@ public sealed partial class MainWindow : Window
             ShowOperationFeedback($"{(move ? "Перемещение" : "Копирование")}: {sources.Length}…", true);
             App.Log($"TRANSFER Begin Move={move} Count={sources.Length} Target={destination}");
             // План для больших папок тяжёлый, поэтому он строится в фоне, а не в UI‑потоке.
-            var planTask = System.Threading.Tasks.Task.Run(() => FileTransfer.BuildPlan(sources, destination, move, uniqueCopyNames));
+            var planTask = System.Threading.Tasks.Task.Run(() => FileTransfer.Plan(sources, destination, !move, uniqueCopyNames, allowConflicts: true));
             // Awaiting resumes on the UI thread, so StatusText can be set directly after the
             // background plan finishes.
             var plan = await planTask;
@@ -62,7 +62,7 @@ public sealed partial class MainWindow : Window
                     // separately.
                     var key = (item.IsFolder, item.SameRoot);
                     if (choices.TryGetValue(key, out var known)) return known;
-                    var pick = await ConflictAsync(item.Short, item.IsFolder, move, item.SameRoot);
+                    var pick = await ConflictAsync(item.Name, item.IsFolder, move, item.SameRoot);
                     // The choice is stored only when the user picks apply-to-all; otherwise the
                     // next clash of the same kind asks again.
                     if (pick.Apply) choices[key] = pick.Action;
@@ -81,12 +81,12 @@ public sealed partial class MainWindow : Window
                 try
                 {
                     // Данные для отката читаются только для копирования; у переноса их нет.
-                    var recovery = move ? null : await Task.Run(() => ZenneDor.Metadata.Legacy.Index.GetRecoveryEntry(item.Target));
+                    var recovery = move ? null : await Task.Run(() => FileOperationHistory.Fingerprint(item.Target));
                     undoItems.Add(new FileUndoItem(
                         item.Source,
                         item.Target,
                         item.IsFolder,
-                        move ? FileUndoKind.Move : FileUndoKind.Copy,
+                        move ? FileUndoKind.Move : FileUndoKind.Created,
                         recovery));
                 }
                 catch (Exception ex)
@@ -120,8 +120,8 @@ public sealed partial class MainWindow : Window
             }
             // Список у прежнего пути сбрасываем навигацией; у того же — отдельное обновление, иначе Copy в текущую
             // папку не отражалось до F5.
-            if (pending != _vm.CurrentPath) _vm.NavigateTo(pending, reveal: false, record: false);
-            else if (_vm.IsPlainFolder) await _vm.RefreshFolderAsync();
+            if (pending != _vm.CurrentPath) _vm.NavigateTo(pending, pushHistory: false);
+            else if (_vm.IsPlainFolder) _vm.Reload();
             else _vm.Reload();
             // A different pending path triggers navigation, and the same path gets an in-place
             // refresh, so a copy into the current folder shows up immediately.

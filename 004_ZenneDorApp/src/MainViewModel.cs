@@ -160,8 +160,10 @@ public sealed partial class MainViewModel : ObservableObject
     public event Action? FolderUpdated;
 
     public void NavigateTo(string path, bool clearFilters = false,
-        bool preserveSearch = false)
+        bool preserveSearch = false, bool pushHistory = true, bool restoreTabState = false)
     {
+        // A restored tab keeps its own search; pushHistory = false leaves back/forward untouched.
+        preserveSearch |= restoreTabState;
         // Missing folders are ignored silently, and neither history nor path changes.
         if (path != "fm://computer" && !Directory.Exists(path)) return;
         // The drive list always resets the search, large-file and tool filters.
@@ -182,11 +184,11 @@ public sealed partial class MainViewModel : ObservableObject
             SearchText = "";
         // Navigating after going back discards the forward entries. Example: history [A,B,C] at
         // index 0, then going to D gives [A,D] at index 1.
-        if (_historyIndex < _history.Count - 1)
+        if (pushHistory && _historyIndex < _history.Count - 1)
             _history.RemoveRange(_historyIndex + 1, _history.Count - _historyIndex - 1);
         // Re-navigating to the current entry adds no duplicate; the Count check short-circuits
         // before indexing at -1.
-        if (_history.Count == 0 || _history[_historyIndex] != path)
+        if (pushHistory && (_history.Count == 0 || _history[_historyIndex] != path))
         {
             _history.Add(path);
             _historyIndex = _history.Count - 1;

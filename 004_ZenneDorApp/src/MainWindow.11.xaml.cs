@@ -62,6 +62,10 @@ public sealed partial class MainWindow
         return link;
     }
     internal static Brush ResourceBrush(string key) => (Brush)Application.Current.Resources[key];
+    /// <summary>
+    /// The theme brush under this resource key; window code calls it as Brush("Zennedor…Brush").
+    /// </summary>
+    internal static Brush Brush(string key) => (Brush)Application.Current.Resources[key];
 
     internal static Brush ThemeBrush(string key) => (Brush)Application.Current.Resources[key];
     internal static Brush StyleBrush(string key) => (Brush)Application.Current.Resources[key];
@@ -102,7 +106,7 @@ public sealed partial class MainWindow
         // The drop may have moved files out of this folder, so its cached size is dropped before
         // the listing refreshes.
         if (!_vm.IsComputer) MainViewModel.InvalidateFolderSizes([_vm.CurrentPath]);
-        _vm.RefreshFolderAsync();
+        _vm.Reload();
     }
 
     void UpdateFilterControlsEnabled() => LargeFilesBox.IsEnabled = InspectionBox.IsEnabled = SearchBox.IsEnabled = !_vm.IsComputer;
@@ -131,6 +135,38 @@ public sealed partial class MainWindow
     void CloseModelThumbnailsOnClosed(object _, WindowEventArgs __) => _services.ModelThumbnails.Close();
     void CancelMediaExtractionOnClosed(object _, WindowEventArgs __) => _mediaExtractionCts?.Cancel();
     void CancelSimilarityJobsOnClosed(object _, WindowEventArgs __) { _vm.SimilarityJob?.Cancel(); foreach (var tab in _tabs) tab.SimilarityJob?.Cancel(); }
+    /// <summary>
+    /// Runs first of the Closed handlers: a search typed but not yet confirmed joins the history,
+    /// and the list column widths are written once more.
+    /// </summary>
+    void OnClosedSaveState(object _, WindowEventArgs __) { SaveSearchQuery(); SaveColumnWidths(); }
+    /// <summary>
+    /// Each editor's own Closed handler removes it from _editors, so the loop walks a copy.
+    /// </summary>
+    void OnClosedCloseEditors(object _, WindowEventArgs __) { foreach (var editor in _editors.ToArray()) editor.Close(); }
+    void OnClosedCloseReferences(object _, WindowEventArgs __) { foreach (var window in _referenceWindows.ToArray()) window.Close(); }
+    void OnClosedReleaseInput(object sender, WindowEventArgs e) { EndDragTargetsOnClosed(sender, e); DisposeMouseInputOnClosed(sender, e); }
+    /// <summary>
+    /// Cancelling _updateLifetime ends update downloads and the launcher handshake with the window.
+    /// </summary>
+    void OnClosedCancelWork(object sender, WindowEventArgs e)
+    {
+        _updateLifetime.Cancel();
+        CloseModelWebViewOnClosed(sender, e);
+        CloseModelThumbnailsOnClosed(sender, e);
+        CancelMediaExtractionOnClosed(sender, e);
+        CancelSimilarityJobsOnClosed(sender, e);
+        StopOperationTimerOnClosed(sender, e);
+    }
+    /// <summary>
+    /// A reload replaces every item, so a marquee still being dragged ends instead of selecting
+    /// items that are gone.
+    /// </summary>
+    void OnReloadStarting() => StopMarquee();
+    /// <summary>
+    /// A toolbar button is shown only while it is enabled.
+    /// </summary>
+    void OnToolbarButtonEnabledChanged(DependencyObject sender, DependencyProperty _) => ((Control)sender).Visibility = ((Control)sender).IsEnabled ? Visibility.Visible : Visibility.Collapsed;
 
     void OnWindowActivated(object _, WindowActivatedEventArgs e)
     {

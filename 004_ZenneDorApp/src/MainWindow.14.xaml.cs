@@ -31,22 +31,26 @@ namespace ZenneDor.App;
 
 public sealed partial class MainWindow : Window
 {
-    private void SettingsSelectionChanged(object sender, SelectionChangedEventArgs e)
+    /// <summary>
+    /// Refills SettingsBody with one section of the settings dialog (the navigation row index) and
+    /// returns what the scroll view shows: the body, or the about panel for section 4.
+    /// </summary>
+    private UIElement CreateSettingsSection(int section)
     {
-        SettingsScroller.Content = SettingsBody; SettingsScroller.VerticalScrollMode = SettingsNavigation.SelectedIndex == 4 ? ScrollMode.Disabled : ScrollMode.Enabled; SettingsScroller.VerticalScrollBarVisibility = SettingsNavigation.SelectedIndex == 4 ? ScrollBarVisibility.Disabled : ScrollBarVisibility.Auto; SettingsBody.Children.Clear(); SettingsScroller.ChangeView(null, 0, null, true);
-        switch (SettingsNavigation.SelectedIndex)
+        SettingsScroller.Content = SettingsBody; SettingsScroller.VerticalScrollMode = section == 4 ? ScrollMode.Disabled : ScrollMode.Enabled; SettingsScroller.VerticalScrollBarVisibility = section == 4 ? ScrollBarVisibility.Disabled : ScrollBarVisibility.Auto; SettingsBody.Children.Clear(); SettingsScroller.ChangeView(null, 0, null, true);
+        switch (section)
         {
             case 0:
                 Section("Отображение файлов и папок");
                 Toggle("Менять цвет папок в Проводнике Windows", _services.Settings.Get("folders.explorerColors") != "0", () => _services.Settings.Set("folders.explorerColors", _services.Settings.Get("folders.explorerColors") == "0" ? "1" : "0"));
-                Space(); var explorerToggle = new CheckBox { Content = "«Открыть папку в FileTouch» в Проводнике", IsChecked = ExplorerIntegration.IsRegistered }; var explorerStatus = new TextBlock { TextWrapping = TextWrapping.Wrap, FontSize = 12, Foreground = FindBrush("ZennedorAccentBrush"), Text = $"Пункт контекстного меню папки и пустого места внутри папки. В Windows 11: «Показать дополнительные параметры». Это не список «Открыть с помощью» для документов." };
+                Space(); var explorerToggle = new CheckBox { Content = "«Открыть папку в FileTouch» в Проводнике", IsChecked = ExplorerIntegration.IsRegistered }; var explorerStatus = new TextBlock { TextWrapping = TextWrapping.Wrap, FontSize = 12, Foreground = Brush("ZennedorAccentBrush"), Text = $"Пункт контекстного меню папки и пустого места внутри папки. В Windows 11: «Показать дополнительные параметры». Это не список «Открыть с помощью» для документов." };
                 explorerToggle.Click += (_, _) => { try { var value = explorerToggle.IsChecked == true; ExplorerIntegration.Register(value); if (ExplorerIntegration.IsRegistered != value) throw new System.IO.IOException("Проводник не сохранил настройку."); explorerStatus.Text = value ? "Пункт подключён. Откройте контекстное меню папки заново; в Windows 11 проверьте «Показать дополнительные параметры»." : "Пункт FileTouch удалён из контекстного меню папок."; } catch (Exception error) { explorerToggle.IsChecked = ExplorerIntegration.IsRegistered; explorerStatus.Text = $"Не удалось изменить настройку: {error.Message}"; } };
                 SettingsBody.Children.Add(explorerToggle); SettingsBody.Children.Add(explorerStatus);
                 Toggle("Показывать размер папок", _vm.ShowFolderSizes, () => OnToggleFolderSizes(this, new RoutedEventArgs()));
                 Toggle("Показывать миниатюры файлов", _vm.ShowFilePreviews, () => OnTogglePreview(this, new RoutedEventArgs()));
                 Space(); Section("Предпросмотр");
                 Space(2);
-                var slideMode = new ComboBox { ItemsSource = new[] { "Auto (второй, если он есть)", "Первый", "Второй", "Заданный" }, SelectedIndex = Enum.TryParse<PptxThumbMode>(_services.Settings.Get("preview.pptx.mode"), out var pptxMode) ? (int)pptxMode : (int)PptxThumbMode.Second };
+                var slideMode = new ComboBox { ItemsSource = new[] { "Auto (второй, если он есть)", "Первый", "Второй", "Заданный" }, SelectedIndex = Enum.TryParse<PptxThumbMode>(_services.Settings.Get("preview.pptx.mode"), out var pptxMode) ? (int)pptxMode : (int)PptxThumbMode.Slide2 };
                 var slideNumber = new NumberBox { Header = "Номер слайда", Minimum = 1, Maximum = 10000, Value = int.TryParse(_services.Settings.Get("preview.pptx.slide"), out var slide) ? slide : 2, SpinButtonPlacementMode = NumberBoxSpinButtonPlacementMode.Compact, IsEnabled = slideMode.SelectedIndex == (int)PptxThumbMode.Custom };
                 slideMode.SelectionChanged += (_, _) => { slideNumber.IsEnabled = slideMode.SelectedIndex == (int)PptxThumbMode.Custom; _services.Settings.Set("preview.pptx.mode", ((PptxThumbMode)slideMode.SelectedIndex).ToString()); _vm.Reload(); };
                 slideNumber.ValueChanged += (_, _) => { if (double.IsFinite(slideNumber.Value)) { _services.Settings.Set("preview.pptx.slide", ((int)slideNumber.Value).ToString()); if (slideMode.SelectedIndex == (int)PptxThumbMode.Custom) _vm.Reload(); } };
@@ -73,5 +77,69 @@ public sealed partial class MainWindow : Window
             case 3: AddLicensePanel(SettingsBody); break;
             case 4: SettingsScroller.Content = CreateAboutPanel(); break;
         }
+        return (UIElement)SettingsScroller.Content;
+    }
+
+    /// <summary>
+    /// The open settings dialog's section body and scroll view; OnSettings sets both. The helpers
+    /// below append to the body in call order, so the order of the calls is the order on screen.
+    /// </summary>
+    private StackPanel SettingsBody = new();
+    private ScrollViewer SettingsScroller => _settingsScroll!;
+
+    /// <summary>
+    /// Headings are upper-cased, as in the rename help.
+    /// </summary>
+    private void Section(string text) => SettingsBody.Children.Add(new TextBlock { Text = text.ToUpperInvariant(), TextWrapping = TextWrapping.Wrap, FontSize = 14, FontWeight = Microsoft.UI.Text.FontWeights.SemiBold, Foreground = Brush("ZennedorTextBrush") });
+
+    /// <summary>
+    /// An empty gap; each unit adds 4 pixels to the body's own spacing.
+    /// </summary>
+    private void Space(int size = 1) => SettingsBody.Children.Add(new Border { Height = 4 * size });
+
+    /// <summary>
+    /// Puts the key in a fixed 130-wide column and its description in the rest of the row.
+    /// </summary>
+    private void Help(string key, string text)
+    {
+        var row = new Grid { ColumnSpacing = 12 };
+        row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(130) });
+        row.ColumnDefinitions.Add(new ColumnDefinition());
+        row.Children.Add(new TextBlock { Text = key, TextWrapping = TextWrapping.Wrap, FontSize = 13, Foreground = Brush("ZennedorAccentLightBrush") });
+        var description = new TextBlock { Text = text, TextWrapping = TextWrapping.Wrap, FontSize = 13, Foreground = Brush("ZennedorAccentBrush") };
+        Grid.SetColumn(description, 1);
+        row.Children.Add(description);
+        SettingsBody.Children.Add(row);
+    }
+
+    /// <summary>
+    /// The action runs on Click, which fires for user clicks but not when IsChecked is set in code.
+    /// </summary>
+    private void Toggle(string label, bool value, Action onToggle)
+    {
+        var toggle = new CheckBox { Content = label, IsChecked = value };
+        toggle.Click += (_, _) => onToggle();
+        SettingsBody.Children.Add(toggle);
+    }
+
+    /// <summary>
+    /// A click runs the action and shows either the done text or the exception message in the line
+    /// below, so exceptions never leave the handler.
+    /// </summary>
+    private void Action(string label, Action run, string doneText)
+    {
+        var link = new HyperlinkButton { Content = label, Padding = new Thickness(0), Foreground = Brush("ZennedorAccentLightBrush"), HorizontalAlignment = HorizontalAlignment.Left };
+        var result = new TextBlock { TextWrapping = TextWrapping.Wrap, FontSize = 12, Foreground = Brush("ZennedorAccentBrush") };
+        link.Click += (_, _) =>
+        {
+            try
+            {
+                run();
+                result.Text = doneText;
+            }
+            catch (Exception exception) { result.Text = "Не удалось выполнить действие: " + exception.Message; }
+        };
+        SettingsBody.Children.Add(link);
+        SettingsBody.Children.Add(result);
     }
 }

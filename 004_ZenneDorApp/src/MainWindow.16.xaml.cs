@@ -183,7 +183,7 @@ public sealed partial class MainWindow : Window
             try
             {
                 DecodeResult? result;
-                if (kind == FileKind.Presentation)
+                if (kind == FileKind.Pptx)
                 {
                     FileEntry? entry = owner._selected?.Entry;
                     // A slide is only rendered while the selected entry is still this file,
@@ -192,7 +192,7 @@ public sealed partial class MainWindow : Window
                     if (entry is null || !string.Equals(entry.FullName, path, StringComparison.OrdinalIgnoreCase)) return;
                     // Slides are asked for by their 1-based page number, while the PDF decoder
                     // below takes a 0-based index, hence page - 1.
-                    ThumbnailResult thumb = await owner._services.Thumbnails.GetThumbnailAsync(entry, 1200, PptxThumbMode.Slide, page, ct);
+                    ThumbnailResult thumb = await owner._services.Thumbnails.GetThumbnailAsync(entry, 1200, PptxThumbMode.Custom, page, ct);
                     result = new DecodeResult(thumb.PngBytes, thumb.Width, thumb.Height, thumb.PageCount);
                 }
                 else

@@ -18,6 +18,9 @@ namespace ZenneDor.App;
 
 public sealed partial class MainWindow
 {
+    /// <summary>Entries of a drag started in this window, waiting for OnDrop.</summary>
+    private FileEntry[]? _draggedEntries;
+
     private async void OnDrop(object _, Microsoft.UI.Xaml.RoutedEventArgs e)
     {
         // The pending drag set is taken and cleared before the await, so a later drop cannot copy
@@ -33,11 +36,12 @@ public sealed partial class MainWindow
         // The menu acts on the whole selection only when several items are selected and the
         // clicked one is among them. With three selected and one of them right-clicked, delete
         // gets all three; right-clicking an unselected item targets just that item.
-        var entries = _vm.SelectedItems.Count > 1 && _vm.SelectedItems.Contains(vm)
-            ? _vm.SelectedItems.Select(item => item.Entry).ToArray()
+        var selected = ActiveFileView.SelectedItems.OfType<FileItemViewModel>().ToList();
+        var entries = selected.Count > 1 && selected.Contains(vm)
+            ? selected.Select(item => item.Entry).ToArray()
             : new[] { vm.Entry };
         var flyout = new MenuFlyout();
-        if (vm.Entry.IsDirectory)
+        if (vm.Entry.IsFolder)
         {
             var open = IconItem("Открыть", "\uF0AD");
             open.Click += (_, _) => _vm.NavigateTo(vm.Entry.FullName, false, false);
@@ -58,7 +62,7 @@ public sealed partial class MainWindow
             reveal.Click += (_, _) => Process.Start("explorer.exe", "/select,\"" + entry.FullName + "\"");
             // The caption is chosen once when the menu is built, so it reflects favourite state at
             // that moment.
-            var favorite = IconItem(_favorites.Contains(entry.FullName) ? "Убрать из избранного" : "Добавить в избранное", "\uE735");
+            var favorite = IconItem(_services.Favorites.IsFavorite(entry.FullName) ? "Убрать из избранного" : "Добавить в избранное", "\uE735");
             // After toggling, the sidebar and the tag and favourite buttons are refreshed so they
             // show the new state.
             favorite.Click += (_, _) => { _services.Favorites.Toggle(entry.FullName); _vm.RefreshSidebar(); UpdateTagAndFavButtons(); };
@@ -76,14 +80,15 @@ public sealed partial class MainWindow
     private MenuFlyout BuildContextMenu(FileEntry entry)
     {
         // folderPath is null for file entries, and the label lookup below is then skipped.
-        var folderPath = entry.IsDirectory ? entry.FullName : null;
+        var folderPath = entry.IsFolder ? entry.FullName : null;
         // Unlike BuildItemMenu, membership is tested by path with case-insensitive comparison
         // rather than by view model.
-        var copyEntries = _vm.SelectedItems.Count > 1
-            && _vm.SelectedItems.Select(item => item.Entry.FullName).Contains(entry.FullName, StringComparer.OrdinalIgnoreCase)
-            ? _vm.SelectedItems.Select(item => item.Entry).ToArray()
+        var selected = ActiveFileView.SelectedItems.OfType<FileItemViewModel>().ToList();
+        var copyEntries = selected.Count > 1
+            && selected.Select(item => item.Entry.FullName).Contains(entry.FullName, StringComparer.OrdinalIgnoreCase)
+            ? selected.Select(item => item.Entry).ToArray()
             : new[] { entry };
-        var label = folderPath is null ? null : _services.FolderLabels.GetLabel(folderPath);
+        var label = folderPath is null ? null : _services.FolderLabels.Get(folderPath);
         var flyout = new MenuFlyout();
         var root = IconMenu("Управление", "\uE713");
         var open = IconItem("Открыть в проводнике", "\uF0AD");
@@ -127,13 +132,13 @@ public sealed partial class MainWindow
             _vm.RefreshSidebar();
         };
         var copyPath = IconItem("Скопировать путь", "\uE8C8");
-        // The submenu holds a clear option, one item per FolderColor.OrderedTags entry in that
+        // The submenu holds a clear option, one item per ColorTags.AllColors entry in that
         // order, and a custom picker at the end.
         var colors = new MenuFlyoutSubItem { Text = "Изменить цвет папки", Icon = Glyph("\uE790") };
         var clearColor = new MenuFlyoutItem { Text = "Убрать метку цвета", Icon = Glyph("\uE894") };
         clearColor.Click += (_, _) => ApplyFolderColor(folderPath!, null);
         colors.Items.Add(clearColor);
-        foreach (var color in FolderColor.OrderedTags)
+        foreach (var color in _services.ColorTags.AllColors)
         {
             var colorItem = new MenuFlyoutItem { Text = color };
             colorItem.Click += (_, _) => ApplyFolderColor(folderPath!, color);

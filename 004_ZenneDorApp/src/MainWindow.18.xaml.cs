@@ -206,7 +206,7 @@ public sealed partial class MainWindow : Window
                 var entry = window._selected?.Entry;
                 // After a successful load, the selected entry's thumbnail is refreshed only when
                 // it is still a 3D model.
-                if (entry is not null && entry.Kind == FileKind.Model3D) window._vm.RefreshFileThumbnail(entry.FullName);
+                if (entry is not null && entry.Kind == FileKind.Model3d) window._vm.RefreshFileThumbnail(entry.FullName);
             }
             else if (type == "error")
             {

@@ -90,7 +90,7 @@ public sealed partial class MainWindow : Window
                 // The typed text and each stored label go through the same normalizer, then a
                 // case-insensitive prefix match keeps at most eight labels.
                 var prefix = TextSearchTokenizer.Normalize(sender.Text);
-                labelSuggestions = _services.FolderLabels.Suggestions()
+                labelSuggestions = _services.FolderLabels.Suggest("")
                     .Where(v => TextSearchTokenizer.Normalize(v).StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
                     .Take(8).ToList();
                 sender.ItemsSource = labelSuggestions;
@@ -183,11 +183,11 @@ public sealed partial class MainWindow : Window
             // Copies into locals so the background lambda captures fixed values.
             var createdPath = path;
             var createdFolder = kind == "folder";
-            var itemText = await Task.Run(() => ZenneDor.Preview.InfoPreviewProvider.ItemText(createdPath, createdFolder));
-            // Records one Create undo entry with an empty source path and the item text built on
+            var itemText = await Task.Run(() => FileOperationHistory.Fingerprint(createdPath));
+            // Records one Create undo entry with an empty source path and the content fingerprint built on
             // the thread pool.
-            history.Record("создание", [new FileUndoItem("", createdPath, createdFolder, FileUndoKind.Create, itemText)]);
-            _vm.NavigateTo(directory, reveal: true);
+            history.Record("создание", [new FileUndoItem("", createdPath, createdFolder, FileUndoKind.Created, itemText)]);
+            _vm.NavigateTo(directory);
             _revealFilePath = path;
         }
         catch (Exception ex)

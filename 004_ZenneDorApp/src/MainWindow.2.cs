@@ -125,19 +125,16 @@ public sealed partial class MainWindow
                 (FileUndoItem Item, string Message)? created;
                 // If an entry is already gone, the view refreshes and the handler returns, leaving
                 // the rest of the selection untouched.
-                try { created = RecycleWithUndo(e.Path); }
-                catch (IOException ex) when (IsAlreadyGone(ex)) { _vm.Refresh(); return; }
+                try { created = RecycleWithUndo(e.FullName); }
+                catch (IOException ex) when (IsAlreadyGone(ex)) { _vm.Reload(); return; }
                 // A null result ends the loop at that entry; entries recycled before it keep their
                 // undo actions.
                 if (created is null) return;
-                // Each recycled entry gets its own undo action: one delegate restores the item
-                // from the recycle bin, the other recycles its exact path again using this
-                // window's handle.
-                UndoStack.Push(new Services.UndoAction(created.Value.Message,
-                    () => { RestoreRecycleItem(created.Value.Item); return true; },
-                    () => { ShellRecycle.RecycleExact(created.Value.Item.Path, WinRT.Interop.WindowNative.GetWindowHandle(this)); return true; }));
+                // Each recycled entry gets its own undo batch, which Ctrl+Z restores from the
+                // recycle bin.
+                _services.FileHistory.Record(created.Value.Message, [created.Value.Item]);
             }
-            _vm.Refresh();
+            _vm.Reload();
         };
         menu.Items.Add(delete);
         return menu;
@@ -263,7 +260,7 @@ public sealed partial class MainWindow
             // One counter is captured by every request's number delegate, so each call hands out
             // the next value.
             int n = 1;
-            var requests = entries.Select(e => new ZenneDor.Operations.BulkRenameRequest(e.Path, () => n++)).ToArray();
+            var requests = entries.Select(e => new ZenneDor.Operations.BulkRenameRequest(e.FullName, () => n++)).ToArray();
             // The same plans array is passed to UpdatePrecomputed on each input change and read
             // again for the actual renames after the dialog closes.
             var plans = requests.Select(ZenneDor.Operations.BulkRenamePlan.Create).ToArray();
@@ -348,16 +345,15 @@ public sealed partial class MainWindow
             foreach (var plan in plans)
             {
                 if (!plan.CanRename) continue;
-                // Renames run one plan at a time in selection order; an unsuccessful result runs
-                // the cleanup for that path and stops further renames.
-                try { if (!operations.Rename(plan.OldPath, plan.NewName).Success) { operations.CleanupInterruptedRename(plan.OldPath); break; } }
+                // Renames run one plan at a time in selection order; an unsuccessful result stops
+                // further renames.
+                try { if (!operations.Rename(plan.OldPath, plan.NewName).Success) break; }
                 catch (Exception ex)
                 {
-                    // An exception cleans up the interrupted rename, reports the error, refreshes
-                    // only if the file is already gone, and returns before any path is remapped.
-                    operations.CleanupInterruptedRename(plan.OldPath);
+                    // An exception reports the error, refreshes only if the file is already gone,
+                    // and returns before any path is remapped.
                     ShowOperationFeedback(DescribeRenameFailure(ex));
-                    if (ex is IOException io && IsAlreadyGone(io)) _vm.Refresh();
+                    if (ex is IOException io && IsAlreadyGone(io)) _vm.Reload();
                     return;
                 }
             }
@@ -365,7 +361,7 @@ public sealed partial class MainWindow
             // once the files have been processed.
             foreach (var plan in plans)
                 if (plan.CanRename) RemapRenamedPath(plan.OldPath, System.IO.Path.Combine(plan.Directory, plan.NewName));
-            _vm.Refresh();
+            _vm.Reload();
         };
         return rename;
     }

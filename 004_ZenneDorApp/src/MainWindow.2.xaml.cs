@@ -88,9 +88,9 @@ public sealed partial class MainWindow : Window
                 // rules are rearmed. An exception is only logged, so the timer is never left in a
                 // broken state.
                 await RefreshTrackedFolderAsync();
-                _services.FolderTotals.Refresh();
-                UpdateStatus();
-                RestartTimedFolderRefreshRules();
+                MainViewModel.InvalidateFolderSizes(_vm.CurrentPath);
+                UpdateStatusBar(ActiveFileView);
+                _folderPoll?.Stop(); _folderPoll?.Start();
             }
             catch (Exception ex) { App.Log("folder refresh: " + ex); }
         };
@@ -144,7 +144,7 @@ public sealed partial class MainWindow : Window
         if (await Task.Run(() => _services.FolderLabels.RefreshPaths(false)))
             _vm.Reload();
         else
-            await _vm.RefreshFolderAsync();
+            _vm.Reload();
     }
 
     private void WatchFolder()
@@ -261,7 +261,7 @@ public sealed partial class MainWindow : Window
             // two boolean arguments.
             await ImageTransform.RenderAsync(entry.FullName, action == "left" ? -1 : action == "right" ? 1 : 0,
                 action == "mirror", action == "flip", true);
-            await _vm.RefreshFolderAsync();
+            _vm.Reload();
             _vm.RefreshFilePreviews();
             // The selection may have changed during the await, so the preview panel is redrawn
             // only if the same file is still selected.
@@ -293,7 +293,7 @@ public sealed partial class MainWindow : Window
         view.ScrollIntoView(item);
         view.UpdateLayout();
         if (view.ContainerFromItem(item) is not FrameworkElement container) return;
-        var label = FindNameLabel(container);
+        var label = FindFileNameLabel(container);
         if (label is null || VisualTreeHelper.GetParent(label) is not Panel panel) return;
         var editor = new TextBox
         {
@@ -328,7 +328,7 @@ public sealed partial class MainWindow : Window
             if (!Root.Children.Contains(editor)) return;
             var point = label.TransformToVisual(Root).TransformPoint(new Point(0, 0));
             ToolTipService.SetPlacement(editor, Microsoft.UI.Xaml.Controls.Primitives.PlacementMode.Bottom);
-            editor.Measure(new Size(label.ActualWidth, double.PositiveInfinity));
+            editor.Measure(new Size((float)label.ActualWidth, float.PositiveInfinity));
             editor.Height = Math.Max(30, editor.DesiredSize.Height);
             editor.MaxHeight = Math.Max(label.ActualHeight, Root.ActualHeight - point.Y - 8);
             editor.Margin = new Thickness(point.X, point.Y, 0, 0);
@@ -349,7 +349,7 @@ public sealed partial class MainWindow : Window
             if (closed) return;
             closed = true;
             _cancelInlineRename = null;
-            if (outsideHandler is not null) Root.RemoveHandler(PointerPressedEvent, outsideHandler);
+            if (outsideHandler is not null) Root.RemoveHandler(UIElement.PointerPressedEvent, outsideHandler);
             Root.LayoutUpdated -= layoutUpdated;
             if (scroll is not null) scroll.ViewChanged -= viewChanged;
             if (Root.Children.Contains(editor)) Root.Children.Remove(editor);
@@ -376,7 +376,7 @@ public sealed partial class MainWindow : Window
         };
         // handledEventsToo is required because list items mark pointer presses as handled, which
         // would otherwise hide clicks on other rows.
-        Root.AddHandler(PointerPressedEvent, outsideHandler, handledEventsToo: true);
+        Root.AddHandler(UIElement.PointerPressedEvent, outsideHandler, handledEventsToo: true);
         editor.LostFocus += (_, _) => { if (!saving) CancelInlineRename(); };
         editor.KeyDown += async (_, args) =>
         {
@@ -402,6 +402,32 @@ public sealed partial class MainWindow : Window
         // For files, only the base name is selected; for example, "report.pdf" selects the first 6
         // characters. For folders, the whole name is selected.
         editor.Select(0, entry.IsFolder ? entry.Name.Length : IOPath.GetFileNameWithoutExtension(entry.Name).Length);
+    }
+
+    /// <summary>
+    /// A blank or unchanged name just closes the editor. The move runs off the UI thread and never
+    /// overwrites; on failure the editor stays open with the reason shown, and on success the
+    /// editor closes, the move is recorded for undo and stored paths follow the new name.
+    /// </summary>
+    private async Task SaveRenameAsync(FileEntry entry, TextBox editor)
+    {
+        var name = editor.Text.Trim();
+        if (name.Length == 0 || name == entry.Name) { CancelInlineRename(); return; }
+        var target = IOPath.Combine(IOPath.GetDirectoryName(entry.FullName)!, name);
+        try
+        {
+            await Task.Run(() => { if (entry.IsFolder) Directory.Move(entry.FullName, target); else File.Move(entry.FullName, target, false); });
+        }
+        catch (Exception ex)
+        {
+            ShowOperationFeedback("Не удалось переименовать: " + ex.Message, false);
+            editor.Focus(FocusState.Programmatic);
+            return;
+        }
+        CancelInlineRename();
+        _services.FileHistory.Record("переименование", [new FileUndoItem(entry.FullName, target, entry.IsFolder, FileUndoKind.Move)]);
+        RemapRenamedPath(entry.FullName, target);
+        _vm.RefreshSidebar(); RebuildWorkLocations(); _vm.Reload();
     }
 
     /// <summary>

@@ -81,7 +81,7 @@ public sealed partial class MainWindow
             // and one has no Recycle Bin, the set holds one path and hasPermanent is true. Paths
             // are compared case-insensitively.
             var permanentPaths = entries
-                .Where(entry => permanently || !ShellRecycle.CanRecycle(entry.FullName))
+                .Where(entry => permanently || FileDeletionPolicy.RequiresPermanentDelete(entry.FullName))
                 .Select(entry => entry.FullName)
                 .ToHashSet(StringComparer.OrdinalIgnoreCase);
             var hasPermanent = permanentPaths.Count > 0;

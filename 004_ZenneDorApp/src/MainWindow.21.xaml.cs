@@ -51,7 +51,7 @@ public sealed partial class MainWindow : Window
     /// Completes when `_modelReady` completes, faults with the exception set by `ProcessFailed` or
     /// an "error" message, and throws `TimeoutException` after 30 seconds.
     /// </summary>
-    private async Task InitializeModelViewerAsync()
+    private async Task InitializeTokenModelViewerAsync()
     {
         // Asynchronous continuations keep the awaiting code from running inline inside the WebView
         // event handler that completes this source.
@@ -245,7 +245,7 @@ public sealed partial class MainWindow : Window
             _model3DTimeout = null;
             _modelReady?.TrySetException(new InvalidOperationException("Окно просмотра 3D остановлено системой. Перезапустите FileTouch для просмотра модели."));
         };
-        core.WebMessageReceived += (_, e) =>
+        core.WebMessageReceived += (sender, e) =>
         {
             // A message is acted on only while the current source is a model viewer and
             // `_loading3DModel` equals `_model3DGeneration`. Messages from a superseded load start
@@ -365,6 +365,7 @@ public sealed partial class MainWindow : Window
             // The window closes only after the launcher has started. If starting it throws, the
             // window stays open and the catch shows the failure.
             await StartUpdateLauncherAsync(installer, manifest, updatesDirectory);
+            TrustedUpdateShutdown = true;
             Close();
         }
         catch (Exception ex)
@@ -418,7 +419,7 @@ public sealed partial class MainWindow : Window
                 ? "Встроенных медиафайлов нет."
                 : $"Извлечено файлов: {result.FileCount}\n{result.OutputDirectory}";
             // The folder view is refreshed only when files were written.
-            if (result.FileCount > 0) await _vm.RefreshFolderAsync();
+            if (result.FileCount > 0) _vm.Reload();
         }
         catch (OperationCanceledException) { return; }
         catch (FileNotFoundException)

@@ -108,7 +108,7 @@ public sealed partial class MainWindow : Window
         }
 
         // Refresh the view after the Shell operation; the drag deferral is already completed.
-        await _vm.RefreshFolderAsync();
+        _vm.Reload();
     }
 
     /// <summary>Paste files from OS clipboard (named pipe or StorageItems fallback)</summary>
@@ -132,7 +132,7 @@ public sealed partial class MainWindow : Window
                     await PasteVirtualFilesAsync(destination);
                     return;
                 }
-                await TransferFilesAsync(localPaths, destination, isMove: cut);
+                await TransferFilesAsync(localPaths, destination, move: cut);
                 return;
             }
 

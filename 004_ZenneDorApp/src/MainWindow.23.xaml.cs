@@ -73,15 +73,11 @@ public sealed partial class MainWindow : Window
         imported.Click += async (_, _) => await Guarded(async () =>
         {
             if (string.IsNullOrWhiteSpace(license.Password)) throw new InvalidOperationException("Введите лицензионный ключ.");
-            PrimaryLicense? payload;
-            // The key store is disposed right after verification. A null payload means the key
-            // failed.
-            using (var keyStore = new WindowsLicenseKeyStore())
-                payload = new FmLicenseVerifier().Verify(license.Password, keyStore);
-            if (payload is null) throw new InvalidOperationException("Ключ не проходит проверку. Получите ключ в интернет-магазине.");
-            // The import runs inside a database transaction. If it throws, CloseStartup is skipped
-            // and Guarded shows the error.
-            await _services.Database.RunSchema3TransactionAsync(connection => session.ImportLicense(connection, payload));
+            // The key is activated through the licence session, which validates and stores the
+            // token. A refusal is kept in LastError, not thrown: it fails the step, so CloseStartup
+            // is skipped and Guarded shows the error.
+            await session.ActivateAsync(license.Password.Trim(), App.DisplayVersion);
+            if (session.LastError is { } failed) throw new InvalidOperationException(failed);
             CloseStartup();
         });
         // The free choice writes nothing to the database and bypasses Guarded, so it does not
@@ -89,7 +85,8 @@ public sealed partial class MainWindow : Window
         free.Click += (_, _) => CloseStartup();
         trial.Click += async (_, _) => await Guarded(async () =>
         {
-            await _services.Database.RunSchema3TransactionAsync(connection => session.StartTrial(connection));
+            await session.TrialAsync(App.DisplayVersion);
+            if (session.LastError is { } failed) throw new InvalidOperationException(failed);
             CloseStartup();
         });
         // Disables all buttons and hides the old error before running the action. On success they
@@ -129,7 +126,16 @@ public sealed partial class MainWindow : Window
         StyleFmDialog(dialog);
         // A clicked entry opens as a project only if it is a string naming a folder that still
         // exists and is readable. Otherwise an unavailable message is shown.
-        if (dialog.Content is ListView l) l.ItemClick += async (_, e) => { if (e.ClickedItem is string f && FirstScreenCommands.IsExistingReadableFolder(f)) await OpenProject(f); else await ShowDialog("Недоступно", "Папка больше недоступна."); };
+        if (dialog.Content is ListView l) l.ItemClick += async (_, e) => { dialog.Hide(); if (e.ClickedItem is string f && IsExistingReadableFolder(f)) _vm.NavigateTo(f); else await ShowAlertAsync("Недоступно", "Папка больше недоступна."); };
         await dialog.ShowAsync();
+    }
+    /// <summary>
+    /// A folder counts only if it exists and its entries can be listed.
+    /// </summary>
+    private static bool IsExistingReadableFolder(string path)
+    {
+        if (!Directory.Exists(path)) return false;
+        try { using var entries = Directory.EnumerateFileSystemEntries(path).GetEnumerator(); entries.MoveNext(); return true; }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException) { return false; }
     }
 }

@@ -32,7 +32,7 @@ public sealed partial class MainWindow
 /// </summary>
 private async Task ShowRenameAsync(FileEntry[] entries){if(entries.Length==0)return;var current=entries.ToArray();var names=new List<TextBox>();var oldNames=new List<TextBox>();var manual=entries.Select(entry=>entry.IsFolder?entry.Name:Path.GetFileNameWithoutExtension(entry.Name)).ToArray();
 // Edits and options invalidate an in-flight validation pass rather than racing it.
-var updating=false;var applying=false;var closed=false;var validating=false;var optionsValid=true;var optionsError="";var revision=0;RenamePlan? plan=null;
+var updating=false;var applying=false;var closed=false;var validating=false;var optionsValid=true;var optionsError="";var revision=0;RenamePlanResult? plan=null;
 // The timer fires once, 180 ms after it is started, and its Tick runs Refresh; it is stopped when
 // the dialog closes.
 var timer=DispatcherQueue.CreateTimer();timer.Interval=TimeSpan.FromMilliseconds(180);timer.IsRepeating=false;
@@ -106,13 +106,13 @@ async void Refresh(){if(closed)return;var currentRevision=++revision;var builtMa
 // The project count runs off the UI thread with no cancellation. A result that arrives after the
 // dialog closed, or after a newer Refresh started, is dropped by comparing revisions. affected
 // counts project references of files only, skipping folders and missing entries.
-validating=true;Status();try{var countPolicy=CurrentPolicy();var total=await Task.Run(()=>RenamePlanner.ProjectCount(_services.Catalog.Connection,current,builtManual,countPolicy),CancellationToken.None);if(closed||currentRevision!=revision)return;var affected=current.Sum(item=>item is{IsFolder:false,IsMissing:false}?_services.Catalog.ProjectReferences(item).Count:0);SetStatus($"В {affected} файлах изменится {total} объектов",false);
+validating=true;Status();try{var countPolicy=CurrentPolicy();var total=await Task.Run(()=>RenamePlanner.ProjectCount(_services.Db,current,builtManual,countPolicy),CancellationToken.None);if(closed||currentRevision!=revision)return;var affected=current.Sum(item=>item is{IsFolder:false}&&File.Exists(item.FullName)?RenamePlanner.ProjectReferences(_services.Db,item).Count:0);SetStatus($"В {affected} файлах изменится {total} объектов",false);
 // During this wait further keystrokes start a newer revision, so the costlier preview is built
 // only for the latest input.
 await Task.Delay(RenameCountDebounce);
 // The policy is read again after the delay. elementCap comes from ApplyOptions and is -1 for a
 // single entry without shortening.
-if(closed||currentRevision!=revision)return;var previewPolicy=CurrentPolicy();var elementCap=resolution.elementCap;var built=await Task.Run(()=>RenamePlanner.BuildCapped(_services.Catalog.Connection,current,builtManual,previewPolicy,elementCap),CancellationToken.None);
+if(closed||currentRevision!=revision)return;var previewPolicy=CurrentPolicy();var elementCap=resolution.elementCap;var built=await Task.Run(()=>RenamePlanner.BuildCapped(current,builtManual,previewPolicy,elementCap),CancellationToken.None);
 // Preview runs only for the current revision. In the finally that follows, only that same revision
 // clears validating, so an older pass that finishes late cannot mark a newer check as done.
 if(closed||currentRevision!=revision)return;Preview(built.plan);}
@@ -120,7 +120,7 @@ finally{if(currentRevision==revision)validating=false;if(!closed)Status();}}
 // Preview stores the plan and shows its names in the rows while updating is set, so the
 // TextChanged handlers neither overwrite manual nor start another pass. manual keeps what the user
 // typed while the boxes show the planned names.
-void Preview(RenamePlan built)
+void Preview(RenamePlanResult built)
 {updating=true;plan=built;for(var index=0;index<names.Count;index++)names[index].Text=built.Names[index];updating=false;Status();}
 // While a check runs, the status says so. A valid plan with valid options shows its message and
 // passes its FinalName on for the help texts. Otherwise a warning shows the option error, the
@@ -137,8 +137,11 @@ void SetStatus(string text,bool warning,string? focusText=null){apply.IsEnabled=
 // The common name counts only when its option is checked and several entries are selected. The
 // start number is read from the box text; text that does not parse or is negative falls back to 1.
 RenamePolicy CurrentPolicy()=>new(common.IsChecked==true&&entries.Length>1?commonName.Text:null,digits.SelectedIndex==1?RenameDigitsTwo:RenameDigitsThree,int.TryParse(first.Text,out var start)&&start>=0&&start<=int.MaxValue?start:1,latin.IsChecked==true,shorten.IsChecked==true,Convert.ToInt32(limit.Value));
+// The length box follows the shorten checkbox, and the common name, numbering and start number
+// follow the common checkbox.
+void RefreshTextControlStates(){limit.IsEnabled=shorten.IsChecked==true;commonName.IsEnabled=digits.IsEnabled=first.IsEnabled=common.IsChecked==true&&entries.Length>1;}
 (int elementCap, string? error) ApplyOptions()
-{var normalised=CurrentPolicy();var invalidStart=common.IsChecked==true&&entries.Length>1&&GetInvalidNumberFallback(first.Text)!=null;if(invalidStart){first.Text=FormatNumberFallback(normalised.FirstNumber);normalised=normalised with{FirstNumber=normalised.FirstNumber};}var length=AutoCorrectLength(limit.Text,normalised.Shorten?1:0,MaximumNameLength);if(normalised.Shorten&&limit.Text!=length)limit.Text=length;RefreshTextControlStates();var policy=normalised with{MaximumLength=int.TryParse(length,out var maximum)?maximum:0};if(common.IsChecked==true&&entries.Length>1){if(string.IsNullOrWhiteSpace(commonName.Text))return(0,"Укажите общее имя, например Дизайн");if(invalidStart)return(0,NumberingFormatMessage);var last=policy.FirstNumber+entries.Length-1;var padding=policy.NumberTwoDigits?2:3;var invalidNumber=Math.Max(policy.FirstNumber.ToString().Length,last.ToString().Length);if(invalidNumber>padding)return(0,$"Номер не помещается в {padding} цифры; выберите больший формат нумерации или номер");var numberLength=Math.Max(padding,last.ToString().Length);if(policy.Shorten&&policy.MaximumLength<commonName.Text.Length+1+numberLength)return(0,"Ограничение "+policy.MaximumLength+" символов не умещает общее имя и номер");}if(normalised.Shorten&&policy.MaximumLength<(entries.Length==1?1:RenameFirstNumberLength)||policy.MaximumLength>MaximumNameLength)return(0,"Ограничение должно быть от "+(entries.Length==1?1:RenameFirstNumberLength)+" до "+MaximumNameLength+" символов");if(normalised.Shorten&&entries.Length>1&&policy.MaximumLength<RenameFirstNumberLength*entries.Length+entries.Length-1)return(0,$"Ограничение {policy.MaximumLength} символов не умещает {entries.Length} номеров");var elementCap=-1;if(normalised.Shorten)try{elementCap=RenamePlanner.ToolDocumentPolicy(_services.Catalog.Connection,entries,normalised.FirstNumber,normalised.NumberTwoDigits)?policy.MaximumLength:RenamePlanner.MaximumUnicodeLength(current.Select((item,index)=>index<manual.Length?manual[index]:item.Name),CancellationToken.None);if(elementCap<(entries.Length==1?1:commonName.Text.Length+1+2*entries.Length)||elementCap<(entries.Length==1?1:RenameFirstNumberLength*entries.Length+entries.Length-1))return(0,"Ограничение должно быть от "+(entries.Length==1?1:RenameFirstNumberLength)+" до "+MaximumNameLength+" символов");}catch(Exception exception){return(0,exception.Message);}else if(entries.Length>1)elementCap=MaximumNameLength;
+{var normalised=CurrentPolicy();var invalidStart=common.IsChecked==true&&entries.Length>1&&GetInvalidNumberFallback(first.Text)!=null;if(invalidStart){first.Text=FormatNumberFallback(normalised.FirstNumber);normalised=normalised with{FirstNumber=normalised.FirstNumber};}var length=AutoCorrectLength(limit.Text,normalised.Shorten?1:0,MaximumNameLength);if(normalised.Shorten&&limit.Text!=length)limit.Text=length;RefreshTextControlStates();var policy=normalised with{MaximumLength=int.TryParse(length,out var maximum)?maximum:0};if(common.IsChecked==true&&entries.Length>1){if(string.IsNullOrWhiteSpace(commonName.Text))return(0,"Укажите общее имя, например Дизайн");if(invalidStart)return(0,NumberingFormatMessage);var last=policy.FirstNumber+entries.Length-1;var padding=policy.NumberTwoDigits?2:3;var invalidNumber=Math.Max(policy.FirstNumber.ToString().Length,last.ToString().Length);if(invalidNumber>padding)return(0,$"Номер не помещается в {padding} цифры; выберите больший формат нумерации или номер");var numberLength=Math.Max(padding,last.ToString().Length);if(policy.Shorten&&policy.MaximumLength<commonName.Text.Length+1+numberLength)return(0,"Ограничение "+policy.MaximumLength+" символов не умещает общее имя и номер");}if(normalised.Shorten&&policy.MaximumLength<(entries.Length==1?1:RenameFirstNumberLength)||policy.MaximumLength>MaximumNameLength)return(0,"Ограничение должно быть от "+(entries.Length==1?1:RenameFirstNumberLength)+" до "+MaximumNameLength+" символов");if(normalised.Shorten&&entries.Length>1&&policy.MaximumLength<RenameFirstNumberLength*entries.Length+entries.Length-1)return(0,$"Ограничение {policy.MaximumLength} символов не умещает {entries.Length} номеров");var elementCap=-1;if(normalised.Shorten)try{elementCap=policy.MaximumLength;if(elementCap<(entries.Length==1?1:commonName.Text.Length+1+2*entries.Length)||elementCap<(entries.Length==1?1:RenameFirstNumberLength*entries.Length+entries.Length-1))return(0,"Ограничение должно быть от "+(entries.Length==1?1:RenameFirstNumberLength)+" до "+MaximumNameLength+" символов");}catch(Exception exception){return(0,exception.Message);}else if(entries.Length>1)elementCap=MaximumNameLength;
 // This line is reached only when every check above passed. The common name must not be blank, and
 // every number must fit the format: start 98 with 5 entries ends at 102, which has three digits,
 // so the two-digit format is refused. The limit must hold the common name, one more character and
@@ -159,13 +162,13 @@ async void DoApply()
 {if(plan is not{IsValid:true})return;applying=true;apply.IsEnabled=false;Status();var progress=new InfoBar{IsOpen=true,Title="Обновляем переименованный документ и его связи",Message="Это может занять до трёх минут.",Severity=InfoBarSeverity.Informational};body.Children.Add(progress);
 // The token's timeout goes into RenamePlanner.Apply; Task.Run itself gets no token, so the wait
 // ends only when Apply returns or throws.
-using(var token=new CancellationTokenSource(RenameRewriteTimeout))try{await Task.Run(()=>RenamePlanner.Apply(_services.Catalog.Connection,plan!,token.Token),CancellationToken.None);progress.Severity=InfoBarSeverity.Success;progress.Title="Переименование выполнено";progress.Message="InDesign закроет неизменённый документ и обновит связи. У затронутых проектов будут перепривязаны файлы в проекте.";
+using(var token=new CancellationTokenSource(RenameRewriteTimeout))try{await Task.Run(()=>RenamePlanner.Apply(_services.FileHistory,plan!,token.Token),CancellationToken.None);progress.Severity=InfoBarSeverity.Success;progress.Title="Переименование выполнено";progress.Message="InDesign закроет неизменённый документ и обновит связи. У затронутых проектов будут перепривязаны файлы в проекте.";
 // After success the rows become read-only and plan is cleared, so SetStatus can no longer enable
 // apply for the same plan.
-_services.Preview.Invalidate();foreach(var name in names)name.IsReadOnly=true;plan=null;
+foreach(var item in plan!.Items)RemapRenamedPath(item.Source,item.Target);MainViewModel.InvalidateFolderSizes(plan.Items.Select(item=>item.Source).ToArray());_vm.RefreshSidebar();foreach(var name in names)name.IsReadOnly=true;plan=null;
 // applying is cleared before Hide because the Closing handler would otherwise cancel this close.
 // closed then stops any pending Refresh pass, and the page is shown again.
-await Task.Delay(RenameApplyCloseDelay);applying=false;dialog.Hide();closed=true;ShowPage(_page);}
+await Task.Delay(RenameApplyCloseDelay);applying=false;dialog.Hide();closed=true;_vm.Reload();}
 catch(Exception exception){progress.Severity=InfoBarSeverity.Error;progress.Title="Переименование не выполнено";progress.Message="Закройте документ в InDesign при необходимости, затем попробуйте раньше удалённые или измененные команды скриптом. "+exception.Message;status.Visibility=Visibility.Collapsed;}
 finally{applying=false;}
 // After a failure the progress bar stays in the dialog and is removed only when the dialog closes;

@@ -161,10 +161,17 @@ private void InitializeClientLicensing()
 {
 var profile = _services.Licensing; if (profile == null) return;
 var timer = DispatcherQueue.CreateTimer();
-timer.Interval = TimeSpan.FromMinutes(2); timer.Tick += async (_, _) => await profile.CheckStoredAsync();
+timer.Interval = TimeSpan.FromMinutes(2); timer.Tick += async (_, _) => await check();
 bool loaded = false;
-Root.Loaded += async (_, _) => { if (!loaded) { loaded = true; await profile.CheckStoredAsync(); timer.Start(); } };
-Closed += async (_, _) => await profile.CheckStoredAsync(); Closed += (_, _) => timer.Stop();
+Root.Loaded += async (_, _) => { if (!loaded) { loaded = true; await check(); timer.Start(); } };
+Closed += async (_, _) => await check(); Closed += (_, _) => timer.Stop();
+// The session refreshes the stored licence only when its check is due and keeps a refusal in
+// LastError; what it still throws is logged by type, so a background check never ends the app.
+async Task check()
+{
+try { await profile.Session.RefreshAsync(onlyIfDue: true); }
+catch (Exception error) { App.Log("license check: " + error.GetType().Name); }
+}
 }
 /// <summary>
 /// Without a licensing service the card shows only a message. Otherwise every button runs its
@@ -196,10 +203,10 @@ var start = new Button { Content = "Начать 30-дневный Pro Trial" };
 AddFileTouchUpdates(card);
 // The key is trimmed and a null password becomes empty. The box is cleared only when activation
 // does not throw.
-activate.Click += async (_, _) => await save(async () => await profile.ActivateAsync((key.Password ?? "").Trim()), () => key.Password = "");
-start.Click += async (_, _) => await save(() => profile.TrialAsync());
-refresh.Click += async (_, _) => await save(() => profile.RefreshAsync());
-deactivate.Click += async (_, _) => await save(() => profile.DeactivateAsync());
+activate.Click += async (_, _) => await save(async () => await session.ActivateAsync((key.Password ?? "").Trim(), App.DisplayVersion), () => key.Password = "");
+start.Click += async (_, _) => await save(() => session.TrialAsync(App.DisplayVersion));
+refresh.Click += async (_, _) => await save(() => session.RefreshAsync());
+deactivate.Click += async (_, _) => await save(() => session.DeactivateAsync());
 key.PasswordChanged += (_, _) => apply();
 // The card unsubscribes on `Unloaded`, so a discarded card stops reacting to session changes.
 // `apply` accepts calls from any thread.
@@ -214,14 +221,14 @@ else _ = container.DispatcherQueue.TryEnqueue(render);
 }
 void render()
 {
-var state = session.State;
+var state = session.Snapshot;
 status.Text = LicenseStatusText(state);
 // An error from the last button action takes precedence over the state's own error. Empty text
 // collapses the line.
-error.Text = actionError ?? state.Error ?? ""; error.Visibility = error.Text == "" ? Visibility.Collapsed : Visibility.Visible;
+error.Text = actionError ?? session.LastError ?? ""; error.Visibility = error.Text == "" ? Visibility.Collapsed : Visibility.Visible;
 // A trial can start only with no licence, an invalid one, or a token whose type is "trial". While
 // busy, every button is disabled.
-bool canStart = state.Mode == FmLicenseMode.None || state.Mode == FmLicenseMode.Invalid || state.Token?.LicenseType == "trial";
+bool canStart = state.Mode == FmLicenseMode.Free || state.Mode == FmLicenseMode.Invalid || state.Token?.LicenseType == "trial";
 activate.IsEnabled = !busy; refresh.IsEnabled = !busy; deactivate.IsEnabled = !busy; start.IsEnabled = !busy && canStart;
 }
 async Task save(Func<Task> action, Action? succeeded = null)
@@ -242,11 +249,11 @@ private static string LicenseStatusText(ZenneDor.Core.Licensing.FmLicenseSnapsho
 {
 return state.Mode switch
 {
-FmLicenseMode.Pro => "Pro · лицензия подтверждена",
+FmLicenseMode.Full => "Pro · лицензия подтверждена",
 FmLicenseMode.Trial => "Pro Trial · до " + state.Token.LicenseExpiresAt?.ToLocalTime().ToString("dd.MM.yyyy HH:mm"),
-FmLicenseMode.Refresh => "Нужна проверка лицензии через интернет. Сохранённая лицензия не удалена.",
+FmLicenseMode.OfflineExpired => "Нужна проверка лицензии через интернет. Сохранённая лицензия не удалена.",
 FmLicenseMode.Invalid => "Не удалось проверить сохранённую лицензию или её привязку к этому устройству.",
-FmLicenseMode.Expired => "Сервер не подтверждает права этой лицензии. Повторите проверку или введите другой ключ.",
+FmLicenseMode.Denied => "Сервер не подтверждает права этой лицензии. Повторите проверку или введите другой ключ.",
 _ => state.Token?.LicenseType == "trial" ? "Free · 30-дневный Pro Trial завершён" : "Free"
 };
 }

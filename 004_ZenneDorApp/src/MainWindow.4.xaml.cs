@@ -123,6 +123,7 @@ namespace ZenneDor.App
                 // dialog, its scroll view and its list. The finally block sets them back to null.
                 _settingsScroll = scroll;
                 _settingsNavigation = navigation;
+                SettingsBody = body;
                 Grid.SetRow(scroll, 1);
                 Grid.SetColumn(scroll, 1);
                 layout.Children.Add(scroll);
@@ -221,7 +222,7 @@ namespace ZenneDor.App
                 view.CanDragItems = true;
                 view.AllowDrop = true;
                 view.DragItemsStarting += OnShellDragStarting;
-                view.ContainerContentChanging += (_, e) => AddDragEvents(e.ItemContainer);
+                view.ContainerContentChanging += OnItemContainerContentChanging;
                 view.DragItemsCompleted += (_, _) => EndShellDrop();
             }
             FileArea.AllowDrop = true;
@@ -493,7 +494,7 @@ namespace ZenneDor.App
             _revealFilePath = null;
             // Selects the item in whichever view is visible, so the list and grid layouts both
             // work.
-            var view = (FileList.Visibility == Visibility.Visible ? FileList : FileGrid);
+            var view = (FileList.Visibility == Visibility.Visible ? (ListViewBase)FileList : FileGrid);
             view.SelectedItems.Clear();
             view.SelectedItems.Add(item);
             int generation = _positionGeneration;
@@ -549,20 +550,13 @@ namespace ZenneDor.App
         }
 
         /// <summary>
-        /// The dialog gets the current path only for an existing plain folder and null otherwise. A
-        /// search starts only when the primary button closes it.
+        /// The click opens the similar-images dialog for the entry (bi.abd). A search starts only
+        /// when the primary button closes it.
         /// </summary>
         private MenuFlyoutItem CreateSimilarityItem(FileEntry entry)
         {
             var item = new MenuFlyoutItem { Text = "Найти похожее…" };
-            item.Click += async (_, _) =>
-            {
-                var dialog = new SimilarityDialog(_vm.IsPlainFolder && Directory.Exists(_vm.CurrentPath) ? _vm.CurrentPath : null);
-                dialog.XamlRoot = Root.XamlRoot; dialog.RequestedTheme = ElementTheme.Dark; dialog.Background = Brush("ZennedorBgBrush");
-                dialog.Resources["ContentDialogMaxWidth"] = 560d; dialog.Resources["ContentDialogTopOverlay"] = Brush("ZennedorBgBrush"); dialog.Resources["ContentDialogBackground"] = Brush("ZennedorBgBrush");
-                if ((await dialog.ShowAsync()) == ContentDialogResult.Primary)
-                    StartSimilarity(dialog.Request);
-            };
+            item.Click += new bi { abc = this, entry = entry }.abd;
             return item;
         }
 
@@ -617,23 +611,62 @@ namespace ZenneDor.App
                 SearchBox.IsSuggestionListOpen = false;
             }
             finally { _restoringTab = _vm.RestoringTab = false; }
-            _vm.NavigateTo(tab.Path, pushHistory: false, restoreTabState: true);
+            _vm.NavigateTo(tab.Path, preserveSearch: true);
             SyncSidebarSelection(); RebuildTabs();
         }
 
         /// <summary>
-        /// The entries are fixed when the menu is built. Clicking starts a move with them and then
-        /// refreshes the selection state.
+        /// The entries are fixed when the menu is built. Clicking cuts them to the clipboard
+        /// (CutFilesAsync, through bl.abm).
         /// </summary>
         private MenuFlyoutItem CreateCutItem(FileEntry[] entries)
         {
             var item = new MenuFlyoutItem { Text = "Вырезать", KeyboardAcceleratorTextOverride = "Ctrl+X" };
-            item.Click += (_, _) =>
-            {
-                _vm.BeginMove(entries);
-                UpdateSelectionState();
-            };
+            item.Click += new bl { abl = this, entries = entries }.abm;
             return item;
+        }
+
+        /// <summary>
+        /// Reads what a dropped path or a drop target stands for. Only FolderTarget touches the
+        /// disk, with an existence check, and Program reads a shortcut through WScript.Shell.
+        /// </summary>
+        private static class DropShell
+        {
+            /// <summary>The folder a dropped path names, or null when it is not an existing folder.</summary>
+            public static string? FolderTarget(string path) => Directory.Exists(path) ? path : null;
+
+            /// <summary>
+            /// A work-directory drop only adds a link, so the effect is Link when the source allows
+            /// it and otherwise Copy or None; it is never Move, which would let the source delete.
+            /// </summary>
+            public static uint FolderReferenceEffect(uint allowed)
+                => (allowed & (uint)DataPackageOperation.Link) != 0 ? (uint)DataPackageOperation.Link : allowed & (uint)DataPackageOperation.Copy;
+
+            /// <summary>
+            /// The program an .exe, or a shortcut to an .exe, starts; null for anything else.
+            /// </summary>
+            public static DropProgram? Program(string path)
+            {
+                string extension = Path.GetExtension(path);
+                if (extension.Equals(".exe", StringComparison.OrdinalIgnoreCase))
+                    return File.Exists(path) ? new DropProgram(path, "", Path.GetDirectoryName(path) ?? "") : null;
+                if (!extension.Equals(".lnk", StringComparison.OrdinalIgnoreCase) || !File.Exists(path))
+                    return null;
+                dynamic? shell = null; dynamic? shortcut = null;
+                try
+                {
+                    shell = Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell")!)!;
+                    shortcut = shell.CreateShortcut(path);
+                    string target = shortcut.TargetPath;
+                    return target.EndsWith(".exe", StringComparison.OrdinalIgnoreCase)
+                        ? new DropProgram(target, (string)shortcut.Arguments, (string)shortcut.WorkingDirectory) : null;
+                }
+                finally
+                {
+                    if (shortcut != null) System.Runtime.InteropServices.Marshal.FinalReleaseComObject(shortcut);
+                    if (shell != null) System.Runtime.InteropServices.Marshal.FinalReleaseComObject(shell);
+                }
+            }
         }
     }
 }

@@ -117,7 +117,7 @@ public sealed partial class MainWindow : Window
         }
         PreviewDivider.ResizeRequested += OnPreviewResize;
         Title = "ZenneDor FileTouch v" + App.DisplayVersion;
-        var dispatcher = DispatcherQueue.GetForCurrentThread();
+        var dispatcher = Microsoft.UI.Dispatching.DispatcherQueue.GetForCurrentThread();
         _vm = new MainViewModel(dispatcher, _services);
         // The review folder is created before it becomes the current path, so navigation targets a
         // folder that exists.

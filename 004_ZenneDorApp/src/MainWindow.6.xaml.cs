@@ -508,6 +508,24 @@ public sealed partial class MainWindow
         return null;
     }
 
+    /// <summary>
+    /// Walks up the visual tree from the node itself; null comes back if no ancestor is a T.
+    /// </summary>
+    private static T? FindAncestor<T>(DependencyObject? node) where T : class
+    {
+        for (; node != null; node = VisualTreeHelper.GetParent(node))
+            if (node is T match) return match;
+        return null;
+    }
+
+    /// <summary>True when the node is the root itself or lies anywhere below it.</summary>
+    private static bool IsVisualDescendant(DependencyObject root, DependencyObject? node)
+    {
+        for (; node != null; node = VisualTreeHelper.GetParent(node))
+            if (node == root) return true;
+        return false;
+    }
+
     private void UpdateNavButtons()
     {
         NavBack.IsEnabled = _vm.CanBack;

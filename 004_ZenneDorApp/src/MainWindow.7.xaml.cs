@@ -366,7 +366,7 @@ public sealed partial class MainWindow
                 _vm.NavigateTo(_selected.Entry.FullName);
             }
         }
-        else if (_selected.Entry.Kind is FileKind.Image or FileKind.Pdf or FileKind.Text or FileKind.Json or FileKind.Model)
+        else if (_selected.Entry.Kind is FileKind.Image or FileKind.Pdf or FileKind.TextDocument or FileKind.Model3d)
         {
             // The event is marked handled before the await, so it stops routing while the
             // reference opens.

@@ -181,14 +181,14 @@ public sealed partial class MainWindow : Window
         PreviewTitle.Foreground = Converters.LabelBrush(_selected!.TagColor);
         var path = entry.FullName;
         var kind = entry.Kind;
-        EditorButton.Visibility = kind is FileKind.Image or FileKind.Layered
+        EditorButton.Visibility = kind is FileKind.Image or FileKind.Psd
             ? Visibility.Visible : Visibility.Collapsed;
-        ReferenceButton.Visibility = kind is FileKind.Image or FileKind.Layered or FileKind.Vector or FileKind.Raw or FileKind.Video
+        ReferenceButton.Visibility = kind is FileKind.Image or FileKind.Psd or FileKind.Svg or FileKind.Ai or FileKind.Video
             ? Visibility.Visible : Visibility.Collapsed;
         TransformButton.Visibility = ImageTransform.Supports(path) ? Visibility.Visible : Visibility.Collapsed;
         // 3D models use their own preview path and never reach the bitmap pipeline or the page
         // strip.
-        if (kind is FileKind.Model)
+        if (kind is FileKind.Model3d)
         {
             _ = ShowModelPreviewAsync(path, ct);
             return;
@@ -200,15 +200,15 @@ public sealed partial class MainWindow : Window
             try
             {
                 DecodeResult? preview = null;
-                if (kind is FileKind.Presentation)
+                if (kind is FileKind.Pptx)
                 {
                     // Presentations request slide 1 in PptxThumbMode.Preview. The thumbnail's
                     // PageCount is kept and later reused as the slide count.
                     var thumb = await _services.Thumbnails.GetThumbnailAsync(entry, 1200,
-                        PptxThumbMode.Preview, 1, ct);
+                        PptxThumbMode.Custom, 1, ct);
                     preview = new DecodeResult(thumb.PngBytes, thumb.Width, thumb.Height, thumb.PageCount);
                 }
-                else if (kind is FileKind.Vector or FileKind.Document
+                else if (kind is FileKind.Ai or FileKind.Pdf
                     && PdfDecoder.LooksLikePdf(path))
                 {
                     // PDF-backed vector and document files render page index 0 directly, at a 1200
@@ -225,7 +225,7 @@ public sealed partial class MainWindow : Window
                 if (preview == null) return;
 
                 PrintSize? printSize = null;
-                if (kind is FileKind.Image or FileKind.Layered)
+                if (kind is FileKind.Image or FileKind.Psd)
                 {
                     try
                     {
@@ -272,12 +272,12 @@ public sealed partial class MainWindow : Window
                 });
                 // The page count is computed here on the worker thread. The strip is built on the
                 // UI thread only if this selection is still current.
-                if (kind is FileKind.Document or FileKind.Presentation ||
-                    (kind is FileKind.Vector && PdfDecoder.LooksLikePdf(path)))
+                if (kind is FileKind.Pdf or FileKind.Pptx ||
+                    (kind is FileKind.Ai && PdfDecoder.LooksLikePdf(path)))
                 {
                     // Prefers the count returned with the presentation thumbnail and falls back to
                     // counting slides in the file.
-                    var pageCount = kind is FileKind.Presentation
+                    var pageCount = kind is FileKind.Pptx
                         ? preview.PageCount ?? PptxDecoder.GetSlideCount(path)
                         : PdfDecoder.CountPages(path);
                     DispatcherQueue.TryEnqueue(() =>
@@ -321,21 +321,22 @@ public sealed partial class MainWindow : Window
             // Both buttons are disabled for the whole load. Only the newest load's finally block
             // turns them back on.
             previous.IsEnabled = next.IsEnabled = false;
-            label.Text = kind is FileKind.Presentation
+            label.Text = kind is FileKind.Pptx
                 ? $"Слайд {page} из {pageCount}"
-                : kind is FileKind.Model ? "Только текстовые данные"
+                : kind is FileKind.Model3d ? "Только текстовые данные"
                 : $"Страница {page} из {pageCount}";
             try
             {
                 DecodeResult preview;
-                if (kind is FileKind.Presentation)
+                if (kind is FileKind.Pptx)
                 {
                     // Builds a minimal FileEntry from the path alone, with size 0, the current
                     // time and not a folder, so the thumbnail service can be asked for a specific
                     // slide.
-                    var thumb = await _services.Thumbnails.GetThumbnailAsync(new FileEntry(path,
-                        System.IO.Path.GetFileName(path), 0, DateTimeOffset.Now, false), 1200,
-                        PptxThumbMode.Preview, page, ct);
+                    var thumb = await _services.Thumbnails.GetThumbnailAsync(new FileEntry { FullName = path,
+                        Name = System.IO.Path.GetFileName(path), Extension = System.IO.Path.GetExtension(path), SizeBytes = 0,
+                        ModifiedUtc = DateTime.UtcNow, CreatedUtc = DateTime.UtcNow, IsFolder = false }, 1200,
+                        PptxThumbMode.Custom, page, ct);
                     preview = new DecodeResult(thumb.PngBytes, thumb.Width, thumb.Height,
                         thumb.PageCount);
                 }
@@ -361,9 +362,9 @@ public sealed partial class MainWindow : Window
                 // finishing late cannot re-enable navigation while a newer page is still loading.
                 if (Interlocked.CompareExchange(ref request, 0, 0) == current)
                 {
-                    label.Text = kind is FileKind.Presentation
+                    label.Text = kind is FileKind.Pptx
                         ? $"Слайд {page} из {pageCount}"
-                        : kind == FileKind.Model ? "Только текстовые данные"
+                        : kind == FileKind.Model3d ? "Только текстовые данные"
                         : $"Страница {page} из {pageCount}";
                     previous.IsEnabled = page > 1; next.IsEnabled = page < pageCount;
                 }
@@ -425,7 +426,7 @@ public sealed partial class MainWindow : Window
     {
         // The slide number comes from the preview only when this entry is the selected
         // presentation; otherwise slide 1 is used.
-        var slideNumber = entry.Kind == FileKind.Presentation && _selected?.Entry.FullName == entry.FullName
+        var slideNumber = entry.Kind == FileKind.Pptx && _selected?.Entry.FullName == entry.FullName
             ? _previewSlideNumber : 1;
         (string Name, string Extension)[] targets =
         [
@@ -438,19 +439,17 @@ public sealed partial class MainWindow : Window
                     // The suffix tells the user what will be converted: the chosen slide, page 1
                     // of vector and document files, or RAW files, with those cases capped at 4096
                     // px.
-                    var detail = entry.Kind == FileKind.Presentation
+                    var detail = entry.Kind == FileKind.Pptx
                 ? $" — слайд {slideNumber}, до 4096 px"
-                : entry.Kind is FileKind.Vector or FileKind.Document ? " — страница 1, до 4096 px"
-                : entry.Kind == FileKind.Raw ? " — до 4096 px" : "";
+                : entry.Kind is FileKind.Ai or FileKind.Pdf ? " — страница 1, до 4096 px" : "";
             var item = new MenuFlyoutItem { Text = name + detail };
-            item.Click += async (_, _) =>
+            item.Click += (_, _) =>
             {
-                // Selects the entry first, then records the request with the extension stripped of
-                // its dot before RunConversionAsync picks it up.
+                // Selects the entry first, then hands the extension (with its dot) and the slide to
+                // ConvertTarget, which makes the copy.
                 SelectFiles([entry]);
-                _pendingConversion = new PendingConversion(entry.FullName, extension.TrimStart('.'),
-                    entry.Kind == FileKind.Presentation ? slideNumber : 1);
-                await RunConversionAsync();
+                new ConvertTarget { extension = extension, scope = new ConvertScope { owner = this, entry = entry,
+                    slideNumber = entry.Kind == FileKind.Pptx ? slideNumber : 1 } }.OnConvertClick(this, new RoutedEventArgs());
             };
             items.Add(item);
         }
@@ -458,13 +457,13 @@ public sealed partial class MainWindow : Window
 
     private async Task PopulateOpenWithAsync(IList<MenuFlyoutItemBase> items, string path)
     {
-        // A disabled placeholder shows while OpenWithApps.Query runs on the thread pool; the
+        // A disabled placeholder shows while OpenWithApps.Find runs on the thread pool; the
         // results replace it. On failure the list is cleared and the error logged. The "choose
         // another program" item is always appended, after a separator when results exist.
         items.Add(new MenuFlyoutItem { Text = "Поиск программ…", IsEnabled = false });
         try
         {
-            var apps = await Task.Run(() => OpenWithApps.Query(path));
+            var apps = await Task.Run(() => OpenWithApps.Find(System.IO.Path.GetExtension(path)));
             items.Clear();
             foreach (var app in apps)
             {
@@ -472,16 +471,16 @@ public sealed partial class MainWindow : Window
                 item.Click += (_, _) =>
                 {
                     // Apps with a command are launched with the quoted path as their argument;
-                    // apps without one fall back to OpenAssociated.
-                    if (app.Command != null)
+                    // apps without one go through their shell handler (OpenWithAppChoice).
+                    if (app.Executable != null)
                     {
                         _vm.LogOpened(path);
                         Process.Start(new ProcessStartInfo
                         {
-                            FileName = app.Command, Arguments = "\"" + path + "\"", UseShellExecute = true
+                            FileName = app.Executable, Arguments = "\"" + path + "\"", UseShellExecute = true
                         });
                     }
-                    else OpenAssociated(path);
+                    else new OpenWithAppChoice { app = app, scope = new OpenWithScope { path = path, owner = this } }.OnOpenClick(this, new RoutedEventArgs());
                 };
                 items.Add(item);
             }
@@ -493,7 +492,7 @@ public sealed partial class MainWindow : Window
         }
         if (items.Count > 0) items.Add(new MenuFlyoutSeparator());
         var choose = new MenuFlyoutItem { Text = "Выбрать другую программу…" };
-        choose.Click += (_, _) => ChooseOpenWith(path);
+        choose.Click += new OpenWithScope { path = path, owner = this }.OnChooseOtherClick;
         items.Add(choose);
     }
 

@@ -79,9 +79,10 @@ public sealed partial class MainWindow : Window
                 e.Handled = true;
                 var dmenu = new MenuFlyout();
                 var dopen = new MenuFlyoutItem { Text = "Открыть диск" };
-                dopen.Click += async (_, __) => await OpenEntryAsync(vm.Entry, true);
+                // A drive with no medium fails `Directory.Exists`, so feedback is shown instead, as on double-tap.
+                dopen.Click += (_, __) => { if (Directory.Exists(vm.Entry.FullName)) _vm.NavigateTo(vm.Entry.FullName); else ShowOperationFeedback("Нет носителя или диск недоступен", false); };
                 var dnew = new MenuFlyoutItem { Text = "Открыть в новой вкладке" };
-                dnew.Click += (_, __) => OpenNewTab(vm.Entry.FullName);
+                dnew.Click += (_, __) => OpenFolderTab(vm.Entry.FullName);
                 dmenu.Items.Add(dopen); dmenu.Items.Add(dnew);
                 dmenu.ShowAt(container, e.GetPosition(container));
                 return;
@@ -114,7 +115,7 @@ public sealed partial class MainWindow : Window
                 // fills in when the lookup completes.
                 _ = PopulateOpenWithAsync(openWith.Items, entry.FullName);
                 var show = new MenuFlyoutItem { Text = "Показать в Проводнике" };
-                show.Click += (_, __) => ShowInExplorer(entry.FullName);
+                show.Click += (_, __) => System.Diagnostics.Process.Start("explorer.exe", "/select,\"" + entry.FullName + "\"");
                 menu.Items.Add(show);
                 // The two "show in folder" items are added only when the listing is not a plain
                 // folder view, once with false and once with true.
@@ -140,7 +141,7 @@ public sealed partial class MainWindow : Window
                 menu.Items.Add(CreateMoveItem(entries));
                 menu.Items.Add(CreateCopyPathMenuItem(entries.Select(item => item.FullName)));
                 var del = new MenuFlyoutItem { Text = entries.Length > 1 ? $"Удалить объекты ({entries.Length})" : "Удалить", KeyboardAcceleratorTextOverride = "Delete" };
-                del.Click += (_, __) => DeleteEntries(entries);
+                del.Click += async (_, __) => await DeleteFilesAsync(entries);
                 menu.Items.Add(del);
                 menu.ShowAt(container, e.GetPosition(container));
             }
@@ -189,14 +190,14 @@ public sealed partial class MainWindow : Window
                         Center = new Windows.Foundation.Point(8, 8), RadiusX = 8, RadiusY = 8
                     }
                 };
-                item.Click += (_, __) => SetFolderColor(folderPath, color);
+                item.Click += (_, __) => ApplyFolderColor(folderPath, color);
                 seasonMenu.Items.Add(item);
             }
             root.Items.Add(seasonMenu);
         }
 
         var custom = new MenuFlyoutItem { Text = "Свой цвет…" };
-        custom.Click += async (_, __) => await PickCustomColor(folderPath);
+        custom.Click += async (_, __) => await PickFolderColorAsync(folderPath);
         root.Items.Add(new MenuFlyoutSeparator());
         root.Items.Add(custom);
         var menu = new MenuFlyout();
@@ -220,7 +221,7 @@ public sealed partial class MainWindow : Window
             menu.Items.Add(CreateRenameItem(copyEntries));
             menu.Items.Add(CreateCopyMenuItem(copyEntries));
             var delete = new MenuFlyoutItem { Text = "Удалить", KeyboardAcceleratorTextOverride = "Delete" };
-            delete.Click += (_, __) => DeleteEntries(copyEntries);
+            delete.Click += async (_, __) => await DeleteFilesAsync(copyEntries);
             menu.Items.Add(delete);
         }
         var open = new MenuFlyoutItem { Text = "Открыть в проводнике" };
@@ -229,12 +230,12 @@ public sealed partial class MainWindow : Window
         menu.Items.Add(CreateShowInFolderItem(folderPath, false));
         menu.Items.Add(CreateShowInFolderItem(folderPath, true));
         var newTab = new MenuFlyoutItem { Text = "Открыть в новой вкладке" };
-        newTab.Click += (_, __) => OpenNewTab(folderPath);
+        newTab.Click += (_, __) => OpenFolderTab(folderPath);
         menu.Items.Add(newTab);
         if (workLocation)
         {
             var rm = new MenuFlyoutItem { Text = "Убрать из списка рабочих каталогов" };
-            rm.Click += (_, __) => RemoveWorkLocation(folderPath);
+            rm.Click += (_, __) => { _services.WorkLocations.Remove(folderPath); RebuildWorkLocations(); _vm.RefreshSidebar(); };
             menu.Items.Add(rm);
         }
         menu.Items.Add(new MenuFlyoutSeparator());
@@ -243,13 +244,13 @@ public sealed partial class MainWindow : Window
         // The label item text shows the current label after "#" when one is set, for example
         // "Изменить метку #draft…" for the label "draft".
         var editLabel = new MenuFlyoutItem { Text = curLabel == null ? "Назначить метку…" : "Изменить метку #" + curLabel + "…" };
-        editLabel.Click += async (_, __) => await EditLabelAsync(folderPath);
+        editLabel.Click += async (_, __) => await EditFolderLabelAsync(folderPath);
         menu.Items.Add(editLabel);
         MenuFlyoutItem? findLabel = null;
         if (curLabel != null)
         {
             findLabel = new MenuFlyoutItem { Text = "Найти папки с меткой #" + curLabel };
-            findLabel.Click += (_, __) => FilterByLabel(curLabel);
+            findLabel.Click += (_, __) => SearchBox.Text = "#" + curLabel;
             menu.Items.Add(findLabel);
         }
         menu.Items.Add(new MenuFlyoutSeparator());
@@ -263,7 +264,7 @@ public sealed partial class MainWindow : Window
                 && ExplorerFolderColors.HasColor(folderPath)))
         {
             var remove = new MenuFlyoutItem { Text = "Убрать цвет" };
-            remove.Click += (_, __) => SetFolderColor(folderPath, null);
+            remove.Click += (_, __) => ApplyFolderColor(folderPath, null);
             root.Items.Add(new MenuFlyoutSeparator());
             root.Items.Add(remove);
         }
@@ -335,7 +336,7 @@ public sealed partial class MainWindow : Window
         {
             // The 1600-pixel thumbnail is rendered on a worker thread, and its PNG bytes are
             // decoded back on the calling context to build the image source.
-            var preview = await Task.Run(() => _services.Preview.Thumbnail(entry, 1600, CancellationToken.None));
+            var preview = await Task.Run(() => _services.Thumbnails.GetThumbnailAsync(entry, 1600, CancellationToken.None));
             var image = await ZenneDor.App.ImageHelpers.FromPngAsync(preview.PngBytes);
             if (image == null) return;
             var window = new ReferenceWindow(entry.Name, image);

@@ -15,7 +15,7 @@ public sealed partial class MainWindow
         var window = new ReferenceWindow(item.Entry.FullName, _services);
         _referenceWindows.Add(window);
         window.Closed += (_, _) => _referenceWindows.Remove(window);
-        window.ShowAndFocus();
+        window.ShowInForeground();
     }
 
     public void OpenReference(FileEntry entry)
@@ -23,6 +23,6 @@ public sealed partial class MainWindow
         var window = new ReferenceWindow(entry.FullName, () => _services.Thumbnails.GetThumbnailAsync(entry, 1200, CancellationToken.None));
         _referenceWindows.Add(window);
         window.Closed += (_, _) => _referenceWindows.Remove(window);
-        window.ShowAndFocus();
+        window.ShowInForeground();
     }
 }

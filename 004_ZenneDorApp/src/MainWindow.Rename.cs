@@ -31,7 +31,7 @@ public sealed partial class MainWindow
     /// </summary>
     async void RenameMany()
     {
-        var entries = _vm.Visible.Where(i => i.IsSelected).Select(i => i.Entry).ToArray();
+        var entries = (FileGrid.Visibility == Visibility.Visible ? (ListViewBase)FileGrid : FileList).SelectedItems.OfType<FileItemViewModel>().Select(i => i.Entry).ToArray();
         if (entries.Length < 2) return;
         var panel = new StackPanel { Spacing = 12 };
         var optionsPanel = new StackPanel { Spacing = 10 };
@@ -43,12 +43,11 @@ public sealed partial class MainWindow
         var first = new NumberBox { Width = 96, Value = 1, Minimum = 0, Maximum = 100_000_000, IsEnabled = false };
         var shorten = new CheckBox { Content = "Укоротить название", IsChecked = false };
         var limit = new NumberBox { Header = "Максимальная длина", Value = 120, Minimum = 40, Maximum = 240, Width = 136 };
-        Settings settings;
         var latin = new CheckBox { Content = "Заменять русские буквы на латинские" };
-        // If loading fails, Freeze() supplies the settings instead, the Latin and length options
-        // are disabled, and the error appears in the checkbox label.
-        try { settings = await Task.Run(() => _services.Settings.Load()); latin.IsChecked = settings.Options.ReplaceRussianWithLatin; }
-        catch (Exception exception) { settings = _services.Settings.Freeze(); latin.IsEnabled = limit.IsEnabled = false; latin.Content = "Настройки вариантов недоступны: " + exception.Message; }
+        // If reading the setting fails, the Latin and length options are disabled, and the error
+        // appears in the checkbox label.
+        try { latin.IsChecked = await Task.Run(() => _services.Settings.Get("rename.latin")) == "1"; }
+        catch (Exception exception) { latin.IsEnabled = limit.IsEnabled = false; latin.Content = "Настройки вариантов недоступны: " + exception.Message; }
         // The length box follows the shorten checkbox, and the common name, digit count and start
         // number follow the common checkbox.
         shorten.Checked += (_, _) => limit.IsEnabled = true;
@@ -197,7 +196,7 @@ public sealed partial class MainWindow
                             if (FileVisibility.ShouldHide(new FileInfo(item.Source))) throw new IOException("Объект стал служебным или недоступен: " + item.Source);
                             if (item.IsFolder) Directory.Move(item.Source, item.Target); else File.Move(item.Source, item.Target, false);
                         });
-                        undo.Add(new FileUndoItem(item.Source, item.Target, item.IsFolder));
+                        undo.Add(new FileUndoItem(item.Source, item.Target, item.IsFolder, FileUndoKind.Move));
                         // The entry is rebuilt at the new path with its old extension, size and
                         // times, so a check after a stop starts from the names now on disk.
                         current[index] = new FileEntry { FullName = item.Target, Name = Path.GetFileName(item.Target), IsFolder = item.IsFolder, Extension = current[index].Extension, SizeBytes = current[index].SizeBytes, ModifiedUtc = current[index].ModifiedUtc, CreatedUtc = current[index].CreatedUtc };

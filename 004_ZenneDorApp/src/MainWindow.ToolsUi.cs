@@ -19,6 +19,7 @@ using ZenneDor.Core;
 using ZenneDor.Core.Updates;
 using Windows.ApplicationModel.DataTransfer;
 using Microsoft.Win32;
+using Microsoft.UI.Input;
 using Microsoft.UI.Text;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
@@ -81,7 +82,7 @@ public sealed partial class MainWindow
             ShowOperationFeedback("Копирование из удалённого буфера…", true);
             ShellDropSession.PasteVirtualFiles(destination);
             MainViewModel.InvalidateFolderSizes(destination);
-            await _vm.RefreshFolderAsync();
+            _vm.Reload();
             ShowOperationFeedback("Удалённый буфер передан Windows для копирования");
         }
         catch
@@ -180,7 +181,7 @@ public sealed partial class MainWindow
                         || current.StartsWith(item.Current + '\\', StringComparison.OrdinalIgnoreCase))
                         current = item.Original + current[item.Current.Length..];
                 }
-                else if (item.Kind == FileUndoKind.Create)
+                else if (item.Kind == FileUndoKind.Created)
                 {
                     FileOperationHistory.Validate(item);
                     await RecycleCreatedItemAsync(item.Current);
@@ -198,7 +199,7 @@ public sealed partial class MainWindow
             _vm.RefreshSidebar();
             RebuildWorkLocations();
             // Navigating without adding history keeps the undo from showing up as a back step.
-            if (current != _vm.CurrentPath) _vm.NavigateTo(current, addHistory: false, preserveSearch: false);
+            if (current != _vm.CurrentPath) _vm.NavigateTo(current, pushHistory: false, preserveSearch: false);
             else _vm.Reload();
             StatusText.Text = $"Отменено ({batch.Label}): {completed.Count} из {batch.Items.Count}";
         }
@@ -259,15 +260,15 @@ public sealed partial class MainWindow
             if (_services.Settings.ConflictPreference is "skip" or "replace")
             {
                 selected = _services.Settings.ConflictPreference == "skip" ? TransferConflictAction.Skip : TransferConflictAction.Replace;
-                choices[(item.IsDirectory, selected == TransferConflictAction.Replace)] = selected;
+                choices[(item.IsFolder, selected == TransferConflictAction.Replace)] = selected;
                 completion.TrySetResult(selected);
                 return;
             }
             try
             {
                 selected = await ShowConfirmAsync(
-                    item.IsDirectory ? "Папка уже существует" : "Файл уже существует",
-                    $"В папке назначения уже есть {(item.IsDirectory ? "папка" : "файл")} «{item.Name}».",
+                    item.IsFolder ? "Папка уже существует" : "Файл уже существует",
+                    $"В папке назначения уже есть {(item.IsFolder ? "папка" : "файл")} «{item.Name}».",
                     "Оставить обе",
                     "Обычный", "Пропустить", "Заменить",
                     destructiveCommand: false);
@@ -434,7 +435,7 @@ public sealed partial class MainWindow
     {
         if (!FmClientLicensing.UpdatesEnabled) return;
         var panel = new StackPanel { Spacing = 10 };
-        var status = SettingsText("Версия " + App.DisplayVersion, muted: true);
+        var status = SettingsText("Версия " + App.DisplayVersion, dim: true);
         panel.Children.Add(status);
         var check = new Button { Content = "Проверить обновления" };
         panel.Children.Add(check);
@@ -526,11 +527,11 @@ public sealed partial class MainWindow
             // When the new folder is the parent of the one shown before, the child folder's path
             // is kept so it can be selected. For example, going from C:\A\B up to C:\A selects B.
             // This does not happen while a tab is being restored.
-            _returnFolderPath = _restoringTab || _displayedView.Path is null
-                || !string.Equals(Path.GetDirectoryName(Path.TrimEndingDirectorySeparator(_displayedView.Path)),
+            _returnFolderPath = _restoringTab || _displayedView.FolderPath is null
+                || !string.Equals(Path.GetDirectoryName(Path.TrimEndingDirectorySeparator(_displayedView.FolderPath)),
                     Path.TrimEndingDirectorySeparator(_vm.CurrentPath), StringComparison.OrdinalIgnoreCase)
-                ? null : _displayedView.Path;
-            if (!_viewReloading && _displayedView.Path is not null)
+                ? null : _displayedView.FolderPath;
+            if (!_viewReloading && _displayedView.FolderPath is not null)
                 _viewPositions[_displayedView] = CaptureViewPosition();
             CancelInlineRename();
             _viewReloading = true;

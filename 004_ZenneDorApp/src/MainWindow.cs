@@ -49,7 +49,7 @@ public sealed partial class MainWindow : Window
         var version = SettingsText(App.DisplayVersion, true);
         version.HorizontalAlignment = HorizontalAlignment.Center;
         content.Children.Add(version);
-        content.Children.Add(Link("Описание программы", "filetouch-description.html", ""));
+        content.Children.Add(LegalLink("Описание программы", "filetouch-description.html", ""));
         var terms = SettingsText("Условия использования FileTouch. Отдельная политика конфиденциальности ещё согласуется.", true);
         terms.Margin = new Thickness(0, 20, 0, 0);
         terms.TextAlignment = TextAlignment.Center;
@@ -63,9 +63,9 @@ public sealed partial class MainWindow : Window
         // Each pair becomes a link to the same legal page with its key as a fragment, so ("…",
         // "privacy") links to "#privacy".
         foreach (var item in new[] { ("Условия использования", "terms"), ("Конфиденциальность", "privacy") })
-            legalLinks.Children.Add(Link(item.Item1, "filetouch-legal.html", "#" + item.Item2));
+            legalLinks.Children.Add(LegalLink(item.Item1, "filetouch-legal.html", "#" + item.Item2));
         content.Children.Add(legalLinks);
-        content.Children.Add(Link("support@filetouch.example", "mailto:support@filetouch.example", ""));
+        content.Children.Add(LegalLink("support@filetouch.example", "mailto:support@filetouch.example", ""));
         var brand = SettingsText("powered by TalsaZa", true);
         brand.FontStyle = Windows.UI.Text.FontStyle.Italic;
         brand.FontSize = 18;
@@ -95,6 +95,30 @@ public sealed partial class MainWindow : Window
         };
         item.Click += (_, _) => _ = ExtractArchiveAtPathAsync(path);
         return item;
+    }
+
+    /// <summary>
+    /// The busy badge stays up while ArchiveExtractor fills the new folder beside the archive, so
+    /// UpdateWorkInProgress is true meanwhile. The folder is revealed once the reload lists it;
+    /// any failure is logged and shown in a dialog.
+    /// </summary>
+    private async Task ExtractArchiveAtPathAsync(string path)
+    {
+        ShowOperationFeedback("Распаковка «" + Path.GetFileName(path) + "»…", true);
+        try
+        {
+            var result = await ArchiveExtractor.ExtractAsync(path);
+            MainViewModel.InvalidateFolderSizes(Path.GetDirectoryName(result.Directory)!);
+            ShowOperationFeedback($"Распаковано файлов: {result.FileCount}", false);
+            _revealFilePath = result.Directory;
+            _vm.Reload();
+        }
+        catch (Exception ex)
+        {
+            App.Log("extract archive: " + ex);
+            ShowOperationFeedback("Не удалось распаковать архив", false);
+            await ShowAlertAsync("Не удалось распаковать", ex.Message);
+        }
     }
 
     /// <summary>
@@ -136,7 +160,7 @@ public sealed partial class MainWindow : Window
             option.Click += (_, _) =>
             {
                 _sortField = key;
-                RefreshFileView(resetSelection: true);
+                RefreshFileView(preservePosition: false);
             };
             sortMenu.Items.Add(option);
         }
@@ -155,7 +179,7 @@ public sealed partial class MainWindow : Window
                 // to "name". From the default state, "descending" therefore gives a descending
                 // name sort.
                 if (_sortField == "") _sortField = "name";
-                RefreshFileView(resetSelection: true);
+                RefreshFileView(preservePosition: false);
             };
             sortMenu.Items.Add(option);
         }
@@ -175,7 +199,7 @@ public sealed partial class MainWindow : Window
             option.Click += (_, _) =>
             {
                 _groupField = key;
-                RefreshFileView(resetSelection: true);
+                RefreshFileView(preservePosition: false);
             };
             groupMenu.Items.Add(option);
         }
@@ -189,17 +213,9 @@ public sealed partial class MainWindow : Window
             KeyboardAcceleratorTextOverride = "Ctrl+Z",
             IsEnabled = _services.FileHistory.Latest is not null && !_transferInProgress,
         };
-        // The return value of MinimizeForFileDialog is passed to the undo call. Only a true result
-        // reloads the listing and the sidebar favorites. The item is disabled while a transfer is
-        // running or the history is empty.
-        undo.Click += async (@_, _e) =>
-        {
-            if (await _services.FileHistory.UndoLatestAsync(MinimizeForFileDialog()))
-            {
-                _vm.Reload();
-                _vm.RefreshSidebarFavorites();
-            }
-        };
+        // UndoMoveAsync (also Ctrl+Z) reloads the listing and the sidebar itself. The item is
+        // disabled while a transfer is running or the history is empty.
+        undo.Click += async (@_, _e) => await UndoMoveAsync();
         flyout.Items.Add(undo);
 
         if (!_vm.IsComputer)
@@ -228,37 +244,8 @@ public sealed partial class MainWindow : Window
                     // RAR доступен, только если в реестре есть шаблон ShellNew.
                     IsEnabled = kind != ".rar" || RarTemplate() is not null,
                 };
-                item.Click += async (@_, _e) =>
-                {
-                    var dir = _vm.CurrentPath;
-                    // Folders use the async subfolder call with a fixed base name. Every other
-                    // kind calls CreateFile with its extension, a base name and the RAR template
-                    // path, which is null when none exists. ZIP gets a fixed name; other kinds use
-                    // the label with trailing dots trimmed.
-                    var result = kind == "folder"
-                        ? await _services.Folders.CreateSubfolderAsync(dir, "Новая папка")
-                        : _services.Folders.CreateFile(dir, kind, kind switch
-                        {
-                            ".zip" => "Архив.zip",
-                            _ => label.TrimEnd('.'),
-                        }, RarTemplate());
-                    if (!result.Ok)
-                    {
-                        await ShowAlertAsync("Не удалось создать", result.Message);
-                        return;
-                    }
-                    // The listing is reloaded before SelectPath so that the new entry is already
-                    // present when it is selected.
-                    _vm.Reload();
-                    // This assumes a successful result is an OperationResult<string> that carries
-                    // the new path; the cast throws on any other result type.
-                    var path = ((OperationResult<string>)result).Value!;
-                    // Both timestamps are set to now. An IOException is swallowed so that a failed
-                    // update still lets the new item be selected.
-                    try { File.SetCreationTime(path, DateTime.Now); File.SetLastWriteTime(path, DateTime.Now); }
-                    catch (IOException) { }
-                    _vm.SelectPath(path);
-                };
+                // The click opens the new-item dialog for this kind (CreateNewItemAsync).
+                item.Click += new NewItemCommand { kind = kind, label = label, window = this }.Item_Click;
                 create.Items.Add(item);
             }
             flyout.Items.Add(create);
@@ -326,6 +313,16 @@ public sealed partial class MainWindow : Window
         foreach (var key in new[] { "ButtonBackground", "ButtonBackgroundPointerOver",
             "ListViewItemBackgroundPointerOver", "ListViewItemBackgroundSelected" })
             dialog.Resources[key] = Brush("ZennedorHoverBrush");
+    }
+
+    /// <summary>
+    /// A styled message dialog with the given title and a single close button.
+    /// </summary>
+    private async Task ShowAlertAsync(string title, string message)
+    {
+        var dialog = new ContentDialog { Title = title, Content = message, CloseButtonText = "Закрыть", XamlRoot = Root.XamlRoot };
+        StyleFmDialog(dialog);
+        await dialog.ShowAsync();
     }
 
     private void OnInputLoaded(object sender, RoutedEventArgs e) => HideNativeClearButton((DependencyObject)sender);
