@@ -121,7 +121,7 @@ public sealed partial class MainWindow : Window
             // Список у прежнего пути сбрасываем навигацией; у того же — отдельное обновление, иначе Copy в текущую
             // папку не отражалось до F5.
             if (pending != _vm.CurrentPath) _vm.NavigateTo(pending, pushHistory: false);
-            else if (_vm.IsPlainFolder) _vm.Reload();
+            else if (_vm.IsPlainFolder) await _vm.RefreshFolderAsync();
             else _vm.Reload();
             // A different pending path triggers navigation, and the same path gets an in-place
             // refresh, so a copy into the current folder shows up immediately.

@@ -127,12 +127,17 @@ public sealed partial class MainViewModel : ObservableObject
     /// </summary>
     private CancellationTokenSource? _enumCts;
     /// <summary>
+    /// The Reload generation whose listing has fully arrived; RefreshFolderAsync merges only into
+    /// that one, so it never races the rows a running Reload still has queued.
+    /// </summary>
+    private CancellationTokenSource? _loadedGeneration;
+    /// <summary>
     /// Pending 250 ms search-text delay; replaced on every keystroke.
     /// </summary>
     private CancellationTokenSource? _searchDebounceCts;
     private bool _showFavorites;
     /// <summary>
-    /// Guards RefreshComputerAsync against overlapping runs.
+    /// Guards RefreshComputerAsync and RefreshFolderAsync against overlapping runs.
     /// </summary>
     private bool _refreshingFolder;
     /// <summary>
@@ -399,6 +404,8 @@ public sealed partial class MainViewModel : ObservableObject
                     if (!ct.IsCancellationRequested)
                     {
                         SearchInProgress = false;
+                        // A live token means _enumCts is still this generation.
+                        _loadedGeneration = _enumCts;
                         ReloadCompleted?.Invoke();
                     }
                 });
@@ -552,6 +559,117 @@ public sealed partial class MainViewModel : ObservableObject
         }
         catch (OperationCanceledException) { }
         catch (Exception ex) { App.Log("drive refresh: " + ex.Message); }
+        finally { _refreshingFolder = false; }
+    }
+
+    /// <summary>
+    /// Brings the shown folder up to date in place: the folder is scanned again as Reload scans a
+    /// plain listing, rows of vanished entries are removed, new entries are inserted at their scan
+    /// position, and changed entries get their new size, dates and thumbnail. Items is never
+    /// cleared, so the selection, the scroll position and an open inline rename survive, and
+    /// FolderUpdating and FolderUpdated bracket the changes so the window can keep its view
+    /// position. The drive list goes through RefreshComputerAsync. Searches, tools and favourites
+    /// are left alone, because rerunning them on every watcher tick would restart the search.
+    /// </summary>
+    public async Task RefreshFolderAsync()
+    {
+        if (IsComputer)
+        {
+            await RefreshComputerAsync();
+            return;
+        }
+        // Only a complete plain listing is merged into, and a refresh already running is not
+        // overlapped.
+        if (RestoringTab || !IsPlainFolder || _refreshingFolder || _enumCts is null
+            || !ReferenceEquals(_enumCts, _loadedGeneration)) return;
+        _refreshingFolder = true;
+        // Remembers the generation; if Reload replaced _enumCts meanwhile, the scan is discarded.
+        var generation = _enumCts;
+        var ct = generation.Token;
+        var path = CurrentPath;
+        var showHidden = ShowHiddenSystem;
+        try
+        {
+            // The same single-level scan Reload runs for a plain folder: no query, no threshold.
+            var entries = await Task.Run(async () =>
+            {
+                var found = new List<FileEntry>();
+                await foreach (var e in DirectoryScanner.FindAsync(path, null, 0, ct, showHidden))
+                    found.Add(e);
+                return found;
+            }, ct);
+            // A Reload, a filter change or navigation during the scan makes the result stale.
+            if (!ReferenceEquals(generation, _enumCts) || ct.IsCancellationRequested
+                || !IsPlainFolder || path != CurrentPath) return;
+            var tags = _services.ColorTags.GetAll();
+            FolderUpdating?.Invoke();
+            try
+            {
+                // Rows are matched by exact path; a case-only rename therefore gets a new row with
+                // its new name.
+                var fresh = entries.Select(e => e.FullName).ToHashSet(StringComparer.Ordinal);
+                for (var i = Items.Count - 1; i >= 0; i--)
+                    if (!fresh.Contains(Items[i].Entry.FullName)) Items.RemoveAt(i);
+                var shown = new Dictionary<string, FileItemViewModel>(StringComparer.Ordinal);
+                foreach (var item in Items) shown.TryAdd(item.Entry.FullName, item);
+                for (var i = 0; i < entries.Count; i++)
+                {
+                    var e = entries[i];
+                    // Colour tags are resolved as Reload resolves them.
+                    var color = e.IsFolder ? e.FullName : Path.GetDirectoryName(e.FullName);
+                    var tagColor = color is null ? null : ColorTagService.EffectiveColor(color, tags);
+                    if (!shown.TryGetValue(e.FullName, out var item))
+                    {
+                        // A new entry gets the row Reload would build for it in a plain listing.
+                        item = new FileItemViewModel
+                        {
+                            ShowFolderSize = ShowFolderSizes,
+                            SubtitleIsFolderSize = e.IsFolder,
+                            Entry = e,
+                            Columns = ColumnWidths,
+                            TagColor = tagColor,
+                            MetadataLabel = MacMetadata.IsAppleDouble(e) ? "Служебный файл macOS" : "",
+                            ThumbSize = ThumbPixelSize,
+                            Subtitle = e.IsFolder ? "" : $"{e.HumanSize} · {e.ModifiedUtc.ToLocalTime():dd.MM.yyyy}",
+                            SizeText = e.IsFolder ? "" : e.HumanSize,
+                            FolderLabel = e.IsFolder
+                                ? _services.FolderLabels.Get(e.FullName) is { } folderLabel
+                                    ? "#" + folderLabel : ""
+                                : ""
+                        };
+                        Items.Insert(i, item);
+                        _ = LoadThumbnailAsync(item, ct);
+                        if (e.IsFolder)
+                            _ = LoadFolderSizeAsync(item, ct);
+                        continue;
+                    }
+                    // Rows before i already follow the scan order, so an existing row is never
+                    // found before i; it is moved up only when the order changed.
+                    if (!ReferenceEquals(Items[i], item)) Items.Move(Items.IndexOf(item), i);
+                    item.TagColor = tagColor;
+                    // Unchanged entries keep their row untouched; the cache key covers path, size
+                    // and modification time.
+                    if (item.Entry.CacheKey() == e.CacheKey()) continue;
+                    item.Entry = e;
+                    if (e.IsFolder)
+                    {
+                        // A folder keeps its icon or cover until the next Reload; only its size
+                        // is read again, from the cache when still valid.
+                        _ = LoadFolderSizeAsync(item, ct);
+                        continue;
+                    }
+                    item.Subtitle = $"{e.HumanSize} · {e.ModifiedUtc.ToLocalTime():dd.MM.yyyy}";
+                    item.SizeText = e.HumanSize;
+                    _ = LoadThumbnailAsync(item, ct);
+                }
+                // Every entry now sits at its scan index, so anything past the last one is a
+                // repeated row.
+                while (Items.Count > entries.Count) Items.RemoveAt(Items.Count - 1);
+            }
+            finally { FolderUpdated?.Invoke(); }
+        }
+        catch (OperationCanceledException) { }
+        catch (Exception ex) { App.Log("folder refresh: " + ex.Message); }
         finally { _refreshingFolder = false; }
     }
 

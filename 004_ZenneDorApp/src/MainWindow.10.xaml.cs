@@ -222,6 +222,7 @@ public sealed partial class MainWindow : Window
         FileGrid.DoubleTapped += OnGridDoubleTapped;
         FileGrid.RightTapped += OnFileRightTapped;
         FileGrid.SelectionChanged += OnSelectionChanged;
+        FileGrid.ContainerContentChanging += FileGrid_ContainerContentChanging;
         TableScroll = new ScrollViewer();
         TableScroll.SizeChanged += OnColumnHeaderSizeChanged;
         ListHeader = new Grid();
@@ -229,6 +230,7 @@ public sealed partial class MainWindow : Window
         FileList.DoubleTapped += OnGridDoubleTapped;
         FileList.RightTapped += OnFileRightTapped;
         FileList.SelectionChanged += OnSelectionChanged;
+        FileList.ContainerContentChanging += MainList_ContainerContentChanging;
 
         var firstSortHeaderButton = new Button();
         firstSortHeaderButton.Click += OnSortHeaderClick;

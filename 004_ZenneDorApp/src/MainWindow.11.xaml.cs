@@ -106,7 +106,7 @@ public sealed partial class MainWindow
         // The drop may have moved files out of this folder, so its cached size is dropped before
         // the listing refreshes.
         if (!_vm.IsComputer) MainViewModel.InvalidateFolderSizes([_vm.CurrentPath]);
-        _vm.Reload();
+        _ = _vm.RefreshFolderAsync();
     }
 
     void UpdateFilterControlsEnabled() => LargeFilesBox.IsEnabled = InspectionBox.IsEnabled = SearchBox.IsEnabled = !_vm.IsComputer;

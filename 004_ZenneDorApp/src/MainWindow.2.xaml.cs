@@ -144,7 +144,7 @@ public sealed partial class MainWindow : Window
         if (await Task.Run(() => _services.FolderLabels.RefreshPaths(false)))
             _vm.Reload();
         else
-            _vm.Reload();
+            await _vm.RefreshFolderAsync();
     }
 
     private void WatchFolder()
@@ -261,7 +261,7 @@ public sealed partial class MainWindow : Window
             // two boolean arguments.
             await ImageTransform.RenderAsync(entry.FullName, action == "left" ? -1 : action == "right" ? 1 : 0,
                 action == "mirror", action == "flip", true);
-            _vm.Reload();
+            await _vm.RefreshFolderAsync();
             _vm.RefreshFilePreviews();
             // The selection may have changed during the await, so the preview panel is redrawn
             // only if the same file is still selected.

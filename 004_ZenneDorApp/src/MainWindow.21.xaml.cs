@@ -419,7 +419,7 @@ public sealed partial class MainWindow : Window
                 ? "Встроенных медиафайлов нет."
                 : $"Извлечено файлов: {result.FileCount}\n{result.OutputDirectory}";
             // The folder view is refreshed only when files were written.
-            if (result.FileCount > 0) _vm.Reload();
+            if (result.FileCount > 0) await _vm.RefreshFolderAsync();
         }
         catch (OperationCanceledException) { return; }
         catch (FileNotFoundException)

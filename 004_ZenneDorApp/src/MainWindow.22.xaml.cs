@@ -108,7 +108,7 @@ public sealed partial class MainWindow : Window
         }
 
         // Refresh the view after the Shell operation; the drag deferral is already completed.
-        _vm.Reload();
+        await _vm.RefreshFolderAsync();
     }
 
     /// <summary>Paste files from OS clipboard (named pipe or StorageItems fallback)</summary>

@@ -82,7 +82,7 @@ public sealed partial class MainWindow
             ShowOperationFeedback("Копирование из удалённого буфера…", true);
             ShellDropSession.PasteVirtualFiles(destination);
             MainViewModel.InvalidateFolderSizes(destination);
-            _vm.Reload();
+            await _vm.RefreshFolderAsync();
             ShowOperationFeedback("Удалённый буфер передан Windows для копирования");
         }
         catch
