@@ -27,7 +27,7 @@ internal sealed class FileOperationWindow : Window, IDisposable
         Title = $"{_verb} — FileTouch";
         _status.Text = $"{_verb}: {count}…";
         var cancel = new Button { Content = "Отмена", HorizontalAlignment = HorizontalAlignment.Right };
-        // Отмена срабатывает между объектами: уже перенесённое остаётся на месте.
+        // Cancelling takes effect between items: what was already transferred stays where it is.
         cancel.Click += (_, _) => { Cancellation.Cancel(); cancel.IsEnabled = false; _status.Text = "Отмена…"; };
         var panel = new StackPanel { Spacing = 12, Padding = new Thickness(20) };
         panel.Children.Add(_status);

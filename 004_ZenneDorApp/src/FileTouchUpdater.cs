@@ -58,7 +58,7 @@ internal sealed class FileTouchUpdater(HttpClient http)
                 int read;
                 while ((read = await source.ReadAsync(buffer, ct)) > 0)
                 {
-                    // Сервер не может прислать больше, чем обещал манифест.
+                    // The server may not send more than the manifest promised.
                     total += read;
                     if (total > manifest.Size) throw new InvalidDataException("Установщик больше, чем указано в описании обновления.");
                     await target.WriteAsync(buffer.AsMemory(0, read), ct);

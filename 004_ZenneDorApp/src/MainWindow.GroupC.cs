@@ -21,7 +21,7 @@ namespace ZenneDor.App;
 
 public sealed partial class MainWindow
 {
-    // Установка обновления идёт: кнопки проверки и установки ждут её конца.
+    // An update install is running: the check and install buttons wait for it to end.
     private bool installInProgress;
     private bool _trustedUpdateShutdown;
 
@@ -201,7 +201,7 @@ public sealed partial class MainWindow
         core.NavigationCompleted += handlers.NavigationCompleted;
         core.ProcessFailed += handlers.ProcessFailed;
         core.WebMessageReceived += handlers.WebMessageReceived;
-        // Как у прежнего хоста: без меню, инструментов, масштаба и диалогов, без разрешений и новых окон.
+        // As in the token host: no menus, dev tools, zoom or dialogs, no permissions and no new windows.
         core.Settings.AreDefaultContextMenusEnabled = false;
         core.Settings.AreDevToolsEnabled = false;
         core.Settings.AreBrowserAcceleratorKeysEnabled = false;
