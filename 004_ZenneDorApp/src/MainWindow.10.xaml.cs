@@ -332,6 +332,372 @@ public sealed partial class MainWindow : Window
         WorkLocationsHeading = new TextBlock();
         NavAddLocation = new ListViewItem();
 
+        // Раскладка окна: боковая панель, колонка файлов, разделитель (6) и колонка просмотра.
+        // Четвёртая колонка — та, что двигает PreviewDivider и ширину которой держит
+        // UpdateResponsiveLayout.
+        SidebarColumn.Width = new GridLength(240);
+        SidebarColumn.MinWidth = 170;
+        PreviewColumn.Width = new GridLength(_savedPreviewWidth);
+        Root.Background = Brush("ZennedorBgBrush");
+        Root.ColumnDefinitions.Add(SidebarColumn);
+        Root.ColumnDefinitions.Add(new ColumnDefinition());
+        Root.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(6) });
+        Root.ColumnDefinitions.Add(PreviewColumn);
+
+        // Боковая панель: логотип, избранное, последние проекты и рабочие места.
+        var sidebar = new Grid { Background = Brush("ZennedorSurfaceBrush") };
+        sidebar.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+        sidebar.RowDefinitions.Add(new RowDefinition());
+        LogoImage.Height = 32;
+        LogoImage.Margin = new Thickness(16, 12, 16, 12);
+        LogoImage.HorizontalAlignment = HorizontalAlignment.Left;
+        NavFavorites.Tag = "favorites";
+        NavFavorites.Content = "Избранное";
+        NavRecent.Tag = "recent";
+        NavRecent.Content = "Последние проекты";
+        WorkLocationsHeading.Text = "Рабочие места";
+        WorkLocationsHeading.Foreground = Brush("ZennedorMuted");
+        NavAddLocation.Tag = "add";
+        NavAddLocation.Content = "+ Добавить рабочее место";
+        SidebarList.SelectionMode = ListViewSelectionMode.Single;
+        SidebarList.Items.Add(NavFavorites);
+        SidebarList.Items.Add(NavRecent);
+        SidebarList.Items.Add(new ListViewItem { Content = WorkLocationsHeading, IsHitTestVisible = false, IsTabStop = false, Margin = new Thickness(0, 12, 0, 0) });
+        SidebarList.Items.Add(NavAddLocation);
+        Grid.SetRow(SidebarList, 1);
+        sidebarResizeThumb.Width = 4;
+        sidebarResizeThumb.Opacity = 0;
+        sidebarResizeThumb.HorizontalAlignment = HorizontalAlignment.Right;
+        Grid.SetRowSpan(sidebarResizeThumb, 2);
+        sidebar.Children.Add(LogoImage);
+        sidebar.Children.Add(SidebarList);
+        sidebar.Children.Add(sidebarResizeThumb);
+        Root.Children.Add(sidebar);
+
+        // Панель инструментов: переходы, путь и поиск, ниже — фильтры и переключатели отображения.
+        SetGlyph(NavBack, "\uE72B", "Назад");
+        SetGlyph(NavForward, "\uE72A", "Вперёд");
+        SetGlyph(NavUp, "\uE74A", "На уровень вверх");
+        SetGlyph(reloadButton, "\uE72C", "Обновить");
+        SetGlyph(PathGoButton, "\uE751", "Перейти");
+        SetGlyph(ClearSearchButton, "\uE711", "Сбросить поиск");
+        SetGlyph(settingsButton, "\uE713", "Настройки");
+        SetGlyph(AddTabButton, "\uE710", "Новая вкладка");
+        PathGoButton.Visibility = ClearSearchButton.Visibility = Visibility.Collapsed;
+        FilePathBox.PlaceholderText = "Путь к папке";
+        SearchBox.PlaceholderText = "Поиск";
+        SearchBox.Width = 280;
+        SearchBox.QueryIcon = new SymbolIcon(Symbol.Find);
+        SystemFilesIcon.Glyph = "\uE7B3";
+        SystemFilesToggle.Content = SystemFilesIcon;
+        FolderSizeToggle.Content = FolderSizeIcon;
+        PreviewToggle.Content = PreviewToggleIcon;
+        FolderPreviewToggle.Content = FolderPreviewIcon;
+        foreach (var (toggle, icon) in new (Button, Image)[] { (FolderSizeToggle, FolderSizeIcon), (PreviewToggle, PreviewToggleIcon), (FolderPreviewToggle, FolderPreviewIcon) })
+        {
+            icon.Width = icon.Height = 20;
+            toggle.Style = (Style)Application.Current.Resources["ZennedorIconButton"];
+        }
+        SystemFilesToggle.Style = (Style)Application.Current.Resources["ZennedorIconButton"];
+        InspectionBox.PlaceholderText = "Проверка";
+        InspectionBox.Items.Add(new ComboBoxItem { Tag = "all", Content = "Без проверки" });
+        InspectionBox.Items.Add(new ComboBoxItem { Tag = "duplicates", Content = "Дубликаты" });
+        SimilarityFilterItem.Tag = "similar";
+        SimilarityFilterItem.Content = "Похожие изображения";
+        SimilarityFilterItem.IsEnabled = false;
+        InspectionBox.Items.Add(SimilarityFilterItem);
+        foreach (var (tool, text) in new[] { ("longNames", "Длинные имена"), ("longPaths", "Длинные пути"), ("cyrillic", "Кириллица в именах"), ("empty", "Пустые файлы"), ("noExtension", "Без расширения") })
+            InspectionBox.Items.Add(new ComboBoxItem { Tag = tool, Content = text });
+        foreach (var (bytes, text) in new[] { ("0", "Любой размер"), ("104857600", "> 100 МБ"), ("524288000", "> 500 МБ"), ("1073741824", "> 1 ГБ"), ("custom", "Свой размер…") })
+            LargeFilesBox.Items.Add(new ComboBoxItem { Tag = bytes, Content = text });
+        LargeFilesBox.SelectedIndex = 0;
+        foreach (var (mode, text) in new[] { ("List", "Список"), ("CompactGrid", "Компактная сетка"), ("LargeThumbs", "Крупные миниатюры"), ("ExtraLargeThumbs", "Очень крупные миниатюры") })
+            ViewModeBox.Items.Add(new ComboBoxItem { Tag = mode, Content = text });
+        ViewModeBox.SelectedIndex = 2;
+
+        var pathRow = new Grid { ColumnSpacing = 6 };
+        pathRow.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+        pathRow.ColumnDefinitions.Add(new ColumnDefinition());
+        pathRow.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+        var navigation = Row(NavBack, NavForward, NavUp, reloadButton);
+        var pathBox = new Grid();
+        pathBox.Children.Add(FilePathBox);
+        PathGoButton.HorizontalAlignment = HorizontalAlignment.Right;
+        pathBox.Children.Add(PathGoButton);
+        var searchBox = new Grid();
+        searchBox.Children.Add(SearchBox);
+        ClearSearchButton.HorizontalAlignment = HorizontalAlignment.Right;
+        ClearSearchButton.Margin = new Thickness(0, 0, 36, 0);
+        searchBox.Children.Add(ClearSearchButton);
+        Grid.SetColumn(pathBox, 1);
+        Grid.SetColumn(searchBox, 2);
+        pathRow.Children.Add(navigation);
+        pathRow.Children.Add(pathBox);
+        pathRow.Children.Add(searchBox);
+        var filterRow = Row(InspectionBox, LargeFilesBox, ViewModeBox, SystemFilesToggle, FolderSizeToggle, PreviewToggle, FolderPreviewToggle, settingsButton);
+        var toolbar = new StackPanel { Spacing = 6, Margin = new Thickness(12, 8, 12, 6) };
+        toolbar.Children.Add(pathRow);
+        toolbar.Children.Add(filterRow);
+
+        // Вкладки: полоса прокручивается, линия под ней разорвана под активной вкладкой.
+        TabStrip.Height = 40;
+        TabStrip.HorizontalAlignment = HorizontalAlignment.Left;
+        TabScroller.Content = TabStrip;
+        TabScroller.HorizontalScrollBarVisibility = ScrollBarVisibility.Hidden;
+        TabScroller.HorizontalScrollMode = ScrollMode.Enabled;
+        TabScroller.VerticalScrollBarVisibility = ScrollBarVisibility.Disabled;
+        TabScroller.VerticalScrollMode = ScrollMode.Disabled;
+        TabLineLeft.Height = TabLineRight.Height = 1;
+        TabLineLeft.VerticalAlignment = TabLineRight.VerticalAlignment = VerticalAlignment.Bottom;
+        TabLineLeft.HorizontalAlignment = HorizontalAlignment.Left;
+        TabLineRight.HorizontalAlignment = HorizontalAlignment.Right;
+        TabRail.Margin = new Thickness(12, 0, 12, 0);
+        TabRail.ColumnDefinitions.Add(new ColumnDefinition());
+        TabRail.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+        Grid.SetColumn(AddTabButton, 1);
+        Grid.SetColumnSpan(TabLineLeft, 2);
+        Grid.SetColumnSpan(TabLineRight, 2);
+        TabRail.Children.Add(TabScroller);
+        TabRail.Children.Add(AddTabButton);
+        TabRail.Children.Add(TabLineLeft);
+        TabRail.Children.Add(TabLineRight);
+
+        // Плашка поиска похожих изображений.
+        SimilarityHeading.FontWeight = Microsoft.UI.Text.FontWeights.SemiBold;
+        SimilarityWaitHint.Text = "Поиск может занять время на больших папках.";
+        SimilarityWaitHint.Foreground = SimilarityScopeText.Foreground = Brush("ZennedorMuted");
+        var similarityText = new StackPanel { Spacing = 4 };
+        foreach (var element in new FrameworkElement[] { SimilarityHeading, SimilarityProgressText, SimilarityScopeText, SimilarityWaitHint, SimilarityProgressBar })
+            similarityText.Children.Add(element);
+        var similarityContent = new Grid { ColumnSpacing = 12 };
+        similarityContent.ColumnDefinitions.Add(new ColumnDefinition());
+        similarityContent.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+        bannerClearSearchButton.Content = "Сбросить";
+        bannerClearSearchButton.VerticalAlignment = VerticalAlignment.Top;
+        Grid.SetColumn(bannerClearSearchButton, 1);
+        similarityContent.Children.Add(similarityText);
+        similarityContent.Children.Add(bannerClearSearchButton);
+        SimilarityBanner.Child = similarityContent;
+        SimilarityBanner.Style = (Style)Application.Current.Resources["ZennedorCard"];
+        SimilarityBanner.Padding = new Thickness(12);
+        SimilarityBanner.Margin = new Thickness(12, 6, 12, 0);
+        SimilarityBanner.Visibility = Visibility.Collapsed;
+
+        // Файлы: сетка плиток и таблица (заголовок с сортировкой и изменяемыми колонками, строки).
+        foreach (var view in new ListViewBase[] { FileGrid, FileList })
+        {
+            view.SelectionMode = ListViewSelectionMode.Extended;
+            view.GroupStyle.Add(new GroupStyle { HeaderTemplate = GroupHeaderTemplate() });
+        }
+        FileGrid.Padding = new Thickness(12, 6, 12, 6);
+        var headerCells = new (Button? Sort, string Text, FontIcon? Direction)[]
+        {
+            (firstSortHeaderButton, "Имя", NameSortDirection), (null, "Метка", null), (secondSortHeaderButton, "Тип", TypeSortDirection),
+            (thirdSortHeaderButton, "Размер", SizeSortDirection), (fourthSortHeaderButton, "Изменён", ModifiedSortDirection), (fifthSortHeaderButton, "Создан", CreatedSortDirection),
+        };
+        var sortFields = new[] { "name", null, "type", "size", "date", "created" };
+        var columnThumbs = new[] { firstColumnThumb, secondColumnThumb, thirdColumnThumb, fourthColumnThumb, fifthColumnThumb };
+        ListHeader.Padding = new Thickness(12, 0, 0, 0);
+        for (int i = 0; i < headerCells.Length; i++)
+        {
+            ListHeader.ColumnDefinitions.Add(new ColumnDefinition());
+            var text = new TextBlock { Text = headerCells[i].Text, Foreground = Brush("ZennedorTextDimBrush"), VerticalAlignment = VerticalAlignment.Center };
+            FrameworkElement cell = text;
+            if (headerCells[i].Sort is { } sort)
+            {
+                headerCells[i].Direction!.FontSize = 10;
+                headerCells[i].Direction!.Visibility = Visibility.Collapsed;
+                sort.Tag = sortFields[i];
+                sort.Content = Row(text, headerCells[i].Direction!);
+                sort.Style = (Style)Application.Current.Resources["ZennedorTextButton"];
+                cell = sort;
+            }
+            Grid.SetColumn(cell, i);
+            ListHeader.Children.Add(cell);
+            if (i < columnThumbs.Length)
+            {
+                columnThumbs[i].Tag = i.ToString();
+                columnThumbs[i].Width = 6;
+                columnThumbs[i].Opacity = 0;
+                columnThumbs[i].HorizontalAlignment = HorizontalAlignment.Right;
+                Grid.SetColumn(columnThumbs[i], i);
+                ListHeader.Children.Add(columnThumbs[i]);
+            }
+        }
+        var table = new Grid();
+        table.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+        table.RowDefinitions.Add(new RowDefinition());
+        Grid.SetRow(FileList, 1);
+        table.Children.Add(ListHeader);
+        table.Children.Add(FileList);
+        TableScroll.Content = table;
+        TableScroll.HorizontalScrollBarVisibility = ScrollBarVisibility.Auto;
+        TableScroll.HorizontalScrollMode = ScrollMode.Enabled;
+        TableScroll.VerticalScrollBarVisibility = ScrollBarVisibility.Disabled;
+        TableScroll.VerticalScrollMode = ScrollMode.Disabled;
+        TableScroll.Visibility = ListHeader.Visibility = FileList.Visibility = Visibility.Collapsed;
+        ColumnWidths.PropertyChanged += (_, _) => ApplyGridLengths(table);
+        ApplyGridLengths(table);
+        FileArea.Background = new SolidColorBrush(Microsoft.UI.Colors.Transparent);
+        FileArea.Children.Add(FileGrid);
+        FileArea.Children.Add(TableScroll);
+
+        StatusText.Margin = new Thickness(16, 4, 16, 8);
+        StatusText.Foreground = Brush("ZennedorTextDimBrush");
+        var files = new Grid();
+        foreach (var (element, height) in new (FrameworkElement, GridLength)[] { (toolbar, GridLength.Auto), (TabRail, GridLength.Auto), (SimilarityBanner, GridLength.Auto), (FileArea, new GridLength(1, GridUnitType.Star)), (StatusText, GridLength.Auto) })
+        {
+            Grid.SetRow(element, files.RowDefinitions.Count);
+            files.RowDefinitions.Add(new RowDefinition { Height = height });
+            files.Children.Add(element);
+        }
+        Grid.SetColumn(files, 1);
+        Root.Children.Add(files);
+        Grid.SetColumn(PreviewDivider, 2);
+        Root.Children.Add(PreviewDivider);
+
+        // Просмотр: заголовок с избранным, холст изображения с размерами печати, 3D-сцена,
+        // полоса страниц и команды. Над ним — место системных кнопок заголовка окна.
+        TitleDragRegion.Height = 32;
+        TitleDragRegion.VerticalAlignment = VerticalAlignment.Top;
+        PreviewPane.Margin = new Thickness(0, 32, 0, 0);
+        PreviewPane.Background = Brush("ZennedorSurfaceBrush");
+        PreviewTitle.FontWeight = Microsoft.UI.Text.FontWeights.SemiBold;
+        PreviewTitle.TextTrimming = TextTrimming.CharacterEllipsis;
+        PreviewPixels.Foreground = Brush("ZennedorTextDimBrush");
+        FavoriteStar.Data = (Geometry)Microsoft.UI.Xaml.Markup.XamlBindingHelper.ConvertValue(typeof(Geometry), "M8,0 L10.4,5.2 L16,5.8 L11.8,9.6 L13,15.2 L8,12.4 L3,15.2 L4.2,9.6 L0,5.8 L5.6,5.2 Z");
+        FavoriteStar.Stroke = Brush("ZennedorAccentLightBrush");
+        FavoriteStar.StrokeThickness = 1;
+        FavoriteStar.Width = FavoriteStar.Height = 16;
+        FavoriteStar.Stretch = Stretch.Uniform;
+        FavButton.Content = FavoriteStar;
+        FavButton.Style = (Style)Application.Current.Resources["ZennedorIconButton"];
+        FavButton.Visibility = Visibility.Collapsed;
+        var previewHeader = new Grid { Margin = new Thickness(12, 4, 12, 4), ColumnSpacing = 6 };
+        previewHeader.ColumnDefinitions.Add(new ColumnDefinition());
+        previewHeader.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+        Grid.SetColumn(FavButton, 1);
+        Grid.SetRow(PreviewPixels, 1);
+        previewHeader.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+        previewHeader.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+        previewHeader.Children.Add(PreviewTitle);
+        previewHeader.Children.Add(FavButton);
+        previewHeader.Children.Add(PreviewPixels);
+
+        PreviewImage.RenderTransform = PreviewTransform;
+        PreviewScroll.Clip = PreviewClip;
+        PreviewScroll.Background = new SolidColorBrush(Microsoft.UI.Colors.Transparent);
+        PrintWidthBadge.Child = PrintWidthLabel;
+        PrintHeightBadge.Child = PrintHeightLabel;
+        PrintHeightBadge.RenderTransform = new RotateTransform { Angle = -90 };
+        foreach (var badge in new[] { PrintWidthBadge, PrintHeightBadge })
+        {
+            badge.Style = (Style)Application.Current.Resources["ZennedorCard"];
+            badge.Padding = new Thickness(6, 2, 6, 2);
+            badge.Visibility = Visibility.Collapsed;
+        }
+        PreviewScroll.Children.Add(PreviewImage);
+        PreviewScroll.Children.Add(PrintWidthBadge);
+        PreviewScroll.Children.Add(PrintHeightBadge);
+        ModelStatus.Margin = new Thickness(12);
+        ModelStatus.TextWrapping = TextWrapping.Wrap;
+        ModelStatus.VerticalAlignment = VerticalAlignment.Bottom;
+        ModelViewport.Children.Add(ModelStatus);
+        ModelViewport.Visibility = Visibility.Collapsed;
+        PptxStrip.Orientation = Orientation.Horizontal;
+        PptxStrip.Spacing = 8;
+        PptxStrip.HorizontalAlignment = HorizontalAlignment.Center;
+        PptxStrip.VerticalAlignment = VerticalAlignment.Bottom;
+        PptxStrip.Margin = new Thickness(0, 0, 0, 8);
+        PptxStrip.Visibility = Visibility.Collapsed;
+        PreviewRegion.Children.Add(PreviewScroll);
+        PreviewRegion.Children.Add(ModelViewport);
+        PreviewRegion.Children.Add(PptxStrip);
+
+        TransformButton.Tag = "left";
+        RotateRightButton.Tag = "right";
+        MirrorButton.Tag = "mirror";
+        FlipButton.Tag = "flip";
+        foreach (var (button, text) in new[] { (PreviewOpenButton, "Открыть"), (ReferenceButton, "Референс"), (PrintSizeButton, "Размер печати"), (OpenPs, "Photoshop"), (OpenAi, "Illustrator"), (OpenPpt, "PowerPoint"), (ConvertButton, "Конвертировать"), (ExtractMediaButton, "Извлечь медиа") })
+        {
+            button.Content = text;
+            PreviewCommands.Children.Add(button);
+        }
+        OpenPs.Visibility = OpenAi.Visibility = OpenPpt.Visibility = Visibility.Collapsed;
+        foreach (var button in new[] { FitButton, EditorButton, TransformButton, RotateRightButton, MirrorButton, FlipButton })
+            PreviewIconCommands.Children.Add(button);
+        ToolTipService.SetToolTip(FitButton, "Вписать");
+        ToolTipService.SetToolTip(EditorButton, "Редактор изображения");
+        ToolTipService.SetToolTip(TransformButton, "Повернуть влево");
+        ToolTipService.SetToolTip(RotateRightButton, "Повернуть вправо");
+        ToolTipService.SetToolTip(MirrorButton, "Отразить по горизонтали");
+        ToolTipService.SetToolTip(FlipButton, "Отразить по вертикали");
+        PreviewMenu.Margin = new Thickness(12, 6, 12, 12);
+        PreviewMenu.RowSpacing = 6;
+        PreviewMenu.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+        PreviewMenu.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+        Grid.SetRow(PreviewCommands, 1);
+        PreviewMenu.Children.Add(PreviewIconCommands);
+        PreviewMenu.Children.Add(PreviewCommands);
+        foreach (var (element, height) in new (FrameworkElement, GridLength)[] { (previewHeader, GridLength.Auto), (PreviewRegion, new GridLength(1, GridUnitType.Star)), (PreviewMenu, GridLength.Auto) })
+        {
+            Grid.SetRow(element, PreviewPane.RowDefinitions.Count);
+            PreviewPane.RowDefinitions.Add(new RowDefinition { Height = height });
+            PreviewPane.Children.Add(element);
+        }
+
+        // Узкая полоса вместо скрытого просмотра: кнопки окна и возврат просмотра.
+        SetGlyph(railCloseButton, "\uE8BB", "Закрыть");
+        SetGlyph(RailMaximize, "\uE922", "Развернуть");
+        SetGlyph(railMinimizeButton, "\uE921", "Свернуть");
+        SetGlyph(revealPreviewButton, "\uE76B", "Показать просмотр");
+        var rail = new StackPanel { Spacing = 4 };
+        foreach (var button in new[] { railCloseButton, RailMaximize, railMinimizeButton, revealPreviewButton })
+        {
+            button.Width = PreviewRailWidth;
+            rail.Children.Add(button);
+        }
+        CollapsedPreviewRail.Children.Add(rail);
+        CollapsedPreviewRail.Visibility = Visibility.Collapsed;
+        foreach (var element in new FrameworkElement[] { TitleDragRegion, PreviewPane, CollapsedPreviewRail })
+        {
+            Grid.SetColumn(element, 3);
+            Root.Children.Add(element);
+        }
+
         Content = Root;
+    }
+
+    static void SetGlyph(Button button, string glyph, string tip)
+    {
+        button.Content = new FontIcon { Glyph = glyph, FontSize = 14 };
+        button.Style = (Style)Application.Current.Resources["ZennedorIconButton"];
+        button.Padding = new Thickness(6);
+        ToolTipService.SetToolTip(button, tip);
+    }
+
+    static StackPanel Row(params FrameworkElement[] elements)
+    {
+        var row = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6, VerticalAlignment = VerticalAlignment.Center };
+        foreach (var element in elements) row.Children.Add(element);
+        return row;
+    }
+
+    /// <summary>
+    /// Заголовок группы (дубликаты и группировка): Title группы, пустой заголовок скрыт.
+    /// </summary>
+    static DataTemplate GroupHeaderTemplate() => (DataTemplate)Microsoft.UI.Xaml.Markup.XamlReader.Load(
+        "<DataTemplate xmlns=\"http://schemas.microsoft.com/winfx/2006/xaml/presentation\">"
+        + "<TextBlock Text=\"{Binding Title}\" Visibility=\"{Binding HeaderVisibility}\" FontWeight=\"SemiBold\" /></DataTemplate>");
+
+    /// <summary>
+    /// The header's six columns take the widths of ColumnWidths in the rows' order, and the table
+    /// is as wide as their total, so header and rows line up and scroll together.
+    /// </summary>
+    void ApplyGridLengths(Grid table)
+    {
+        var widths = new[] { ColumnWidths.Name, ColumnWidths.Label, ColumnWidths.Format, ColumnWidths.Size, ColumnWidths.Date, ColumnWidths.Created };
+        for (int i = 0; i < widths.Length; i++) ListHeader.ColumnDefinitions[i].Width = widths[i];
+        table.Width = ColumnWidths.Total;
     }
 }
