@@ -332,33 +332,19 @@ public sealed partial class MainViewModel : ObservableObject
                         : ColorTagService.EffectiveColor(color, tags);
                     // The view model is built on the background thread and only handed to the UI
                     // thread for insertion.
-                    var vm = new FileItemViewModel
-                    {
-                        ShowFolderSize = ShowFolderSizes,
-                        SubtitleIsFolderSize = e.IsFolder,
-                        Entry = e,
-                        Columns = ColumnWidths,
-                        TagColor = tagColor,
-                        DuplicateGroupKey = duplicates
+                    var vm = CreateItem(e, tagColor,
+                        duplicateGroupKey: duplicates
                             ? duplicateLabels[e.FullName]
                             : "",
-                        MetadataLabel = tool == "similar"
+                        metadataLabel: tool == "similar"
                             ? $"{(similarity!.Palette ? "Палитра" : "Визуальное сходство")}: {matches[e.FullName].Score:P0}"
-                            : MacMetadata.IsAppleDouble(e) ? "Служебный файл macOS" : "",
-                        SimilarityScore = tool == "similar"
+                            : null,
+                        similarityScore: tool == "similar"
                             ? matches[e.FullName].Score : 0,
-                        ThumbSize = ThumbPixelSize,
-                        SearchPath = tool != "all"
+                        searchPath: tool != "all"
                             || label is not null || favorites is not null
                             || query is not null || threshold > 0
-                            ? e.FullName : "",
-                        Subtitle = e.IsFolder ? "" : $"{e.HumanSize} · {e.ModifiedUtc.ToLocalTime():dd.MM.yyyy}",
-                        SizeText = e.IsFolder ? "" : e.HumanSize,
-                        FolderLabel = e.IsFolder
-                            ? _services.FolderLabels.Get(e.FullName) is { } folderLabel
-                                ? "#" + folderLabel : ""
-                            : ""
-                    };
+                            ? e.FullName : "");
                     // TryEnqueue is fire-and-forget; the cancellation check inside drops items
                     // from a superseded reload that were already queued.
                     _dispatcher.TryEnqueue(() =>
@@ -621,22 +607,7 @@ public sealed partial class MainViewModel : ObservableObject
                     if (!shown.TryGetValue(e.FullName, out var item))
                     {
                         // A new entry gets the row Reload would build for it in a plain listing.
-                        item = new FileItemViewModel
-                        {
-                            ShowFolderSize = ShowFolderSizes,
-                            SubtitleIsFolderSize = e.IsFolder,
-                            Entry = e,
-                            Columns = ColumnWidths,
-                            TagColor = tagColor,
-                            MetadataLabel = MacMetadata.IsAppleDouble(e) ? "Служебный файл macOS" : "",
-                            ThumbSize = ThumbPixelSize,
-                            Subtitle = e.IsFolder ? "" : $"{e.HumanSize} · {e.ModifiedUtc.ToLocalTime():dd.MM.yyyy}",
-                            SizeText = e.IsFolder ? "" : e.HumanSize,
-                            FolderLabel = e.IsFolder
-                                ? _services.FolderLabels.Get(e.FullName) is { } folderLabel
-                                    ? "#" + folderLabel : ""
-                                : ""
-                        };
+                        item = CreateItem(e, tagColor);
                         Items.Insert(i, item);
                         _ = LoadThumbnailAsync(item, ct);
                         if (e.IsFolder)
@@ -672,6 +643,32 @@ public sealed partial class MainViewModel : ObservableObject
         catch (Exception ex) { App.Log("folder refresh: " + ex.Message); }
         finally { _refreshingFolder = false; }
     }
+
+    /// <summary>
+    /// Builds the row Reload shows for one entry. The search parts default to what a plain listing
+    /// shows (no duplicate group, no score, no search path, and the macOS note as metadata), so
+    /// RefreshFolderAsync gets the same row for a new entry.
+    /// </summary>
+    private FileItemViewModel CreateItem(FileEntry e, string? tagColor, string duplicateGroupKey = "",
+        string? metadataLabel = null, double similarityScore = 0, string searchPath = "") => new()
+    {
+        ShowFolderSize = ShowFolderSizes,
+        SubtitleIsFolderSize = e.IsFolder,
+        Entry = e,
+        Columns = ColumnWidths,
+        TagColor = tagColor,
+        DuplicateGroupKey = duplicateGroupKey,
+        MetadataLabel = metadataLabel ?? (MacMetadata.IsAppleDouble(e) ? "Служебный файл macOS" : ""),
+        SimilarityScore = similarityScore,
+        ThumbSize = ThumbPixelSize,
+        SearchPath = searchPath,
+        Subtitle = e.IsFolder ? "" : $"{e.HumanSize} · {e.ModifiedUtc.ToLocalTime():dd.MM.yyyy}",
+        SizeText = e.IsFolder ? "" : e.HumanSize,
+        FolderLabel = e.IsFolder
+            ? _services.FolderLabels.Get(e.FullName) is { } folderLabel
+                ? "#" + folderLabel : ""
+            : ""
+    };
 
     /// <summary>
     /// Pixel size requested per view mode: List 24, CompactGrid 96, LargeThumbs 180, any other mode

@@ -311,6 +311,7 @@ public sealed partial class MainWindow
             foreach (var input in new[] { (panel.Children[0] as NumberBox)! }) input.ValueChanged += (_, __) => UpdatePreview();
             foreach (var input in new[] { (panel.Children[1] as NumberBox)! }) input.ValueChanged += (_, __) => UpdatePreview();
             foreach (var input in new[] { excludedChars, excludedPattern, head, tail }) input.TextChanged += (_, __) => UpdatePreview();
+            caseBox.SelectionChanged += (_, __) => UpdatePreview();
             (panel.Children[2] as CheckBox)!.Click += (_, __) =>
             {
                 // Checking the box opens a file picker; unchecking drops the CSV and shows the

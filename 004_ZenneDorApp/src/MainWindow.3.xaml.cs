@@ -155,7 +155,8 @@ private void OnInspectionChanged(object sender, SelectionChangedEventArgs e)
 /// <summary>
 /// Without a licensing service nothing is wired. The stored licence is checked once on the first
 /// `Root.Loaded` (the flag guards repeat Loaded events), then every two minutes once that first
-/// check completes, and once more on close, when the timer stops.
+/// check completes, and once more on close, when the timer stops. After that first check the
+/// startup licence dialog and the startup update check run once.
 /// </summary>
 private void InitializeClientLicensing()
 {
@@ -163,7 +164,7 @@ var profile = _services.Licensing; if (profile == null) return;
 var timer = DispatcherQueue.CreateTimer();
 timer.Interval = TimeSpan.FromMinutes(2); timer.Tick += async (_, _) => await check();
 bool loaded = false;
-Root.Loaded += async (_, _) => { if (!loaded) { loaded = true; await check(); timer.Start(); } };
+Root.Loaded += async (_, _) => { if (!loaded) { loaded = true; await check(); timer.Start(); await ShowStartupLicensingAsync(profile.Session); await CheckStartupUpdateAsync(); } };
 Closed += async (_, _) => await check(); Closed += (_, _) => timer.Stop();
 // The session refreshes the stored licence only when its check is due and keeps a refusal in
 // LastError; what it still throws is logged by type, so a background check never ends the app.

@@ -347,6 +347,8 @@ public sealed partial class MainWindow : Window
                 if (!ct.IsCancellationRequested && Interlocked.CompareExchange(ref request, 0, 0) == current)
                 {
                     PreviewImage.Source = image;
+                    // Remembering the shown slide lets a later conversion know which slide to copy.
+                    _previewSlideNumber = page;
                     ApplyFit();
                 }
             }
