@@ -75,7 +75,8 @@ public sealed partial class MainWindow : Window
         var sizeText = new TextBlock();
         var createdText = new TextBlock();
         var modifiedText = new TextBlock();
-        var nameText = new TextBlock();
+        // The name is the label an inline rename finds and covers with its editor.
+        var nameText = new TextBlock { Name = "FileNameLabel" };
         var searchPathText = new TextBlock();
         var metadataText = new TextBlock();
 

@@ -60,7 +60,7 @@ public sealed partial class MainWindow : Window
         var thumbArea = new Grid();
         thumbArea.Children.Add(thumbnail);
         thumbArea.Children.Add(badge);
-        var name = new TextBlock { TextAlignment = TextAlignment.Center, TextTrimming = TextTrimming.CharacterEllipsis };
+        var name = new TextBlock { Name = "FileNameLabel", TextAlignment = TextAlignment.Center, TextTrimming = TextTrimming.CharacterEllipsis };
         var folderLabel = new TextBlock { FontSize = 11, TextTrimming = TextTrimming.CharacterEllipsis };
         var metadata = new TextBlock { FontSize = 11, TextTrimming = TextTrimming.CharacterEllipsis };
         var searchPath = new TextBlock { FontSize = 11, TextTrimming = TextTrimming.CharacterEllipsis };
