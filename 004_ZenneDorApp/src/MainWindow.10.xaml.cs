@@ -626,6 +626,10 @@ public sealed partial class MainWindow : Window
         OpenPs.Visibility = OpenAi.Visibility = OpenPpt.Visibility = Visibility.Collapsed;
         foreach (var button in new[] { FitButton, EditorButton, TransformButton, RotateRightButton, MirrorButton, FlipButton })
             PreviewIconCommands.Children.Add(button);
+        // Пока ничего не выбрано, команды просмотра недоступны; UpdatePreviewPanel включает их для файла.
+        foreach (var button in PreviewCommands.Children.Concat(PreviewIconCommands.Children).OfType<Button>())
+            button.IsEnabled = false;
+        TransformButton.Visibility = Visibility.Collapsed;
         ToolTipService.SetToolTip(FitButton, "Вписать");
         ToolTipService.SetToolTip(EditorButton, "Редактор изображения");
         ToolTipService.SetToolTip(TransformButton, "Повернуть влево");

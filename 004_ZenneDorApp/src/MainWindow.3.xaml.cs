@@ -349,7 +349,7 @@ _ => "Не удалось выполнить операцию. Повторит�
         foreach (var container in VisibleFileContainers(_marqueeList))
         {
             var bounds = container.TransformToVisual(FileArea).TransformBounds(new Windows.Foundation.Rect(0, 0, container.ActualWidth, container.ActualHeight));
-            if (bounds.Right > rect.Left && bounds.Left < rect.Right && bounds.Bottom > rect.Top && bounds.Top < rect.Bottom && container.Content is FileItemViewModel item) hits.Add(item);
+            if (bounds.Right > rect.Left && bounds.Left < rect.Right && bounds.Bottom > rect.Top && bounds.Top < rect.Bottom && _marqueeList.ItemFromContainer(container) is FileItemViewModel item) hits.Add(item);
         }
         bool changed = false;
         // The flag stays true during these edits and is reset in `finally` even on failure.

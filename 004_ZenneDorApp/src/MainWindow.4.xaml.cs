@@ -223,7 +223,7 @@ namespace ZenneDor.App
                 view.AllowDrop = true;
                 view.DragItemsStarting += OnShellDragStarting;
                 view.ContainerContentChanging += OnItemContainerContentChanging;
-                view.DragItemsCompleted += (_, _) => EndShellDrop();
+                view.DragItemsCompleted += OnDragItemsCompleted;
             }
             FileArea.AllowDrop = true;
             Root.AllowDrop = SidebarList.AllowDrop = true;
@@ -234,7 +234,7 @@ namespace ZenneDor.App
             Root.AddHandler(UIElement.DropEvent, new Microsoft.UI.Xaml.DragEventHandler(OnRoutedDrop), true);
             // Leaving the window or closing it ends both drop targets, so no ShellDropSession
             // outlives the drag.
-            Root.DragLeave += (_, _) => EndDragTargets();
+            Root.DragLeave += OnRootDragLeave;
             Closed += (_, _) => EndDragTargets();
         }
 
@@ -305,7 +305,7 @@ namespace ZenneDor.App
                 return null;
             foreach (var container in VisibleFileContainers(view))
             {
-                if (ShellBounds(container).Contains(cursor) && container.Content is FileItemViewModel item)
+                if (ShellBounds(container).Contains(cursor) && view.ItemFromContainer(container) is FileItemViewModel item)
                 {
                     string extension = Path.GetExtension(item.Entry.FullName);
                     if (item.Entry.IsFolder || extension.Equals(".lnk", StringComparison.OrdinalIgnoreCase)

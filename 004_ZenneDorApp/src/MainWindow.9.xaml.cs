@@ -54,8 +54,8 @@ public sealed partial class MainWindow : Window
             // visual tree until it meets a GridViewItem or ListViewItem or runs out of parents.
             while (origin != null)
             {
-                if (origin is GridViewItem gi) { container = gi; data = gi.Content; break; }
-                if (origin is ListViewItem li) { container = li; data = li.Content; break; }
+                if (origin is GridViewItem gi) { container = gi; data = FileGrid.ItemFromContainer(gi); break; }
+                if (origin is ListViewItem li) { container = li; data = FileList.ItemFromContainer(li); break; }
                 origin = Microsoft.UI.Xaml.Media.VisualTreeHelper.GetParent(origin);
             }
             if (container == null)

@@ -578,7 +578,7 @@ public sealed partial class MainWindow
         var anchorTop = 0.0;
         foreach (var container in VisibleFileContainers(view))
         {
-            if (container.Content is not FileItemViewModel file) continue;
+            if (view.ItemFromContainer(container) is not FileItemViewModel file) continue;
             var point = container.TransformToVisual(view).TransformPoint(default);
             if (point.Y + container.ActualHeight <= 0 || point.Y >= view.ActualHeight) continue;
             anchor = file.Entry.FullName;
