@@ -221,19 +221,7 @@ public sealed partial class MainWindow : Window
             }
             catch { e.Response = core.Environment.CreateWebResourceResponse(null, 404, "Not Found", ""); }
         };
-        // Context menus, dev tools, accelerator keys, zoom, the status bar and script dialogs are
-        // all turned off for the viewer.
-        core.Settings.AreDefaultContextMenusEnabled = false;
-        core.Settings.AreDevToolsEnabled = false;
-        core.Settings.AreBrowserAcceleratorKeysEnabled = false;
-        core.Settings.IsZoomControlEnabled = false;
-        core.Settings.IsStatusBarEnabled = false;
-        core.Settings.AreDefaultScriptDialogsEnabled = false;
-        // Every permission request is denied and new windows are suppressed. Navigation is allowed
-        // only to the exact viewer page URL.
-        core.PermissionRequested += (_, e) => e.State = CoreWebView2PermissionState.Deny;
-        core.NewWindowRequested += (_, e) => e.Handled = true;
-        core.NavigationStarting += (_, e) => { if (!string.Equals(e.Uri, "https://fm-viewer.invalid/index.html", StringComparison.Ordinal)) e.Cancel = true; };
+        LockDownModelViewer(core);
         // Fires whether or not the navigation succeeded. `TrySetResult` does nothing if
         // `_modelReady` is already completed or faulted.
         core.NavigationCompleted += (_, e) => _modelReady?.TrySetResult();
@@ -291,6 +279,24 @@ public sealed partial class MainWindow : Window
         // `WaitAsync` stops waiting after 30 seconds, but `_modelReady` itself stays pending and
         // can still complete later.
         await _modelReady.Task.WaitAsync(TimeSpan.FromSeconds(30));
+    }
+
+    /// <summary>Shared by both viewer hosts: the page runs with the browser features off.</summary>
+    private static void LockDownModelViewer(CoreWebView2 core)
+    {
+        // Context menus, dev tools, accelerator keys, zoom, the status bar and script dialogs are
+        // all turned off for the viewer.
+        core.Settings.AreDefaultContextMenusEnabled = false;
+        core.Settings.AreDevToolsEnabled = false;
+        core.Settings.AreBrowserAcceleratorKeysEnabled = false;
+        core.Settings.IsZoomControlEnabled = false;
+        core.Settings.IsStatusBarEnabled = false;
+        core.Settings.AreDefaultScriptDialogsEnabled = false;
+        // Every permission request is denied and new windows are suppressed. Navigation is allowed
+        // only to the exact viewer page URL.
+        core.PermissionRequested += (_, e) => e.State = CoreWebView2PermissionState.Deny;
+        core.NewWindowRequested += (_, e) => e.Handled = true;
+        core.NavigationStarting += (_, e) => { if (!string.Equals(e.Uri, "https://fm-viewer.invalid/index.html", StringComparison.Ordinal)) e.Cancel = true; };
     }
 
     /// <summary>

@@ -201,16 +201,7 @@ public sealed partial class MainWindow
         core.NavigationCompleted += handlers.NavigationCompleted;
         core.ProcessFailed += handlers.ProcessFailed;
         core.WebMessageReceived += handlers.WebMessageReceived;
-        // As in the token host: no menus, dev tools, zoom or dialogs, no permissions and no new windows.
-        core.Settings.AreDefaultContextMenusEnabled = false;
-        core.Settings.AreDevToolsEnabled = false;
-        core.Settings.AreBrowserAcceleratorKeysEnabled = false;
-        core.Settings.IsZoomControlEnabled = false;
-        core.Settings.IsStatusBarEnabled = false;
-        core.Settings.AreDefaultScriptDialogsEnabled = false;
-        core.PermissionRequested += (_, e) => e.State = CoreWebView2PermissionState.Deny;
-        core.NewWindowRequested += (_, e) => e.Handled = true;
-        core.NavigationStarting += (_, e) => { if (!string.Equals(e.Uri, ViewerOrigin + "index.html", StringComparison.Ordinal)) e.Cancel = true; };
+        LockDownModelViewer(core);
         core.SetVirtualHostNameToFolderMapping("fm-viewer.invalid",
             Path.Combine(AppContext.BaseDirectory, "Assets", "ThreeD"), CoreWebView2HostResourceAccessKind.DenyCors);
         core.Navigate(ViewerOrigin + "index.html");
