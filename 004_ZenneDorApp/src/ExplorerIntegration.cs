@@ -72,9 +72,10 @@ internal static class ExplorerIntegration
     {
         while (!ct.IsCancellationRequested)
         {
+            NamedPipeServerStream? server = null;
             try
             {
-                await using var pipe = new NamedPipeServerStream(PipeName, PipeDirection.InOut, 1,
+                await using var pipe = server = new NamedPipeServerStream(PipeName, PipeDirection.InOut, 1,
                     PipeTransmissionMode.Byte, PipeOptions.Asynchronous | PipeOptions.CurrentUserOnly);
                 await pipe.WaitForConnectionAsync(ct);
                 using var reader = new StreamReader(pipe, Encoding.UTF8, false, 1024, leaveOpen: true);
@@ -84,7 +85,12 @@ internal static class ExplorerIntegration
                 await pipe.WriteAsync(new[] { (byte)(accepted ? 1 : 0) }, ct);
             }
             catch (OperationCanceledException) { return; }
-            catch (Exception ex) { App.Log("explorer hand-over: " + ex.Message); }
+            catch (Exception ex)
+            {
+                App.Log("explorer hand-over: " + ex.Message);
+                // The pipe could not be made (another instance holds it): stop rather than retry.
+                if (server is null) return;
+            }
         }
     }
 }

@@ -149,10 +149,10 @@ namespace ZenneDor.App
                     // window stays open and the message appears in the error block, so the user
                     // can retry or exit.
                     store.Accept(DateTimeOffset.UtcNow);
-                    // This must come before Close, because Close raises Closed and that handler
-                    // would otherwise complete Decision with false first.
+                    // The window stays open: it is the app's only window until the main window
+                    // has been activated, and closing it first would end the app. App closes it
+                    // after that.
                     _decision.TrySetResult(true);
-                    Close();
                 }
                 catch (Exception exception)
                 {

@@ -127,9 +127,9 @@ public sealed partial class MainWindow : Window
             // refresh, so a copy into the current folder shows up immediately.
             App.Log($"TRANSFER View ms={total.ElapsedMilliseconds}");
             StatusText.Text = $"{(move ? "Перемещено" : "Скопировано")}: {result.Completed.Count} · Пропущено: {result.Skipped}";
-            // On error the short feedback drops the skipped count and is shown as a failure, while
-            // the full details follow in the dialog.
-            ShowOperationFeedback(result.Error is null ? StatusText.Text : $"Завершено: {result.Completed.Count} · Ошибка", result.Error is null);
+            // On error the short feedback drops the skipped count, while the full details follow
+            // in the dialog. Either way the operation has ended, so the message is not busy.
+            ShowOperationFeedback(result.Error is null ? StatusText.Text : $"Завершено: {result.Completed.Count} · Ошибка", false);
             if (result.Error is not null)
                 await ShowTransferErrorAsync($"Завершено объектов: {result.Completed.Count}. Пропущено: {result.Skipped}.\n{result.Error}\nПри прерванном переносе папки проверьте исходную папку и папку назначения.");
             return result.Error is null;

@@ -59,9 +59,11 @@ public sealed partial class MainWindow : Window
         void Refresh()
         {
             // Builds the final name as an optional "yyyy-MM-dd_" prefix, then the trimmed and
-            // cleaned name, then ext. For example, if Clean leaves "Report" unchanged, kind ".txt"
-            // gives "Report.txt" unchecked and a date-prefixed form checked.
-            datedName.Text = (includeDate.IsChecked == true ? date.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) + "_" : "") + DocumentFileNameSanitizer.Clean(name.Text.Trim()) + ext;
+            // cleaned name, then ext unless the name already ends in it. For example, kind ".txt"
+            // gives "Report.txt" for "Report" and for "Report.txt" unchecked, and a date-prefixed
+            // form checked.
+            var typed = DocumentFileNameSanitizer.Clean(name.Text.Trim());
+            datedName.Text = (includeDate.IsChecked == true ? date.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) + "_" : "") + (typed.EndsWith(ext, StringComparison.OrdinalIgnoreCase) ? typed : typed + ext);
             // The preview line appears only when the date box is checked and the built name has an
             // extension.
             datedName.Visibility = includeDate.IsChecked == true && Path.HasExtension(datedName.Text) ? Visibility.Visible : Visibility.Collapsed;

@@ -611,7 +611,7 @@ namespace ZenneDor.App
                 SearchBox.IsSuggestionListOpen = false;
             }
             finally { _restoringTab = _vm.RestoringTab = false; }
-            _vm.NavigateTo(tab.Path, preserveSearch: true);
+            _vm.NavigateTo(tab.Path, pushHistory: false, restoreTabState: true);
             SyncSidebarSelection(); RebuildTabs();
         }
 

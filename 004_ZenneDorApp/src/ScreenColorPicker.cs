@@ -57,6 +57,9 @@ static class ScreenColorPicker
             timer.Stop();
             session.cursor?.Dispose();
             if (session.hook != 0) UnhookWindowsHookEx(session.hook);
+            // Only proc holds the hook's delegate: kept alive until the hook is removed, so the
+            // collector cannot free it while Windows still calls it.
+            GC.KeepAlive(proc);
         }
     }
 

@@ -161,4 +161,17 @@ public class ThumbnailTests
         Assert.Single(Directory.GetFiles(t["cache/thumbnails"]));
         Assert.Equal(cover, await service.GetFolderCoverAsync(folder, 256, frame));
     }
+
+    [Fact]
+    public async Task Folder_of_text_files_gets_the_app_frame_with_its_category_icon()
+    {
+        using var t = new Sandbox();
+        var folder = Directory.CreateDirectory(t["notes"]).FullName;
+        t.Text("notes/a.txt", "one");
+        t.Text("notes/b.txt", "two");
+        var frame = Path.Combine(AppContext.BaseDirectory, "Assets", "Icons", "Folder_cover.png");
+        var cover = await t.Service().GetFolderCoverAsync(folder, 256, frame);
+        Assert.NotNull(cover);
+        Assert.Equal((296, 256), (SKBitmap.Decode(cover).Width, SKBitmap.Decode(cover).Height));
+    }
 }
