@@ -81,8 +81,10 @@ public sealed class FmLicenseSession
             if (_saved.SignedToken is null) return new FmLicenseSnapshot(FmLicenseMode.Free, null);
             try
             {
+                // The stored token is read with its expiry allowed, so a token past ValidUntil or
+                // a trial past LicenseExpiresAt still reaches the modes below.
                 var token = _validator.Validate(
-                    _saved.SignedToken, InstallationId, allowExpiredForRefresh: false);
+                    _saved.SignedToken, InstallationId, allowExpiredForRefresh: true);
                 // A trial flagged expired or past LicenseExpiresAt drops to Free but keeps its
                 // token. Otherwise a remaining denial gives Denied, and a token past ValidUntil
                 // gives OfflineExpired before the trial or paid mode is chosen.
@@ -131,7 +133,7 @@ public sealed class FmLicenseSession
                 "Сначала восстановите или проверьте сохранённую лицензию; Trial поверх неё не запускается.");
         var response = await _backend.TrialAsync(version, InstallationId, code, ct);
         var token = _validator.Validate(
-            response.SignedLicenseToken, InstallationId, allowExpiredForRefresh: true);
+            response.SignedLicenseToken, InstallationId, allowExpiredForRefresh: false);
         if (token.LicenseType != "trial") throw new InvalidDataException("Неожиданный тип Trial.");
         Commit(response.SignedLicenseToken);
     }, ct);
@@ -144,14 +146,15 @@ public sealed class FmLicenseSession
         if (_saved.SignedToken is null || (onlyIfDue && _saved.DenialCode is not null)) return;
         if (onlyIfDue && RetryNotBefore is { } retry && _clock.GetUtcNow() < retry) return;
         // The stored token must pass local validation first; if it does not, the error goes to
-        // LastError and nothing is sent.
+        // LastError and nothing is sent. Its expiry is allowed: the server recovers an expired
+        // offline token on refresh.
         var previous = _validator.Validate(
-            _saved.SignedToken, InstallationId, allowExpiredForRefresh: false);
+            _saved.SignedToken, InstallationId, allowExpiredForRefresh: true);
         if (onlyIfDue && _clock.GetUtcNow() < previous.NextCheck) return;
 
         var response = await _backend.RefreshAsync(_saved.SignedToken, ct);
         VerifiedFmV2Token next = _validator.Validate(
-            response.SignedLicenseToken, InstallationId, allowExpiredForRefresh: true);
+            response.SignedLicenseToken, InstallationId, allowExpiredForRefresh: false);
         // The new token must keep the same licence and activation and may not turn a paid licence
         // into a trial; otherwise the old token stays.
         if (next.LicenseId != previous.LicenseId ||
@@ -166,7 +169,7 @@ public sealed class FmLicenseSession
     public Task DeactivateAsync(CancellationToken ct = default) => RunAsync(async () =>
     {
         if (_saved.SignedToken is null) return;
-        _validator.Validate(_saved.SignedToken, InstallationId, allowExpiredForRefresh: false);
+        _validator.Validate(_saved.SignedToken, InstallationId, allowExpiredForRefresh: true);
         await _backend.DeactivateAsync(_saved.SignedToken, ct);
         // Локальный detach фиксируется после ответа сервера.
         Persist(new FmSavedLicense(InstallationId, null, "activation_deactivated"));
@@ -174,9 +177,9 @@ public sealed class FmLicenseSession
 
     private void Commit(string token)
     {
-        // Every path that stores a token passes this same check, and the new record carries no
-        // DenialCode, clearing any earlier denial.
-        _validator.Validate(token, InstallationId, allowExpiredForRefresh: true);
+        // Every path that stores a token passes this same check (a token from the server must be
+        // current), and the new record carries no DenialCode, clearing any earlier denial.
+        _validator.Validate(token, InstallationId, allowExpiredForRefresh: false);
         Persist(new FmSavedLicense(InstallationId, token));
     }
 
