@@ -107,6 +107,27 @@ public class ImageJobTests
     }
 
     [Fact]
+    public void Edited_copy_carries_the_markup_is_cropped_and_takes_a_free_name()
+    {
+        using var t = new Sandbox();
+        var original = t.Png("pic.png", 100, 80, SKColors.White);
+        var taken = t.Png("pic-1.png", 10, 10, SKColors.Lime);
+        using var picture = SKBitmap.Decode(original);
+        ImageAnnotation[] markup =
+        [
+            new(ImageEditTool.Line, [new(10, 10), new(90, 10)], SKColors.Red, 4),
+            new(ImageEditTool.Redact, [new(40, 50), new(20, 30)], SKColors.Red),
+            new(ImageEditTool.Crop, [new(5, 5), new(95, 75)], SKColors.Red),
+        ];
+        var saved = ImageMarkup.SaveCopy(original, picture, markup);
+        Assert.Equal(t["pic-2.png"], saved);
+        Assert.Equal((10, 10), (SKBitmap.Decode(taken).Width, SKBitmap.Decode(taken).Height));
+        using var copy = SKBitmap.Decode(saved);
+        Assert.Equal((90, 70), (copy.Width, copy.Height));
+        Assert.Equal((SKColors.Red, SKColors.Black, SKColors.White), (copy.GetPixel(45, 5), copy.GetPixel(25, 35), copy.GetPixel(60, 50)));
+    }
+
+    [Fact]
     public void Print_size_in_millimetres_follows_exif_orientation()
     {
         using var t = new Sandbox();
