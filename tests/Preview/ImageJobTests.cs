@@ -121,7 +121,8 @@ public class ImageJobTests
         ];
         var saved = ImageMarkup.SaveCopy(original, picture, markup);
         Assert.Equal(t["pic-2.png"], saved);
-        Assert.Equal((10, 10), (SKBitmap.Decode(taken).Width, SKBitmap.Decode(taken).Height));
+        using var kept = SKBitmap.Decode(taken);
+        Assert.Equal((10, 10), (kept.Width, kept.Height));
         using var copy = SKBitmap.Decode(saved);
         Assert.Equal((90, 70), (copy.Width, copy.Height));
         Assert.Equal((SKColors.Red, SKColors.Black, SKColors.White), (copy.GetPixel(45, 5), copy.GetPixel(25, 35), copy.GetPixel(60, 50)));

@@ -172,6 +172,7 @@ public class ThumbnailTests
         var frame = Path.Combine(AppContext.BaseDirectory, "Assets", "Icons", "Folder_cover.png");
         var cover = await t.Service().GetFolderCoverAsync(folder, 256, frame);
         Assert.NotNull(cover);
-        Assert.Equal((296, 256), (SKBitmap.Decode(cover).Width, SKBitmap.Decode(cover).Height));
+        using var composed = SKBitmap.Decode(cover);
+        Assert.Equal((296, 256), (composed.Width, composed.Height));
     }
 }
