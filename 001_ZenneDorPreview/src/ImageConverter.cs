@@ -3,7 +3,8 @@
  * slides, PDF, vector and SVG sources are first rendered to PNG bytes by a decoder, while other
  * sources are read directly by ImageMagick. The image is then auto-oriented, set to sRGB, tuned
  * for the output format and written asynchronously. ConvertCopyAsync wraps this by trying numbered
- * names in the work folder until a write that refuses to overwrite succeeds.
+ * names in the work folder until a write that refuses to overwrite succeeds; any other failure is
+ * passed to the caller.
  */
 using ImageMagick;
 using ZenneDor.Core;
@@ -134,9 +135,10 @@ public static class ImageConverter
                 await ConvertAsync(source, destination, ct, overwrite: false, slideNumber, pptxRenderer);
                 return destination;
             }
-            catch (IOException)
+            catch (IOException) when (File.Exists(destination))
             {
-                // Any IOException, not only a name collision, moves on to the next candidate name.
+                // Only a name that is already taken moves on to the next candidate name; any other
+                // IOException reaches the caller.
                 continue;
             }
         }

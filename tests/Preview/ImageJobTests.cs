@@ -66,6 +66,8 @@ public class ImageJobTests
             Assert.Equal(Path.Combine(AppPaths.WorkDirectory, stem + "-1.webp"), second);
         }
         finally { File.Delete(first); File.Delete(second); }
+        // A source that cannot be read is reported as such, not retried under other names.
+        await Assert.ThrowsAsync<FileNotFoundException>(() => ImageConverter.ConvertCopyAsync(t["missing.svg"], ".png"));
     }
 
     [Fact]

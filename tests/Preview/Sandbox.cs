@@ -121,14 +121,21 @@ sealed class Sandbox : IDisposable
         return this[name];
     }
 
-    /// <summary>8-bit RGB Photoshop file with a raw (uncompressed) composite of one colour.</summary>
-    public string Psd(string name, int w, int h, SKColor color)
+    /// <summary>
+    /// 8-bit RGB Photoshop file with a composite of one colour: raw, or with rle PackBits rows
+    /// (one repeat packet a row, w ≤ 128) and opaque extra channels after the blue one.
+    /// </summary>
+    public string Psd(string name, int w, int h, SKColor color, int extraChannels = 0, bool rle = false)
     {
         var data = new List<byte>();
         void Be(long v, int n) { for (int i = n - 1; i >= 0; i--) data.Add((byte)(v >> (i * 8))); }
-        data.AddRange("8BPS"u8.ToArray()); Be(1, 2); Be(0, 6); Be(3, 2); Be(h, 4); Be(w, 4); Be(8, 2); Be(3, 2);
-        Be(0, 4); Be(0, 4); Be(0, 4); Be(0, 2);
-        foreach (var c in new[] { color.Red, color.Green, color.Blue }) data.AddRange(Enumerable.Repeat(c, w * h));
+        byte[] planes = [color.Red, color.Green, color.Blue, .. Enumerable.Repeat((byte)255, extraChannels)];
+        data.AddRange("8BPS"u8.ToArray()); Be(1, 2); Be(0, 6); Be(planes.Length, 2); Be(h, 4); Be(w, 4); Be(8, 2); Be(3, 2);
+        Be(0, 4); Be(0, 4); Be(0, 4); Be(rle ? 1 : 0, 2);
+        if (rle) for (int i = 0; i < planes.Length * h; i++) Be(2, 2);
+        foreach (var c in planes)
+            if (rle) for (int r = 0; r < h; r++) data.AddRange([(byte)(1 - w), c]);
+            else data.AddRange(Enumerable.Repeat(c, w * h));
         File.WriteAllBytes(this[name], data.ToArray());
         return this[name];
     }

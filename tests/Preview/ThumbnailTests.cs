@@ -87,6 +87,9 @@ public class ThumbnailTests
         var psd = await Thumb(t, t.Psd("art.psd", 4, 2, SKColors.Red));
         Assert.Equal((4, 2), (psd.Width, psd.Height));
         Close(SKColors.Red, Sandbox.Pixel(psd.PngBytes, 3, 1));
+        // PackBits rows after a row-length table that covers all five channels, not only the four read.
+        var rle = await Thumb(t, t.Psd("layers.psd", 4, 2, SKColors.Blue, extraChannels: 2, rle: true));
+        Close(SKColors.Blue, Sandbox.Pixel(rle.PngBytes, 3, 1));
         var dxf = await Thumb(t, t.Text("plan.dxf", "0\nSECTION\n2\nENTITIES\n0\nLINE\n8\n0\n10\n0\n20\n0\n11\n100\n21\n50\n0\nENDSEC\n0\nEOF\n"));
         // 4% margins around a 100×50 drawing scaled to 184 px: the line's middle sits at (100, 54).
         Assert.Equal((200, 108), (dxf.Width, dxf.Height));
@@ -120,6 +123,18 @@ public class ThumbnailTests
         Assert.Equal((8, 4, 1), (r.Width, r.Height, r.PageCount));
         Close(SKColors.Blue, Sandbox.Pixel(r.PngBytes, 4, 2));
         await Assert.ThrowsAsync<NotSupportedException>(() => ImageConverter.ConvertAsync(ai, t["poster.png"]));
+        // A malformed XMP packet, or a thumbnail that is not base64, leaves the page to PDF rendering.
+        var broken = t.Pdf("broken.ai", SKColors.Lime);
+        File.AppendAllText(broken, "<x:xmpmeta><unclosed></x:xmpmeta>");
+        var page = await Thumb(t, broken);
+        Assert.Equal((200, 100), (page.Width, page.Height));
+        Close(SKColors.Lime, Sandbox.Pixel(page.PngBytes, 100, 50));
+        var notBase64 = t.AiWithoutPdfContent("notes.ai", SKColors.Blue);
+        var bytes = File.ReadAllBytes(notBase64).ToList();
+        bytes.Insert(bytes.ToArray().AsSpan().LastIndexOf("<xmpGImg:image>"u8) + 15, (byte)'*');
+        File.WriteAllBytes(notBase64, bytes.ToArray());
+        var warning = await Thumb(t, notBase64);
+        Assert.Equal((200, 50), (warning.Width, warning.Height));
     }
 
     [Fact]

@@ -44,7 +44,10 @@ internal static class AiEmbeddedPreview
         // only the first XMP packet.
         var x = Regex.Match(System.Text.Encoding.UTF8.GetString(bytes), @"<x:xmpmeta\b.*?</x:xmpmeta>", RegexOptions.Singleline);
         if (!x.Success) return null;
-        var xml = XDocument.Parse(x.Value);
+        // A malformed packet gives null, so the caller renders the PDF as usual.
+        XDocument xml;
+        try { xml = XDocument.Parse(x.Value); }
+        catch (System.Xml.XmlException) { return null; }
         // The first XMP thumbnail image element carries the preview as base64 text; without it
         // there is nothing to substitute.
         string? encoded = xml.Descendants(XName.Get("image", "http://ns.adobe.com/xap/1.0/g/img/")).FirstOrDefault()?.Value;
@@ -75,8 +78,12 @@ internal static class AiEmbeddedPreview
             if (!renderedText.Contains("saved without PDF Content", StringComparison.OrdinalIgnoreCase)
                 && !renderedText.Contains("сохранен без содержимого PDF", StringComparison.OrdinalIgnoreCase)
                 && !renderedText.Contains("сохранён без содержимого PDF", StringComparison.OrdinalIgnoreCase)) return null;
-            // An undecodable embedded image gives null, so the caller renders the PDF as usual.
-            using var bitmap = SKBitmap.Decode(Convert.FromBase64String(encoded));
+            // An undecodable embedded image, or text that is not base64, gives null, so the caller
+            // renders the PDF as usual.
+            byte[] image;
+            try { image = Convert.FromBase64String(encoded); }
+            catch (FormatException) { return null; }
+            using var bitmap = SKBitmap.Decode(image);
             if (bitmap is null) return null;
             using var scaled = SkiaImageDecoder.ScaleTo(bitmap, maxDimension);
             using SKData data = scaled.Encode(SKEncodedImageFormat.Png, 100);

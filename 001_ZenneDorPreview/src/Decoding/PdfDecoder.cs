@@ -108,7 +108,8 @@ public sealed class PdfDecoder : IFileDecoder
             // The page count opens and reads the file again through its own stream rather than
             // reusing pdf.
             int pages = CountPages(path);
-            return new DecodeResult(scaled.Encode(SKEncodedImageFormat.Png, 90).ToArray(), scaled.Width, scaled.Height, pages);
+            using var data = scaled.Encode(SKEncodedImageFormat.Png, 90);
+            return new DecodeResult(data.ToArray(), scaled.Width, scaled.Height, pages);
         }, ct);
     }
 
@@ -132,7 +133,8 @@ public sealed class PdfDecoder : IFileDecoder
             if (bitmap == null) return null;
             using var scaled = SkiaImageDecoder.ScaleTo(bitmap, maxDimension);
             // Unlike DecodeAsync, no page count is passed here.
-            return new DecodeResult(scaled.Encode(SKEncodedImageFormat.Png, 90).ToArray(), scaled.Width, scaled.Height);
+            using var data = scaled.Encode(SKEncodedImageFormat.Png, 90);
+            return new DecodeResult(data.ToArray(), scaled.Width, scaled.Height);
         }, ct);
     }
 

@@ -85,7 +85,7 @@ public sealed class PsdCompositeDecoder : IFileDecoder
             byte[][]? planar = compression switch
             {
                 0 => ReadRaw(br, width, height, writeCh),
-                1 => ReadRle(br, width, height, writeCh),
+                1 => ReadRle(br, width, height, writeCh, channels),
                 _ => null,
             };
             if (planar is null) return null;
@@ -107,15 +107,17 @@ public sealed class PsdCompositeDecoder : IFileDecoder
             // The bitmap is declared unpremultiplied because the colour bytes are copied as read,
             // without being multiplied by alpha.
             var info = new SKImageInfo(width, height, SKColorType.Bgra8888, SKAlphaType.Unpremul);
-            var bmp = new SKBitmap(info);
-            System.Runtime.CompilerServices.Unsafe.CopyBlock(
-                (void*)bmp.GetPixels(),
-                System.Runtime.CompilerServices.Unsafe.AsPointer(ref rgba[0]),
-                (uint)(px * 4));
+            using var bmp = new SKBitmap(info);
+            // Pinned so the garbage collector cannot move the array while it is copied.
+            fixed (byte* source = rgba)
+                System.Runtime.CompilerServices.Unsafe.CopyBlock(
+                    (void*)bmp.GetPixels(),
+                    source,
+                    (uint)(px * 4));
 
             // For example, a 1000×500 composite with maxDimension 256 is encoded at 256×128.
-            var final = SkiaImageDecoder.ScaleTo(bmp, maxDimension);
-            var data = final.Encode(SKEncodedImageFormat.Png, 90);
+            using var final = SkiaImageDecoder.ScaleTo(bmp, maxDimension);
+            using var data = final.Encode(SKEncodedImageFormat.Png, 90);
             return new DecodeResult(data.ToArray(), final.Width, final.Height);
         }, ct);
 
@@ -137,11 +139,12 @@ public sealed class PsdCompositeDecoder : IFileDecoder
         return planar;
     }
 
-    private static byte[][]? ReadRle(BinaryReader br, int width, int height, int chCount)
+    private static byte[][]? ReadRle(BinaryReader br, int width, int height, int chCount, int tableChannels)
     {
-        // Per-channel row-length table: chCount * height uint16.
-        var rowsPerChannel = new ushort[chCount][];
-        for (int ch = 0; ch < chCount; ch++)
+        // Per-channel row-length table: tableChannels * height uint16. It covers every channel of
+        // the file, also those after the fourth that are not decoded, and the row data follows it.
+        var rowsPerChannel = new ushort[tableChannels][];
+        for (int ch = 0; ch < tableChannels; ch++)
         {
             rowsPerChannel[ch] = new ushort[height];
             for (int r = 0; r < height; r++)

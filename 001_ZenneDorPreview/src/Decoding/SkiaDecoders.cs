@@ -30,7 +30,7 @@ public sealed class SkiaImageDecoder : IFileDecoder
             var bmp = ScaleTo(src, maxDimension);
             try
             {
-                var data = bmp.Encode(SKEncodedImageFormat.Png, quality: 90);
+                using var data = bmp.Encode(SKEncodedImageFormat.Png, quality: 90);
                 return new DecodeResult(data.ToArray(), bmp.Width, bmp.Height);
             }
             finally { bmp.Dispose(); }
