@@ -69,7 +69,7 @@ public static class DriveCatalog
             // Volumes without a label, and drives that are not ready, are named by their type
             // instead.
             if (string.IsNullOrWhiteSpace(label)) label = TypeName(type);
-            result.Add(new DriveLocation(name, $"{label} ({Path.TrimEndingDirectorySeparator(name)})", type, ready, free, total));
+            result.Add(new DriveLocation(name, $"{label} ({name.TrimEnd('\\')})", type, ready, free, total));
         }
         return result;
     }

@@ -83,6 +83,9 @@ public class ArchiveSizeTests
         clock.Now += TimeSpan.FromSeconds(0.1);
         Assert.False(cache.TryGet(t.Path, out _));
         Assert.Equal(25, await cache.GetAsync(t.Path, default));
+        // Hidden files and whole hidden subfolders are counted too.
+        t.File(".h", "1"); t.File(".cache/y", "1234");
+        Assert.Equal(30, FolderSizeCalculator.Compute(t.Path, default));
     }
 
     [Theory]
