@@ -10,8 +10,15 @@ using Microsoft.Win32;
 public static class InstalledApps
 {
     public static bool IsInstalled(string name)
-        => Registry.ClassesRoot.OpenSubKey(name + @"\shell\edit\command") is not null
-        || Registry.ClassesRoot.OpenSubKey(name + @"\DefaultIcon") is not null;
+        => HasKey(name + @"\shell\edit\command")
+        || HasKey(name + @"\DefaultIcon");
+
+    /// <summary>Opens the key only to see that it exists, and closes it at once.</summary>
+    private static bool HasKey(string path)
+    {
+        using var key = Registry.ClassesRoot.OpenSubKey(path);
+        return key is not null;
+    }
 
     public static bool Photoshop => IsInstalled(".psd");
     public static bool Illustrator => IsInstalled(".ai");

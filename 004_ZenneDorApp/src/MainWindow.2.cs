@@ -122,17 +122,17 @@ public sealed partial class MainWindow
             if (!await StaticPrompts.Danger(Content!.XamlRoot, "Удалить выбранное?", $"Будет перемещено в корзину: {entries.Length}. Нажмите «Удалить» повторно.")) return;
             foreach (var e in entries)
             {
-                (FileUndoItem Item, string Message)? created;
+                (FileUndoItem? Item, string Message)? created;
                 // If an entry is already gone, the view refreshes and the handler returns, leaving
                 // the rest of the selection untouched.
                 try { created = RecycleWithUndo(e.FullName); }
                 catch (IOException ex) when (IsAlreadyGone(ex)) { _vm.Reload(); return; }
                 // A null result ends the loop at that entry; entries recycled before it keep their
-                // undo actions.
-                if (created is null) return;
+                // undo actions, and the view is refreshed.
+                if (created is null) break;
                 // Each recycled entry gets its own undo batch, which Ctrl+Z restores from the
-                // recycle bin.
-                _services.FileHistory.Record(created.Value.Message, [created.Value.Item]);
+                // recycle bin; an entry recycled without an undo record gets none.
+                _services.FileHistory.Record(created.Value.Message, created.Value.Item is null ? [] : [created.Value.Item]);
             }
             _vm.Reload();
         };
@@ -343,12 +343,13 @@ public sealed partial class MainWindow
             var dlg = new ContentDialog { XamlRoot = Content.XamlRoot, Title = entries.Length == 1 ? "Новое имя" : $"Массовое переименование: {entries.Length}", Content = panel, PrimaryButtonText = "Переименовать", CloseButtonText = "Отмена" };
             if (await dlg.ShowAsync() != ContentDialogResult.Primary) return;
             var operations = new ZenneDor.Operations.FileOperationsService();
+            var renamed = new List<ZenneDor.Operations.BulkRenamePlan>();
             foreach (var plan in plans)
             {
                 if (!plan.CanRename) continue;
                 // Renames run one plan at a time in selection order; an unsuccessful result stops
                 // further renames.
-                try { if (!operations.Rename(plan.OldPath, plan.NewName).Success) break; }
+                try { if (!operations.Rename(plan.OldPath, plan.NewName).Success) break; renamed.Add(plan); }
                 catch (Exception ex)
                 {
                     // An exception reports the error, refreshes only if the file is already gone,
@@ -359,9 +360,9 @@ public sealed partial class MainWindow
                 }
             }
             // Remapping runs only after the rename loop, so stored paths and tabs move together
-            // once the files have been processed.
-            foreach (var plan in plans)
-                if (plan.CanRename) RemapRenamedPath(plan.OldPath, System.IO.Path.Combine(plan.Directory, plan.NewName));
+            // once the files have been processed; only the files actually renamed are remapped.
+            foreach (var plan in renamed)
+                RemapRenamedPath(plan.OldPath, System.IO.Path.Combine(plan.Directory, plan.NewName));
             _vm.Reload();
         };
         return rename;

@@ -81,10 +81,11 @@ public sealed partial class MainWindow : Window
 
             // `GetFullPath` collapses ".." segments, so a request that climbs out of the base
             // folder fails the prefix test and gets 404. The trailing separator in the prefix
-            // stops a sibling folder such as "C:\Models2" from matching "C:\Models".
+            // stops a sibling folder such as "C:\Models2" from matching "C:\Models"; a base that
+            // already ends in one, such as a drive root, is not given a second.
             var baseDirectory = Path.GetFullPath(_3dModelBaseDirectory);
             var file = Path.GetFullPath(Path.Combine(baseDirectory, relative));
-            if (!Directory.Exists(Path.TrimEndingDirectorySeparator(baseDirectory)) || !file.StartsWith($"{baseDirectory}{Path.DirectorySeparatorChar}", StringComparison.OrdinalIgnoreCase) || !File.Exists(file))
+            if (!Directory.Exists(Path.TrimEndingDirectorySeparator(baseDirectory)) || !file.StartsWith(Path.EndsInDirectorySeparator(baseDirectory) ? baseDirectory : $"{baseDirectory}{Path.DirectorySeparatorChar}", StringComparison.OrdinalIgnoreCase) || !File.Exists(file))
             {
                 e.Response = core.Environment.CreateWebResourceResponse(null, 404, "Not Found", "");
                 return;

@@ -116,6 +116,9 @@ if(closed||currentRevision!=revision)return;var previewPolicy=CurrentPolicy();va
 // Preview runs only for the current revision. In the finally that follows, only that same revision
 // clears validating, so an older pass that finishes late cannot mark a newer check as done.
 if(closed||currentRevision!=revision)return;Preview(built.plan);}
+// A planner or database error of the current pass becomes the option error, which Status shows and
+// which keeps apply disabled until a later pass succeeds.
+catch(Exception exception){if(currentRevision==revision){optionsValid=false;optionsError=exception.Message;}}
 finally{if(currentRevision==revision)validating=false;if(!closed)Status();}}
 // Preview stores the plan and shows its names in the rows while updating is set, so the
 // TextChanged handlers neither overwrite manual nor start another pass. manual keeps what the user
@@ -135,8 +138,9 @@ else SetStatus(optionsValid?plan?.Message??"":optionsError,true);}
 // generic label.
 void SetStatus(string text,bool warning,string? focusText=null){apply.IsEnabled=plan?.IsValid==true&&optionsValid&&!validating&&!applying;status.Text=text;status.Foreground=Brush(warning?"ZennedorYellowBrush":"ZennedorTextDimBrush");status.Visibility=string.IsNullOrWhiteSpace(text)?Visibility.Collapsed:Visibility.Visible;var label=plan?.Policy.CommonName is not null?"Общее имя":"Имя";AutomationProperties.SetHelpText(apply,plan?.IsValid==true&&optionsValid&&!validating?plan.Message:optionsValid?"Исправьте имена перед применением":optionsError);AutomationProperties.SetHelpText(latin,"Кириллица → латиница");AutomationProperties.SetHelpText(common,label+" и нумерация");AutomationProperties.SetHelpText(commonName,label);AutomationProperties.SetHelpText(shorten,"Сократить до"+(limit.Text==""?"":" "+limit.Text+" символов"));if(focusText!=null)foreach(var name in names)AutomationProperties.SetHelpText(name,name.Text==focusText?warning?"Требует исправления: "+text:"Проверенное имя: "+text:"Новое имя");}
 // The common name counts only when its option is checked and several entries are selected. The
-// start number is read from the box text; text that does not parse or is negative falls back to 1.
-RenamePolicy CurrentPolicy()=>new(common.IsChecked==true&&entries.Length>1?commonName.Text:null,digits.SelectedIndex==1?RenameDigitsTwo:RenameDigitsThree,int.TryParse(first.Text,out var start)&&start>=0&&start<=int.MaxValue?start:1,latin.IsChecked==true,shorten.IsChecked==true,Convert.ToInt32(limit.Value));
+// start number is read from the box text; text that does not parse or is negative falls back to 1,
+// and so does a cleared length box.
+RenamePolicy CurrentPolicy()=>new(common.IsChecked==true&&entries.Length>1?commonName.Text:null,digits.SelectedIndex==1?RenameDigitsTwo:RenameDigitsThree,int.TryParse(first.Text,out var start)&&start>=0&&start<=int.MaxValue?start:1,latin.IsChecked==true,shorten.IsChecked==true,double.IsNaN(limit.Value)?1:Convert.ToInt32(limit.Value));
 // The length box follows the shorten checkbox, and the common name, numbering and start number
 // follow the common checkbox.
 void RefreshTextControlStates(){limit.IsEnabled=shorten.IsChecked==true;commonName.IsEnabled=digits.IsEnabled=first.IsEnabled=common.IsChecked==true&&entries.Length>1;}
@@ -169,7 +173,9 @@ foreach(var item in plan!.Items)RemapRenamedPath(item.Source,item.Target);MainVi
 // applying is cleared before Hide because the Closing handler would otherwise cancel this close.
 // closed then stops any pending Refresh pass, and the page is shown again.
 await Task.Delay(RenameApplyCloseDelay);applying=false;dialog.Hide();closed=true;_vm.Reload();}
-catch(Exception exception){progress.Severity=InfoBarSeverity.Error;progress.Title="Переименование не выполнено";progress.Message="Закройте документ в InDesign при необходимости, затем попробуйте раньше удалённые или измененные команды скриптом. "+exception.Message;status.Visibility=Visibility.Collapsed;}
+catch(Exception exception){progress.Severity=InfoBarSeverity.Error;progress.Title="Переименование не выполнено";progress.Message="Закройте документ в InDesign при необходимости, затем попробуйте раньше удалённые или измененные команды скриптом. "+exception.Message;
+// The blank status hides the status line, and SetStatus enables apply again, so the user can retry.
+applying=false;SetStatus("",false);}
 finally{applying=false;}
 // After a failure the progress bar stays in the dialog and is removed only when the dialog closes;
 // this loop keeps the method waiting until then. After success closed is already set, so the loop

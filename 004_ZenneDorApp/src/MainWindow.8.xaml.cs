@@ -473,14 +473,20 @@ public sealed partial class MainWindow : Window
                 item.Click += (_, _) =>
                 {
                     // Apps with a command are launched with the quoted path as their argument;
-                    // apps without one go through their shell handler (OpenWithAppChoice).
+                    // apps without one go through their shell handler (OpenWithAppChoice). A
+                    // command that cannot be started is reported, and the file is logged as opened
+                    // only after a start.
                     if (app.Executable != null)
                     {
-                        _vm.LogOpened(path);
-                        Process.Start(new ProcessStartInfo
+                        try
                         {
-                            FileName = app.Executable, Arguments = "\"" + path + "\"", UseShellExecute = true
-                        });
+                            Process.Start(new ProcessStartInfo
+                            {
+                                FileName = app.Executable, Arguments = "\"" + path + "\"", UseShellExecute = true
+                            });
+                            _vm.LogOpened(path);
+                        }
+                        catch (Exception ex) { ShowOperationFeedback("Не удалось открыть файл: " + ex.Message); }
                     }
                     else new OpenWithAppChoice { app = app, scope = new OpenWithScope { path = path, owner = this } }.OnOpenClick(this, new RoutedEventArgs());
                 };

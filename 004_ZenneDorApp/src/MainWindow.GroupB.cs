@@ -69,10 +69,10 @@ public sealed partial class MainWindow
 
     /// <summary>
     /// Returns null, after saying why, for a path without a local Recycle Bin: this action only
-    /// recycles. Otherwise the item goes to the bin and its undo record comes back with the label
-    /// for the history.
+    /// recycles. Otherwise the item goes to the bin and its undo record (null when Windows did not
+    /// name the recycled copy) comes back with the label for the history.
     /// </summary>
-    private (FileUndoItem Item, string Message)? RecycleWithUndo(string path)
+    private (FileUndoItem? Item, string Message)? RecycleWithUndo(string path)
     {
         if (FileDeletionPolicy.RequiresPermanentDelete(path))
         {

@@ -96,10 +96,15 @@ public sealed partial class MainWindow
                     var version = revision;
                     var stems = names.Select(name => name.Text).ToArray();
                     var snapshot = current.ToArray();
+                    // The options are read here too: a checked common name replaces every stem with
+                    // the numbered one, and Latin replacement and the length limit apply to each.
+                    var commonStem = common.IsChecked == true ? commonName.Text : null;
+                    var digitCount = (int)digits.SelectedItem; var start = (int)first.Value; var toLatin = latin.IsChecked == true;
+                    int? cap = shorten.IsChecked == true ? (int)limit.Value : null;
                     List<RenameItem>? prepared = null;
                     var error = "";
                     // An exception becomes the status text and leaves prepared null.
-                    try { prepared = await Task.Run(() => RenamePlan.CreateEdited(snapshot, stems)); }
+                    try { prepared = await Task.Run(() => RenamePlan.CreateEdited(snapshot, stems.Select((stem, index) => commonStem is null ? RenamePlan.SuggestStem(stem, toLatin, cap) : RenamePlan.NumberedStem(commonStem, digitCount, start, index, toLatin, cap)).ToArray())); }
                     catch (Exception exception) { error = exception.Message; }
                     if (closed) break;
                     // An edit arrived during the await, so the result is dropped and the check

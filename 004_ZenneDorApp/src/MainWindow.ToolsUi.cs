@@ -275,13 +275,14 @@ public sealed partial class MainWindow
             }
             catch (OperationCanceledException)
             {
-                // A cancelled or failed dialog resolves to Replace. A failure is also shown in the
-                // status bar, so the transfer is never left waiting.
-                selected = TransferConflictAction.Replace;
+                // A cancelled dialog cancels the transfer, as in ConflictAsync; a failed one skips
+                // the item and is also shown in the status bar. Either way the existing item is
+                // kept and the transfer is never left waiting.
+                selected = TransferConflictAction.Cancel;
             }
             catch (Exception exception)
             {
-                selected = TransferConflictAction.Replace;
+                selected = TransferConflictAction.Skip;
                 StatusText.Text = "Не удалось показать выбор конфликта: " + exception.Message;
             }
             completion.TrySetResult(selected);

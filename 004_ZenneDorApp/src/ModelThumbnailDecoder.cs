@@ -93,7 +93,7 @@ public sealed class ModelThumbnailDecoder : IFileDecoder
                     // Whether a reply arrives or the wait times out, a clear message with a new id
                     // is sent, so replies to this load are ignored from then on.
                     try { completion.TrySetResult(await _result.Task.WaitAsync(timeout.Token)); }
-                    finally { _view.CoreWebView2?.PostWebMessageAsJson(JsonSerializer.Serialize(new { type = "clear", id = ++_request })); _result = null; }
+                    finally { _view?.CoreWebView2?.PostWebMessageAsJson(JsonSerializer.Serialize(new { type = "clear", id = ++_request })); _result = null; }
                 }
                 catch (OperationCanceledException) { completion.TrySetCanceled(timeout.Token); }
                 catch (Exception ex) { App.Log("3D thumbnail: " + ex.Message); completion.TrySetResult(null); }
@@ -130,8 +130,9 @@ public sealed class ModelThumbnailDecoder : IFileDecoder
         web.NewWindowRequested += (_, e) => e.Handled = true;
         web.NavigationStarting += (_, e) => { if (e.Uri != Origin + "index.html") e.Cancel = true; };
         web.NavigationCompleted += (_, e) => { if (!e.IsSuccess) _ready.TrySetException(new IOException("Не загрузился модуль миниатюр 3D.")); };
-        // A crashed renderer also releases any pending request with null.
-        web.ProcessFailed += (_, _) => { _ready.TrySetException(new IOException("Модуль миниатюр 3D остановился.")); _result?.TrySetResult(null); };
+        // A crashed renderer also releases any pending request with null and drops the dead view,
+        // so the next request builds a new one.
+        web.ProcessFailed += (_, _) => { _ready.TrySetException(new IOException("Модуль миниатюр 3D остановился.")); host.Children.Remove(_view); Close(); };
         web.WebMessageReceived += OnMessage;
         // Serves the bundled Assets/ThreeD folder under the virtual host name.
         web.SetVirtualHostNameToFolderMapping("fm-viewer.invalid", Path.Combine(AppContext.BaseDirectory, "Assets", "ThreeD"), CoreWebView2HostResourceAccessKind.DenyCors);

@@ -39,8 +39,8 @@ public static class NativeFileDrag
         try
         {
             // Blocks until Source ends the drag; effect receives what the target reports it did
-            // with the data.
-            var result = DoDragDrop(new Files(paths), new Source(), 7, out var effect);
+            // with the data. Only copy (1) is allowed, so a target cannot move the files away.
+            var result = DoDragDrop(new Files(paths), new Source(), 1, out var effect);
             Marshal.ThrowExceptionForHR(result);
             // 0x40100 is the code Source returns on left-button release, so true needs both a drop
             // and a nonzero effect from the target. Escape or a refusing target yields false.

@@ -366,8 +366,18 @@ internal sealed partial class ReferenceWindow : Window
             fade.Children.Add(animation);
             fade.Begin();
         }
-        // Polls every 100 ms.
-        headerTimer.Tick += (_, _) => SetHeaderVisible(headerVisible || Environment.TickCount64 - lastHeaderUse < 200);
+        // Polls every 100 ms. The cursor over the visible picture or over the header's strip counts
+        // as use; the header fades out 200 ms after the last use and returns with the next one.
+        headerTimer.Tick += (_, _) =>
+        {
+            if (root.XamlRoot is not null && WindowMouseInput.TryGetClientCursor(WinRT.Interop.WindowNative.GetWindowHandle(this), out var cursor))
+            {
+                var at = new Point(cursor.X / root.XamlRoot.RasterizationScale, cursor.Y / root.XamlRoot.RasterizationScale);
+                if (_visibleImageBounds.Contains(at) || at.X >= _header.Margin.Left && at.X < _header.Margin.Left + _header.ActualWidth
+                    && at.Y >= _header.Margin.Top && at.Y < _header.Margin.Top + _header.ActualHeight) lastHeaderUse = Environment.TickCount64;
+            }
+            SetHeaderVisible(Environment.TickCount64 - lastHeaderUse < 200);
+        };
         headerTimer.Start();
         Closed += (_, _) => { headerTimer.Stop(); fade.Stop(); };
 

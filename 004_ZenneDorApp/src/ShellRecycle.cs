@@ -16,19 +16,21 @@ internal static class ShellRecycle
     [DllImport("shell32.dll", CharSet = CharSet.Unicode)]
     static extern int SHCreateItemFromParsingName(string name, nint context, ref Guid iid, out IShellItem item);
 
-    public static ZenneDor.Core.FileUndoItem Delete(string path, bool folder, nint owner)
+    public static ZenneDor.Core.FileUndoItem? Delete(string path, bool folder, nint owner)
     {
         // The policy check runs before any COM object is created, so a refused path costs nothing
         // and leaves nothing to release.
         if (ZenneDor.Core.FileDeletionPolicy.RequiresPermanentDelete(path))
             throw new IOException("В этом расположении нет локальной Корзины. Для удаления без восстановления используйте Shift+Delete.");
         IFileOperation op = Create(owner);
-        IShellItem item = Parse(path);
+        // Parsed inside the try, so a path the shell cannot parse still releases the operation.
+        IShellItem? item = null;
         // The sink is handed to native code by DeleteItem, and Delete reads its fields once
         // PerformOperations returns.
         DeleteSink? sink = new(path, folder);
         try
         {
+            item = Parse(path);
             // Keep Shell silent, fail early and remember the exact destination for a scoped undo.
             op.SetOperationFlags(OperationFlags.Silent | OperationFlags.NoErrorUi |
                 OperationFlags.NoConnectedElements | OperationFlags.WantNukeWarning |
@@ -41,12 +43,13 @@ internal static class ShellRecycle
             if (sink.Error < 0) Marshal.ThrowExceptionForHR(sink.Error);
             if (aborted || !sink.Deleted) throw new IOException("Удаление отменено Windows.");
             // Item is set only in PostDeleteItem, when the shell reports a created recycled item
-            // and its display name could be read.
-            return sink.Item!;
+            // and its display name could be read; otherwise the item is in the bin without an
+            // undo record, and null is returned.
+            return sink.Item;
         }
         finally
         {
-            Marshal.ReleaseComObject(item);
+            if (item != null) Marshal.ReleaseComObject(item);
             Marshal.ReleaseComObject(op);
             // Keeps the managed sink reachable until the native operation, which holds a pointer
             // to it, has finished.
@@ -66,9 +69,12 @@ internal static class ShellRecycle
         string? directory = Path.GetDirectoryName(item.Original);
         if (!Directory.Exists(directory)) throw new IOException("Исходная папка больше не существует: " + directory);
         IFileOperation op = Create(owner);
-        IShellItem source = Parse(item.Current), destinationFolder = Parse(directory!);
+        // Parsed inside the try, so a recycled copy that no longer exists still releases what was
+        // already created.
+        IShellItem? source = null, destinationFolder = null;
         try
         {
+            source = Parse(item.Current); destinationFolder = Parse(directory!);
             op.SetOperationFlags(OperationFlags.Silent | OperationFlags.NoErrorUi |
                 OperationFlags.NoConnectedElements | OperationFlags.EarlyFailure);
             // The original file name is passed as the new name, so the recycled item gets back its
@@ -83,8 +89,8 @@ internal static class ShellRecycle
         }
         finally
         {
-            Marshal.ReleaseComObject(source);
-            Marshal.ReleaseComObject(destinationFolder);
+            if (source != null) Marshal.ReleaseComObject(source);
+            if (destinationFolder != null) Marshal.ReleaseComObject(destinationFolder);
             Marshal.ReleaseComObject(op);
         }
     }
