@@ -311,8 +311,7 @@ internal sealed partial class ReferenceWindow : Window
             if (root.XamlRoot is null) return false;
             var scale = root.XamlRoot.RasterizationScale;
             // A wheel over the visible header is reported as handled but does not zoom.
-            if (_header.IsHitTestVisible && x / scale >= _header.Margin.Left && x / scale < _header.Margin.Left + _header.ActualWidth
-                && y / scale >= _header.Margin.Top && y / scale < _header.Margin.Top + _header.ActualHeight) return true;
+            if (_header.IsHitTestVisible && OverHeader(new Point(x / scale, y / scale))) return true;
             var canvasInRoot = _canvas.TransformToVisual(root).TransformPoint(new Point());
             var point = new Point(x / scale - canvasInRoot.X, y / scale - canvasInRoot.Y);
             if (point.X < 0 || point.Y < 0 || point.X >= _canvas.ActualWidth || point.Y >= _canvas.ActualHeight) return false;
@@ -373,11 +372,13 @@ internal sealed partial class ReferenceWindow : Window
             if (root.XamlRoot is not null && WindowMouseInput.TryGetClientCursor(WinRT.Interop.WindowNative.GetWindowHandle(this), out var cursor))
             {
                 var at = new Point(cursor.X / root.XamlRoot.RasterizationScale, cursor.Y / root.XamlRoot.RasterizationScale);
-                if (_visibleImageBounds.Contains(at) || at.X >= _header.Margin.Left && at.X < _header.Margin.Left + _header.ActualWidth
-                    && at.Y >= _header.Margin.Top && at.Y < _header.Margin.Top + _header.ActualHeight) lastHeaderUse = Environment.TickCount64;
+                if (_visibleImageBounds.Contains(at) || OverHeader(at)) lastHeaderUse = Environment.TickCount64;
             }
             SetHeaderVisible(Environment.TickCount64 - lastHeaderUse < 200);
         };
+        // The header's strip in device-independent client coordinates, shown or not.
+        bool OverHeader(Point at) => at.X >= _header.Margin.Left && at.X < _header.Margin.Left + _header.ActualWidth
+            && at.Y >= _header.Margin.Top && at.Y < _header.Margin.Top + _header.ActualHeight;
         headerTimer.Start();
         Closed += (_, _) => { headerTimer.Stop(); fade.Stop(); };
 
