@@ -102,3 +102,8 @@ public sealed class OfficeMediaExtractor : IMediaExtractor
         }
     }
 }
+
+// The media prefix of each Office package kind.
+internal sealed class PptxMediaPathResolver : IMediaPathResolver { public string Extension => ".pptx"; public string MediaPrefix => "ppt/media/"; }
+internal sealed class DocxMediaPathResolver : IMediaPathResolver { public string Extension => ".docx"; public string MediaPrefix => "word/media/"; }
+internal sealed class XlsxMediaPathResolver : IMediaPathResolver { public string Extension => ".xlsx"; public string MediaPrefix => "xl/media/"; }
