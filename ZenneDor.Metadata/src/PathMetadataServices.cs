@@ -173,13 +173,13 @@ public sealed class FolderLabelService
     }
     public IReadOnlyList<string> Suggest(string text)
     {
-        string prefix = text.Trim().TrimStart('#').Trim();
+        string term = text.Trim().TrimStart('#').Trim();
         lock (_sync)
         {
             // History entries come before stored labels, and Distinct keeps the first spelling.
             // Matching is by substring, so an empty text matches everything, capped at 20.
             return ReadHistory().Concat(_db.Query("SELECT DISTINCT label FROM folder_labels ORDER BY label", r => r.GetString(0)))
-                .Distinct(StringComparer.OrdinalIgnoreCase).Where(label => label.Contains(prefix, StringComparison.OrdinalIgnoreCase)).Take(20).ToArray();
+                .Distinct(StringComparer.OrdinalIgnoreCase).Where(label => label.Contains(term, StringComparison.OrdinalIgnoreCase)).Take(20).ToArray();
         }
     }
     private List<string> ReadHistory()
