@@ -5,7 +5,7 @@
  */
 namespace ZenneDor.Core;
 
-/// <summary>Категории форматов из ТЗ (раздел 9).</summary>
+/// <summary>Категории форматов для превью.</summary>
 public enum FileKind
 {
     /// <summary>
