@@ -25,7 +25,7 @@ public static class RenamePlan
         var suffix = "_" + checked(start + index).ToString("D" + digits);
         // The limit must leave room for at least one stem character; a null limit stays null after
         // the subtraction and disables shortening.
-        if (limit is int lastStem && lastStem <= suffix.Length) throw new IOException($"Для имени с нумерацией нужно минимум {suffix.Length + 1} символов.");
+        if (limit is int maxLength && maxLength <= suffix.Length) throw new IOException($"Для имени с нумерацией нужно минимум {suffix.Length + 1} символов.");
         return SuggestStem(stem.Trim(), latin, limit - suffix.Length) + suffix;
     }
     public static string SuggestStem(string stem, bool latin, int? limit)
