@@ -91,8 +91,7 @@ public static class RenamePlan
             var stem = e.IsFolder ? e.Name : Path.GetFileNameWithoutExtension(e.Name);
             // Manual numbering adds the list position to start; short keeps at most length leading
             // characters; exact uses text as the whole name, extension included.
-            var core = mode switch { "exact" => text, "manual" => text.Trim() + "_" + checked(start + i).ToString("D" + digits), "short" => stem[..Math.Min(stem.Length, length)], "latin" => Transliterate(stem), _ => throw new ArgumentException("Неизвестный режим переименования.") };
-            var name = core;
+            var name = mode switch { "exact" => text, "manual" => text.Trim() + "_" + checked(start + i).ToString("D" + digits), "short" => stem[..Math.Min(stem.Length, length)], "latin" => Transliterate(stem), _ => throw new ArgumentException("Неизвестный режим переименования.") };
             if (!e.IsFolder && mode != "exact") name += Path.GetExtension(e.Name);
             // Reserved device names are refused with or without an extension, such as NUL or
             // com1.txt.
