@@ -14,10 +14,10 @@ public static class DatedItemName
         var hasExtension = extension.Length > 0 && clean.EndsWith(extension, StringComparison.OrdinalIgnoreCase);
         var suffix = hasExtension ? clean[^extension.Length..] : extension;
         var body = hasExtension ? clean[..^extension.Length] : clean;
-        var ddmmyy = date.ToString("dd.MM.yyyy", CultureInfo.InvariantCulture);
-        if (body == ddmmyy) body = "";
-        else if (body.EndsWith(" " + ddmmyy, StringComparison.Ordinal)) body = body[..^(ddmmyy.Length + 1)];
-        if (include) body = body.Length == 0 ? ddmmyy : body + " " + ddmmyy;
+        var dateText = date.ToString("dd.MM.yyyy", CultureInfo.InvariantCulture);
+        if (body == dateText) body = "";
+        else if (body.EndsWith(" " + dateText, StringComparison.Ordinal)) body = body[..^(dateText.Length + 1)];
+        if (include) body = body.Length == 0 ? dateText : body + " " + dateText;
         // An emptied name yields "", and a missing extension is appended only when the date is
         // added.
         return body.Length == 0 ? "" : body + (hasExtension || include ? suffix : "");
