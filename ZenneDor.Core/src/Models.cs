@@ -1,5 +1,5 @@
 /*
- * Shared enums for transfer conflict choices, file categories, undoable operation kinds and
+ * Shared enums for transfer conflict choices, undoable operation kinds and
  * drag-drop outcomes.
  */
 using System.Runtime.InteropServices.ComTypes;
