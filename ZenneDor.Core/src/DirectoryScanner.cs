@@ -182,7 +182,7 @@ public static class DirectoryScanner
     }
 
     /// <inheritdoc cref="SearchTreeAsync" />
-    /// <param name="query">Built grammar; null means no query filter is applied.</param>
+    /// <param name="query">Parsed search query; null means no query filter is applied.</param>
     /// <param name="minimumBytes">Exclusive lower bound for regular file size (after <paramref name="query" />).</param>
     public static async IAsyncEnumerable<FileEntry> FindAsync(
         string path,
