@@ -52,13 +52,13 @@ public static class FolderCoverPreview
    // without scanning.
    if(System.IO.Path.GetFullPath(folder).Split([System.IO.Path.DirectorySeparatorChar,System.IO.Path.AltDirectorySeparatorChar]).Any(IsSourceFolder)) return new(null,"Исходные\nматериалы");
    // The queue holds directory paths, so the walk is breadth-first.
-   while(pending.TryDequeue(out var file))
+   while(pending.TryDequeue(out var directory))
    {
     ct.ThrowIfCancellationRequested();
     try
     {
      var sheets=new List<System.IO.FileInfo>();
-     foreach(var item in new System.IO.DirectoryInfo(file).EnumerateFileSystemInfos("*",options))
+     foreach(var item in new System.IO.DirectoryInfo(directory).EnumerateFileSystemInfos("*",options))
      {
       ct.ThrowIfCancellationRequested();
       // Both limits count across the whole walk. Exceeding either discards everything found so far
@@ -102,8 +102,8 @@ public static class FolderCoverPreview
      // only one. It carries the newest write time among them. For 1.png, 2.png and 10.png, the
      // candidate is 2.png.
      if(sheets.Count>0){var ordered=OrderSheets(sheets);Add(ordered[System.Math.Min(1,ordered.Length-1)],sheets.Max(f=>f.LastWriteTimeUtc));}
-    }catch(System.IO.IOException){if(file==folder) return new(null,"Недоступно");}
-    catch(UnauthorizedAccessException){if(file==folder) return new(null,"Недоступно");}
+    }catch(System.IO.IOException){if(directory==folder) return new(null,"Недоступно");}
+    catch(UnauthorizedAccessException){if(directory==folder) return new(null,"Недоступно");}
    }
   }catch(System.IO.IOException){return new(null,"Недоступно");}
   catch(UnauthorizedAccessException){return new(null,"Недоступно");}
