@@ -30,7 +30,7 @@ public static class EditorCropGeometry
   return area;
  }
 }
-public sealed record FolderCoverContents(ZenneDor.Core.FileEntry? Presentation,string Category);
+public sealed record FolderCoverContents(ZenneDor.Core.FileEntry? Cover,string Category);
 public static class FolderCoverPreview
 {
  static bool IsSourceFolder(string name)=>name.Equals("IN",StringComparison.OrdinalIgnoreCase)||name.Equals("INFO",StringComparison.OrdinalIgnoreCase);

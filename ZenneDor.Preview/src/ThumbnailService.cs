@@ -111,7 +111,7 @@ public sealed class ThumbnailService
         {
             var contents = await Task.Run(
                 () => FolderCoverPreview.Inspect(folder, ct, _cache.CacheDir), ct);
-            var entry = contents.Presentation;
+            var entry = contents.Cover;
             // No document or image set to show, so the cover is the frame plus the folder's
             // category icon.
             if (entry is null)
