@@ -140,15 +140,15 @@ public static class FolderCoverPreview
   // The loop stops one short of each edge so that the right, lower and diagonal neighbours stay in
   // range. A content pixel is visible and has all three of those neighbours visible and close in
   // colour.
-  for(int y=0;y<71;y++)for(int x=0;x<95;x++){int i=y*96+x;if(!Visible(i))continue;visible++;if(Visible(i+1)&&Visible(i+96)&&Visible(i+97)&&Color(colors[i],colors[i+1])<40&&Color(colors[i],colors[i+96])<40)content++;}
+  for(int y=0;y<71;y++)for(int x=0;x<95;x++){int i=y*96+x;if(!Visible(i))continue;visible++;if(Visible(i+1)&&Visible(i+96)&&Visible(i+97)&&ColorDistance(colors[i],colors[i+1])<40&&ColorDistance(colors[i],colors[i+96])<40)content++;}
   // For 6912 sampled pixels, the image needs at least 553 visible and 139 content pixels.
   return visible>colors.Length*.08&&content>colors.Length*.02;
-  bool Visible(int i)=>colors[i].Alpha>32&&Color(colors[i],background)>45;
+  bool Visible(int i)=>colors[i].Alpha>32&&ColorDistance(colors[i],background)>45;
  }
  /// <summary>
  /// Returns the largest per-channel difference, from 0 to 255, ignoring alpha.
  /// </summary>
- internal static int Color(SkiaSharp.SKColor a,SkiaSharp.SKColor b)=>System.Math.Max(System.Math.Abs(a.Red-b.Red),System.Math.Max(System.Math.Abs(a.Green-b.Green),System.Math.Abs(a.Blue-b.Blue)));
+ internal static int ColorDistance(SkiaSharp.SKColor a,SkiaSharp.SKColor b)=>System.Math.Max(System.Math.Abs(a.Red-b.Red),System.Math.Max(System.Math.Abs(a.Green-b.Green),System.Math.Abs(a.Blue-b.Blue)));
  public static byte[] Compose(byte[]? page,string framePath,int size,string category="")
  {
   using var frame=SkiaSharp.SKBitmap.Decode(framePath)??throw new System.IO.InvalidDataException("Нет изображения папки.");
