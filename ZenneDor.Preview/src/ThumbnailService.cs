@@ -17,7 +17,7 @@ namespace ZenneDor.Preview;
 
 /// <summary>
 /// Оркестратор получения превью с L2-кэшем: ключ = sha256(путь?size?mtime?size?version?размер),
-/// значение = PNG в AppData. Параллелизм ограничен семафором (PRD: 3–4 воркера).
+/// значение = PNG в AppData. Параллелизм ограничен семафором (3–4 воркера).
 /// Платформенный декодер (COM-декодер Win, NSImage-декодер mac) подключается перед встроенными декодерами.
 /// </summary>
 public sealed class ThumbnailService
