@@ -20,10 +20,10 @@ namespace ZenneDor.Preview.Decoding;
 public sealed class PsdCompositeDecoder : IFileDecoder
 {
     public bool CanDecode(FileKind kind, string path)
-        => kind == FileKind.Psd && HasComposite(path);
+        => kind == FileKind.Psd && HasPsdSignature(path);
 
     /// <summary>Cheap probe: checks the "8BPS" signature.</summary>
-    private static bool HasComposite(string path)
+    private static bool HasPsdSignature(string path)
     {
         try
         {
