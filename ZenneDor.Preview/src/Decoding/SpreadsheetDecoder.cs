@@ -22,7 +22,7 @@ public sealed class SpreadsheetDecoder : IFileDecoder
     /// <summary>
     /// Caps how many shared strings are loaded. A cell index past the cap shows as empty.
     /// </summary>
-    private const int MaxCells = 100_000;
+    private const int MaxSharedStrings = 100_000;
 
     public bool CanDecode(FileKind kind, string path) => kind == FileKind.Spreadsheet;
 
@@ -63,7 +63,7 @@ public sealed class SpreadsheetDecoder : IFileDecoder
             if (rows is null || rows.Length == 0) return null;
 
             var sst = wbPart.SharedStringTablePart?.SharedStringTable;
-            var sharedArr = sst?.Elements<SharedStringItem>().Take(MaxCells).Select(s => s.InnerText).ToArray() ?? [];
+            var sharedArr = sst?.Elements<SharedStringItem>().Take(MaxSharedStrings).Select(s => s.InnerText).ToArray() ?? [];
 
             // Собираем ячейки (колонки 1..MaxCols)
             var cells = new Dictionary<(int Row, int Col), string>();
