@@ -93,8 +93,8 @@ public sealed class PdfDecoder : IFileDecoder
     {
         return Task.Run(() =>
         {
-            // A Warning (non-acceptance) PDF's real page is without the print alerts;
-            // use the print-free embedded copy when it is intact. Otherwise fall through.
+            // An .ai file saved without PDF content renders only a warning page; its
+            // embedded XMP thumbnail is used instead when it is intact. Otherwise fall through.
             var warning = AiEmbeddedPreview.ReadIfPdfIsWarning(path, maxDimension);
             if (warning != null) return warning;
 
@@ -121,8 +121,8 @@ public sealed class PdfDecoder : IFileDecoder
     {
         return Task.Run(() =>
         {
-            // See DecodeAsync: show the real page, not the print-warning-alerts copy.
-            // Warning support is page-1 only (printed alerts sit on the first page), so
+            // See DecodeAsync: the embedded thumbnail stands in for the warning page only.
+            // The check is made for page 1 only, where the warning sits, so
             // navigating past page 1 renders the full real page even for a Warning PDF.
             var warning = pageIndex == 0 ? AiEmbeddedPreview.ReadIfPdfIsWarning(path, maxDimension) : null;
             if (warning != null) return warning;
