@@ -96,9 +96,9 @@ public sealed class ThumbnailService
     }
 
     /// <summary>
-    /// Drawio-style folder preview: the cached, gently-scaled product shot of the
-    /// first layout page toward the center, with the framed sheet behind its
-    /// offset corners. PNG bytes; null when the cover cannot be built — the
+    /// Folder cover: a page of the folder's newest slides, PDF or image set, or else
+    /// icons of its two main file categories, drawn into the frame image. Cached.
+    /// PNG bytes; null when the cover cannot be built — the
     /// caller keeps the standard folder icon.
     /// </summary>
     public async Task<byte[]?> GetFolderCoverAsync(
