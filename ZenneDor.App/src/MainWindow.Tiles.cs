@@ -1,6 +1,6 @@
 /*
  * Builds the file tiles of the grid view in code and joins each to the tile binding class in
- * MainWindow.13.xaml.cs, as the XAML runtime would for the template: the elements are created,
+ * MainWindow.TileBinding.cs, as the XAML runtime would for the template: the elements are created,
  * handed to Connect under their connection ids (Border 146 › StackPanel 147 › thumbnail area with
  * Image 153 and badge Border 154 › TextBlock 155, then TextBlocks 152, 148–151), and every
  * realized container gets one ProcessBindings pass with its FileItemViewModel. A container going

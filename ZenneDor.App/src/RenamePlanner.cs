@@ -1,5 +1,5 @@
 /*
- * Serves the rename dialog of MainWindow.3: RenamePolicy holds its options, and RenamePlanner turns
+ * Serves the rename dialog of MainWindow.RenameDialog.cs: RenamePolicy holds its options, and RenamePlanner turns
  * them into a RenamePlanResult through Core's RenamePlan, which builds the stems and checks every
  * target. ProjectCount counts the recent-project records that the rename will move to the new
  * paths, and Apply moves the items one at a time and records what it moved in the undo history.

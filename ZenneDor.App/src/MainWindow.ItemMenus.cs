@@ -3,7 +3,7 @@
  * offer: opening, tabs, favourites, labels, folder colours and deletion. Each
  * menu decides up front which entries an action targets, either the whole selection or just the
  * clicked item, and captures them in click handlers. Deletion and label editing go through
- * DeleteFilesAsync and EditFolderLabelAsync (MainWindow.20).
+ * DeleteFilesAsync and EditFolderLabelAsync (MainWindow.Delete.cs).
  */
 using System.Diagnostics;
 using System.IO;

@@ -1,5 +1,5 @@
 /*
- * The other half of the file-tile binding class in MainWindow.13.xaml.cs: the template's elements
+ * The other half of the file-tile binding class in MainWindow.TileBinding.cs: the template's elements
  * by connection id (Border 146 › StackPanel 147, TextBlocks 148–152, Image 153, Border 154,
  * TextBlock 155), the per-target Disabled flags, the data root and its tracking object, the
  * NOT_PHASED pass flag, the setters every Update_ and Invoke_ method writes through, and the
