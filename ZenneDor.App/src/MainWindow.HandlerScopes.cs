@@ -35,9 +35,9 @@ namespace ZenneDor.App;
 public sealed partial class MainWindow : Window
 {
     /// <summary>Установка найденного обновления: на время установки кнопки проверки и установки недоступны.</summary>
-    private sealed partial class bz
+    private sealed partial class InstallUpdateScope
     {
-        public MainWindow acl;
+        public MainWindow owner;
         public ZenneDor.Core.Updates.BetaUpdateManifest? available;
         public Button check, install;
         public TextBlock status;
@@ -52,7 +52,7 @@ public sealed partial class MainWindow : Window
             check.IsEnabled = install.IsEnabled = false;
             try
             {
-                await acl.InstallFileTouchUpdateAsync(available, status, progress);
+                await owner.InstallFileTouchUpdateAsync(available, status, progress);
             }
             finally
             {

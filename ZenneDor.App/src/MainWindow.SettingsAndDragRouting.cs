@@ -550,13 +550,13 @@ namespace ZenneDor.App
         }
 
         /// <summary>
-        /// The click opens the similar-images dialog for the entry (bi.abd). A search starts only
+        /// The click opens the similar-images dialog for the entry (FindSimilarCommand.OnClick). A search starts only
         /// when the primary button closes it.
         /// </summary>
         private MenuFlyoutItem CreateSimilarityItem(FileEntry entry)
         {
             var item = new MenuFlyoutItem { Text = "Найти похожее…" };
-            item.Click += new bi { abc = this, entry = entry }.abd;
+            item.Click += new FindSimilarCommand { abc = this, entry = entry }.OnClick;
             return item;
         }
 
@@ -617,12 +617,12 @@ namespace ZenneDor.App
 
         /// <summary>
         /// The entries are fixed when the menu is built. Clicking cuts them to the clipboard
-        /// (CutFilesAsync, through bl.abm).
+        /// (CutFilesAsync, through CutCommand.OnClick).
         /// </summary>
         private MenuFlyoutItem CreateCutItem(FileEntry[] entries)
         {
             var item = new MenuFlyoutItem { Text = "Вырезать", KeyboardAcceleratorTextOverride = "Ctrl+X" };
-            item.Click += new bl { abl = this, entries = entries }.abm;
+            item.Click += new CutCommand { window = this, entries = entries }.OnClick;
             return item;
         }
 

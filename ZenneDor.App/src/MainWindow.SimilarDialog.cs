@@ -2,10 +2,10 @@
  * Builds and runs a modal "find similar images" dialog for a sample file, and wires small click
  * handlers for cutting and pasting files. SimilarDialogState holds the dialog's controls and
  * reacts to their events. Its primary-button handler resolves and checks the search roots, and
- * keeps the dialog open if they are unusable. Only after a confirmed close does abd cancel any
+ * keeps the dialog open if they are unusable. Only after a confirmed close does FindSimilarCommand cancel any
  * running similarity job and store a new SimilarityRequest. It then resets the text and size
- * filters and selects the similarity inspection item, and finally saves, rebuilds and reloads. bl
- * and bm capture their entries or destination and forward a click to CutFilesAsync or
+ * filters and selects the similarity inspection item, and finally saves, rebuilds and reloads. CutCommand
+ * and PasteCommand capture their entries or destination and forward a click to CutFilesAsync or
  * PasteFilesAsync.
  */
 using System;
@@ -22,7 +22,7 @@ namespace ZenneDor.App;
 
 public sealed partial class MainWindow : Window
 {
-    private sealed partial class bi
+    private sealed partial class FindSimilarCommand
     {
         public MainWindow abc;
         public FileEntry entry;
@@ -30,7 +30,7 @@ public sealed partial class MainWindow : Window
         /// Puts every control on a SimilarDialogState. Setting owner lets the handlers reach abc's
         /// view model and folder picker after this method returns.
         /// </summary>
-        internal async void abd(object _, RoutedEventArgs c) {
+        internal async void OnClick(object _, RoutedEventArgs c) {
             var dialogState = new SimilarDialogState();
             dialogState.owner = this;
             dialogState.scope = new ComboBox{ Header = "Искать в", HorizontalAlignment = HorizontalAlignment.Stretch };
@@ -126,7 +126,7 @@ public sealed partial class MainWindow : Window
         public Slider threshold;
         public ComboBox mode;
         public string[] roots;
-        public bi owner;
+        public FindSimilarCommand owner;
         public SimilarDialogState() { }
         internal void OnScopeChanged(object c, SelectionChangedEventArgs d) {
             folderRow.Visibility = scope.SelectedIndex == 1 ? Visibility.Visible : Visibility.Collapsed;
@@ -175,28 +175,28 @@ public sealed partial class MainWindow : Window
         }
     }
     /// <summary>
-    /// Pairs the window with the entries captured for a cut command, so abm can forward a click to
+    /// Pairs the window with the entries captured for a cut command, so OnClick can forward a click to
     /// CutFilesAsync.
     /// </summary>
-    private sealed class bl
+    private sealed class CutCommand
     {
-        public MainWindow abl;
+        public MainWindow window;
         public FileEntry[] entries;
-        public bl() { }
-        internal async void abm(object _, RoutedEventArgs c) {
-            await abl.CutFilesAsync(entries);
+        public CutCommand() { }
+        internal async void OnClick(object _, RoutedEventArgs c) {
+            await window.CutFilesAsync(entries);
         }
     }
     /// <summary>
-    /// Captures a destination path so abo can forward a click to PasteFilesAsync.
+    /// Captures a destination path so OnClick can forward a click to PasteFilesAsync.
     /// </summary>
-    private sealed class bm
+    private sealed class PasteCommand
     {
-        public MainWindow abn;
+        public MainWindow window;
         public string destination;
-        public bm() { }
-        internal async void abo(object _, RoutedEventArgs c) {
-            await abn.PasteFilesAsync(destination);
+        public PasteCommand() { }
+        internal async void OnClick(object _, RoutedEventArgs c) {
+            await window.PasteFilesAsync(destination);
         }
     }
     private sealed partial class bn
