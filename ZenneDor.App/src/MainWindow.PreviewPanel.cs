@@ -27,7 +27,6 @@ using ZenneDor.Index;
 using ZenneDor.Preview;
 using ZenneDor.Metadata;
 using ZenneDor.Preview.Decoding;
-using WinBrush = Windows.UI.Color;
 using Windows.ApplicationModel.DataTransfer;
 using Windows.Foundation;
 using Windows.Storage;
