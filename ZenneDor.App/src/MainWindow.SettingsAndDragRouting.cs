@@ -556,7 +556,7 @@ namespace ZenneDor.App
         private MenuFlyoutItem CreateSimilarityItem(FileEntry entry)
         {
             var item = new MenuFlyoutItem { Text = "Найти похожее…" };
-            item.Click += new FindSimilarCommand { abc = this, entry = entry }.OnClick;
+            item.Click += new FindSimilarCommand { window = this, entry = entry }.OnClick;
             return item;
         }
 

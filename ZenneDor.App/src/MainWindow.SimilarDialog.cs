@@ -24,10 +24,10 @@ public sealed partial class MainWindow : Window
 {
     private sealed partial class FindSimilarCommand
     {
-        public MainWindow abc;
+        public MainWindow window;
         public FileEntry entry;
         /// <summary>
-        /// Puts every control on a SimilarDialogState. Setting owner lets the handlers reach abc's
+        /// Puts every control on a SimilarDialogState. Setting owner lets the handlers reach the window's
         /// view model and folder picker after this method returns.
         /// </summary>
         internal async void OnClick(object _, RoutedEventArgs c) {
@@ -38,7 +38,7 @@ public sealed partial class MainWindow : Window
             dialogState.scope.Items.Add("Указать папку…");
             dialogState.scope.Items.Add("Все локальные диски");
             dialogState.scope.SelectedIndex = 0;
-            dialogState.folder = new TextBox{ Text = abc._vm.CurrentPath, PlaceholderText = "Путь к папке", MinWidth = 0.0 };
+            dialogState.folder = new TextBox{ Text = window._vm.CurrentPath, PlaceholderText = "Путь к папке", MinWidth = 0.0 };
             var pickButton = new Button();
             pickButton.Content = "Выбрать…";
             // Starts collapsed because the scope defaults to index 0. OnScopeChanged shows it only
@@ -49,7 +49,7 @@ public sealed partial class MainWindow : Window
             dialogState.folderRow.Children.Add(dialogState.folder);
             Grid.SetColumn(pickButton, 1);
             dialogState.folderRow.Children.Add(pickButton);
-            dialogState.scopeNote = new TextBlock{ Text = abc._vm.CurrentPath, TextWrapping = TextWrapping.Wrap, FontSize = 12.0 };
+            dialogState.scopeNote = new TextBlock{ Text = window._vm.CurrentPath, TextWrapping = TextWrapping.Wrap, FontSize = 12.0 };
             dialogState.scope.SelectionChanged += dialogState.OnScopeChanged;
             pickButton.Click += dialogState.OnPickFolder;
             dialogState.mode = new ComboBox{ Header = "Сравнивать", HorizontalAlignment = HorizontalAlignment.Stretch };
@@ -73,7 +73,7 @@ public sealed partial class MainWindow : Window
             panel.Children.Add(dialogState.caption);
             panel.Children.Add(dialogState.threshold);
             panel.Children.Add(new TextBlock{ Text = "Ниже порог — больше совпадений. Палитра сравнивает цвета; варианты — цвета и рисунок.\nJPG, PNG, WebP, BMP, GIF (первый кадр). Локально, без образца.\nСходство не доказывает совпадение файлов.", TextWrapping = TextWrapping.Wrap, FontSize = 12.0 });
-            var dialog = new ContentDialog{ Title = "Найти похожее", Content = panel, XamlRoot = abc.Root.XamlRoot, PrimaryButtonText = "Найти", CloseButtonText = "Отмена" };
+            var dialog = new ContentDialog{ Title = "Найти похожее", Content = panel, XamlRoot = window.Root.XamlRoot, PrimaryButtonText = "Найти", CloseButtonText = "Отмена" };
             // Stays empty unless OnPrimaryClick fills it. That handler runs before the dialog
             // closes.
             dialogState.roots = [];
@@ -85,30 +85,30 @@ public sealed partial class MainWindow : Window
                 // Both flags stay true while filters and selection change. The finally block
                 // clears them even if a step throws, and the save, rebuild and reload run only
                 // after that.
-                abc._vm.RestoringTab = true;
-                abc._restoringTab = true;
+                window._vm.RestoringTab = true;
+                window._restoringTab = true;
                 try {
-                    abc._vm.SimilarityJob?.Cancel();
-                    abc._vm.SimilarityJob = null;
+                    window._vm.SimilarityJob?.Cancel();
+                    window._vm.SimilarityJob = null;
                     // Index 0 becomes true for palette comparison. The slider is scaled to a
                     // fraction, so 65 becomes 0.65.
-                    abc._vm.Similarity = new SimilarityRequest(entry, dialogState.mode.SelectedIndex == 0, dialogState.threshold.Value / 100.0, dialogState.roots);
-                    abc._vm.SearchText = "";
-                    abc._vm.LargeFilesOnly = false;
-                    abc._vm.InspectionTool = "similar";
+                    window._vm.Similarity = new SimilarityRequest(entry, dialogState.mode.SelectedIndex == 0, dialogState.threshold.Value / 100.0, dialogState.roots);
+                    window._vm.SearchText = "";
+                    window._vm.LargeFilesOnly = false;
+                    window._vm.InspectionTool = "similar";
                     // The filter item is enabled before it is made the selected item.
-                    abc.SimilarityFilterItem.IsEnabled = true;
-                    abc.InspectionBox.SelectedItem = abc.SimilarityFilterItem;
-                    abc.SearchBox.IsSuggestionListOpen = false;
+                    window.SimilarityFilterItem.IsEnabled = true;
+                    window.InspectionBox.SelectedItem = window.SimilarityFilterItem;
+                    window.SearchBox.IsSuggestionListOpen = false;
                 } finally {
-                    abc._vm.RestoringTab = false;
-                    abc._restoringTab = false;
+                    window._vm.RestoringTab = false;
+                    window._restoringTab = false;
                 }
 
-                abc.SaveTabFilters();
-                abc.UpdateClearSearchButton();
-                abc.RebuildTabs();
-                abc._vm.Reload();
+                window.SaveTabFilters();
+                window.UpdateClearSearchButton();
+                window.RebuildTabs();
+                window._vm.Reload();
             }
         }
     }
@@ -132,7 +132,7 @@ public sealed partial class MainWindow : Window
             folderRow.Visibility = scope.SelectedIndex == 1 ? Visibility.Visible : Visibility.Collapsed;
             // Index 2 shows a note on drives, index 0 repeats the current path, and index 1 shows
             // a generic folder note.
-            scopeNote.Text = scope.SelectedIndex == 2 ? "Локальные и съёмные диски. Сетевой путь можно указать отдельно." : scope.SelectedIndex == 0 ? owner.abc._vm.CurrentPath : "Выбранная папка и подпапки.";
+            scopeNote.Text = scope.SelectedIndex == 2 ? "Локальные и съёмные диски. Сетевой путь можно указать отдельно." : scope.SelectedIndex == 0 ? owner.window._vm.CurrentPath : "Выбранная папка и подпапки.";
         }
 
         internal void OnThresholdChanged(object c, RangeBaseValueChangedEventArgs d) {
@@ -150,7 +150,7 @@ public sealed partial class MainWindow : Window
                 // are excluded. Otherwise one root comes from the trimmed text or the current
                 // path. Path.GetFullPath resolves a relative entry against the process working
                 // directory and throws on an empty one.
-                roots = scope.SelectedIndex == 2 ? DriveInfo.GetDrives().Where((DriveInfo d) => d.IsReady && (d.DriveType == DriveType.Fixed || d.DriveType == DriveType.Removable)).Select((DriveInfo d) => d.RootDirectory.FullName).ToArray() : [Path.GetFullPath(scope.SelectedIndex == 1 ? folder.Text.Trim() : owner.abc._vm.CurrentPath)];
+                roots = scope.SelectedIndex == 2 ? DriveInfo.GetDrives().Where((DriveInfo d) => d.IsReady && (d.DriveType == DriveType.Fixed || d.DriveType == DriveType.Removable)).Select((DriveInfo d) => d.RootDirectory.FullName).ToArray() : [Path.GetFullPath(scope.SelectedIndex == 1 ? folder.Text.Trim() : owner.window._vm.CurrentPath)];
                 // No ready drive or any missing folder counts as failure. The IOException goes to
                 // the catch below like any other error.
                 if(roots.Length == 0 || roots.Any((string path) => !Directory.Exists(path)))
@@ -165,7 +165,7 @@ public sealed partial class MainWindow : Window
 
         internal async void OnPickFolder(object _, RoutedEventArgs c) {
             try {
-                string picked = await owner.abc.PickFolderAsync();
+                string picked = await owner.window.PickFolderAsync();
                 // A null result leaves the typed path unchanged.
                 if(picked != null)
                     folder.Text = picked;
