@@ -92,16 +92,16 @@ public sealed class PsdCompositeDecoder : IFileDecoder
 
             // Planar RGB(A) -> interleaved BGRA8 (SKColorType.Bgra8888).
             int px = width * height;
-            var rgba = new byte[px * 4];
+            var bgra = new byte[px * 4];
             bool hasAlpha = writeCh >= 4;
             for (int i = 0; i < px; i++)
             {
                 // Planes are stored red, green, blue, then alpha, and are written in reverse order
                 // to match Bgra8888 byte order. Three-channel images get opaque alpha.
-                rgba[i * 4 + 0] = planar[2][i];  // B
-                rgba[i * 4 + 1] = planar[1][i];  // G
-                rgba[i * 4 + 2] = planar[0][i];  // R
-                rgba[i * 4 + 3] = hasAlpha ? planar[3][i] : (byte)255;
+                bgra[i * 4 + 0] = planar[2][i];  // B
+                bgra[i * 4 + 1] = planar[1][i];  // G
+                bgra[i * 4 + 2] = planar[0][i];  // R
+                bgra[i * 4 + 3] = hasAlpha ? planar[3][i] : (byte)255;
             }
 
             // The bitmap is declared unpremultiplied because the colour bytes are copied as read,
@@ -109,7 +109,7 @@ public sealed class PsdCompositeDecoder : IFileDecoder
             var info = new SKImageInfo(width, height, SKColorType.Bgra8888, SKAlphaType.Unpremul);
             using var bmp = new SKBitmap(info);
             // Pinned so the garbage collector cannot move the array while it is copied.
-            fixed (byte* source = rgba)
+            fixed (byte* source = bgra)
                 System.Runtime.CompilerServices.Unsafe.CopyBlock(
                     (void*)bmp.GetPixels(),
                     source,
